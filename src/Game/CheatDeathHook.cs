@@ -1,0 +1,53 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using SpellBrigadeHourglassMage.Core;
+using SpellBrigadeHourglassMage.Spell;
+
+namespace SpellBrigadeHourglassMage.Game;
+
+/// <summary>Last Grain: the cheat-death save, hooked as a prefix on
+/// PlayerHealthContainer.RemoveHealthOnOwner(float, DamageInfo).</summary>
+internal static partial class CheatDeathHook
+{
+    public static readonly CheatDeath Save = new();
+    public static nint LocalHealth;
+    public static bool Installed { get; private set; }
+    public static int Blocked { get; private set; }
+
+    private const string Label = "PlayerHealthContainer.RemoveHealthOnOwner(float, DamageInfo)";
+
+    public static void Install(Harmony harmony)
+    {
+        try
+        {
+            // Restricting the search to declared members with exact parameter types keeps other
+            // overloads and inherited methods from matching.
+            var m = typeof(PlayerHealthContainer).GetMethod(
+                "RemoveHealthOnOwner",
+                BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance,
+                null, new[] { typeof(float), typeof(DamageInfo) }, null);
+            // When the method is missing or cannot be patched, Installed stays false and runs have
+            // no save.
+            if (m is null || !NativeCode.CanPatch(m, Label, out var reason))
+            {
+                ModLog.Warn($"Last Grain: not patching {Label}; no cheat-death save.");
+                return;
+            }
+            harmony.Patch(m, prefix: new HarmonyMethod(AccessTools.Method(typeof(CheatDeathHook), nameof(Prefix))));
+            Installed = true;
+            ModLog.Info($"Last Grain: cheat-death save hook on {Label} ({reason}).");
+        }
+        catch (Exception e) { ModLog.Warn($"Last Grain: could not patch {Label} ({e.Message}); no cheat-death save."); }
+    }
+
+    /// <summary>
+    /// Values are copied, not bound, so config changes apply only after calling this again.
+    /// </summary>
+    public static void Configure()
+    {
+        Save.Enabled = ModConfig.CheatDeath.Value;
+        Save.Cooldown = ModConfig.CheatDeathCooldown.Value;
+        Save.Immunity = ModConfig.CheatDeathImmunity.Value;
+    }
+}

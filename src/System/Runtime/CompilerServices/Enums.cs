@@ -55,6 +55,8 @@ namespace SpellBrigadeHourglassMage
         BrassSepia,
         Classic,
         Shrine,
+        /// <summary>A legacy stored value: ModConfig rewrites it to BrassSepia on start.</summary>
+        Hourglass,
     }
 
     public enum RigMode { Own, Eugenie }

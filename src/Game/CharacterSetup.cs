@@ -152,7 +152,7 @@ internal static class CharacterSetup
             res.CharacterSelectionOrder = 18;
             // Without an opening spell from BorrowedTime, the donor's initial spell stays.
             if (BorrowedTime.InitialSpell is { } opening) res.InitialSpell = opening;
-            res.InitialPrestigeSpell = (SpellType)Ids.PrestigeSpellId;   // the prestige skin starts with it
+            res.InitialPrestigeSpell = (SpellType)SkinUnlocks.PrestigeSpell;   // the prestige skin starts with it
             if (portrait != null) res.MainMenuPortrait = portrait;
             if (portraitLocked != null) res.MainMenuLockedPortrait = portraitLocked;
             var miniIcon = TextureFiles.Sprite("TraitIcon.png");
@@ -174,7 +174,7 @@ internal static class CharacterSetup
             AddTo(all, allSkins);
             RegisterPrestigeSkin();
             BuiltSkins = string.Join(", ", builtSkins.ConvertAll(b => $"{b.Item1.Key} {b.Item1.SkinId}"));
-            ModLog.Info($"{Ids.CharacterName} added: CharacterId {Ids.CharacterId}, skins {BuiltSkins}, "
+            ModLog.Info($"{Texts.Name} added: CharacterId {Ids.CharacterId}, skins {BuiltSkins}, "
                         + $"initial spell {res.InitialSpell}, prestige spell {res.InitialPrestigeSpell}. "
                         + "Every co-op player needs this mod.");
             return true;
@@ -280,17 +280,17 @@ internal static class CharacterSetup
     private static void RegisterPrestigeSkin()
     {
         // The prestige skin is only registered when that skin was enabled and built.
-        if (!IsOurSkin(Ids.SpellSkinId)) return;
+        if (!IsOurSkin(Ids.CuckooSkinId)) return;
         try
         {
-            var skin = (SkinId)Ids.SpellSkinId;
+            var skin = (SkinId)Ids.CuckooSkinId;
             var ids = SkinIdExtensions.PrestigeSkins;
             // The Contains checks keep repeated registration from adding duplicate ids.
             if (ids != null && !ids.Contains(skin)) ids.Add(skin);
             var skins = CharacterSkinResource.PrestigeSkins;
             if (skins != null && !skins.Contains(skin)) skins.Add(skin);
-            ModLog.Info($"Skin {Ids.SpellSkinId} registered as {Ids.CharacterName}'s prestige skin " +
-                        $"(starts with {(SpellType)Ids.PrestigeSpellId}).");
+            ModLog.Info($"Skin {Ids.CuckooSkinId} registered as {Texts.Name}'s prestige skin " +
+                        $"(starts with {(SpellType)SkinUnlocks.PrestigeSpell}).");
         }
         catch (System.Exception e) { ModLog.Error($"Could not register the prestige skin: {e}"); }
     }

@@ -61,7 +61,7 @@ internal sealed class ClockVisual : IGrainVisual
         _gear = Quad("Gear", "ClockGear.png", 3007);
         _sparkles = Fx.Sand(_root.transform, "RimSparkles", 1f, 8f, 0f, 0.25f,
                             Fx.Gold, shape: ParticleSystemShapeType.Circle,
-                            lifetime: 0.35f, shapeThickness: 0f);
+                            lifetime: 0.35f, speed: 0f);
         _root.SetActive(false);
     }
 

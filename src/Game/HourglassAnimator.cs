@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using FMODUnity;
 using Il2CppInterop.Runtime;
 using SpellBrigadeHourglassMage.Core;
-using SpellBrigadeHourglassMage.Core.Skins;
+using static SpellBrigadeHourglassMage.Core.Skins;
 using SpellBrigadeHourglassMage.Spell;
 using UnityEngine;
 

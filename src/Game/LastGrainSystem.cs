@@ -337,7 +337,7 @@ namespace SpellBrigadeHourglassMage.Game
                 MarkBuf.Clear();      // the ghosts replace the sand effect
             }
             else if (TimeGhosts.Count > 0) TimeGhosts.Clear();
-            if (ModConfig.SlowedLook.Value == SlowedLookMode.Pinned)
+            if (ModConfig.SlowedLook.Value == SlowedLookMode.GoldRim)
             {
                 var lit = LitBuf; lit.Clear();
                 lit.AddRange(MarkByPtr.Values);

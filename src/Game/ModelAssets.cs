@@ -39,17 +39,17 @@ internal static class ModelAssets
     public static void ApplyModel(SkinnedMeshRenderer body, string what, SkinInfo skin)
     {
         var sandglass = skin == Skins.Sandglass;
-        // A Sandglass skin skips its own rig unless the option is FlameFallback; any other skin
+        // A Sandglass skin skips its own rig unless the option is Own; any other skin
         // always tries its own rig first.
-        if (ModConfig.Rig.Value == RigMode.FlameFallback || !sandglass)
+        if (ModConfig.Rig.Value == RigMode.Own || !sandglass)
         {
             if (OwnRig.Attach(body, what, skin))
                 return;
         }
 
-        // Only a non-Sandglass skin under FlameFallback gets a second try with the Sandglass rig
+        // Only a non-Sandglass skin under Own gets a second try with the Sandglass rig
         // before the plain model.
-        if (!sandglass && ModConfig.Rig.Value == RigMode.FlameFallback && OwnRig.Attach(body, what, Skins.Sandglass))
+        if (!sandglass && ModConfig.Rig.Value == RigMode.Own && OwnRig.Attach(body, what, Skins.Sandglass))
             return;
 
         Apply(body, what);

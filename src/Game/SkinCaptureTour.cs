@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using SpellBrigadeHourglassMage.Spell;
@@ -5,7 +7,7 @@ using Il2CppInterop.Runtime;
 using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using DebugCapture = SpellBrigadeHourglassMage.Core.DebugCapture;
+using DebugCapture = SpellBrigadeHourglassMage.Game.DebugCapture;
 
 namespace SpellBrigadeHourglassMage.Game;
 

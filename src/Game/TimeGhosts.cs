@@ -104,7 +104,7 @@ internal static class TimeGhosts
                 try { r = Make(e); }
                 catch (System.Exception x)
                 {
-                    SpellBrigadeHourglassMage.Core.ModLog.ErrorThrottled("timeghosts-make", x, UnityEngine.Time.realtimeSinceStartup, 30f);
+                    ModLog.ErrorThrottled("timeghosts-make", x, UnityEngine.Time.realtimeSinceStartup, 30f);
                     r = null;
                 }
                 // An enemy with nothing drawable gets no entry, so Make scans it again on every
@@ -117,7 +117,7 @@ internal static class TimeGhosts
             catch (System.Exception x)
             {
                 // One enemy failing to be copied is never worth failing the round over.
-                SpellBrigadeHourglassMage.Core.ModLog.ErrorThrottled("timeghosts", x, UnityEngine.Time.realtimeSinceStartup, 30f);
+                ModLog.ErrorThrottled("timeghosts", x, UnityEngine.Time.realtimeSinceStartup, 30f);
                 // Marking it unseen releases its copies below, and the next call builds it afresh.
                 r.Seen = false;
             }
@@ -195,7 +195,7 @@ internal static class TimeGhosts
 
         // Logs only the first six copies made over the whole run.
         if (_logged++ < 6)
-            SpellBrigadeHourglassMage.Core.ModLog.Info($"Time ghosts: '{e.gameObject.name}' via {(skin != null ? "a posed copy of '" + skin.name + "' (" + bones + " bones)" : "the mesh of '" + rigid.name + "'")}, {best} vertices.");
+            ModLog.Info($"Time ghosts: '{e.gameObject.name}' via {(skin != null ? "a posed copy of '" + skin.name + "' (" + bones + " bones)" : "the mesh of '" + rigid.name + "'")}, {best} vertices.");
         return g;
     }
 

@@ -35,7 +35,7 @@ internal static class VfxBundle
             // The dial is checked only once loading has finished.
             if (_stage != Stage.Ready) return false;
             if (Dial != null) return true;
-            Core.ModLog.Warn("VFX bundle prefab was unloaded by the game; loading the bundle again.");
+            ModLog.Warn("VFX bundle prefab was unloaded by the game; loading the bundle again.");
             // Unload(false) leaves objects already spawned from the bundle alive.
             if (_bundle != null) _bundle.Unload(false);
             _bundle = null;
@@ -77,7 +77,7 @@ internal static class VfxBundle
             {
                 string path = Path.Combine(Core.TextureFiles.Folder, FileName);
                 if (!File.Exists(path)) { Fail(FileName + " not found next to the mod"); break; }
-                Core.ModLog.Step("VfxBundle: LoadFromFileAsync");
+                ModLog.Step("VfxBundle: LoadFromFileAsync");
                 _started = UnityEngine.Time.realtimeSinceStartup;
                 _bundleReq = UnityEngine.AssetBundle.LoadFromFileAsync(path);
                 _stage = Stage.LoadingBundle;
@@ -113,7 +113,7 @@ internal static class VfxBundle
                 if (Slowed != null) Slowed.hideFlags |= UnityEngine.HideFlags.DontUnloadUnusedAsset;
                 _stage = Stage.Ready;
                 // Real time since the file load began, unaffected by the game's time scale.
-                Core.ModLog.Info($"VFX bundle loaded in {(UnityEngine.Time.realtimeSinceStartup - _started) * 1000f:0} ms: {DialName}"
+                ModLog.Info($"VFX bundle loaded in {(UnityEngine.Time.realtimeSinceStartup - _started) * 1000f:0} ms: {DialName}"
                     + (Slowed != null ? ", " + SlowedName : " (" + SlowedName + " missing: slowed enemies use the code effect)") + ".");
                 break;
             }
@@ -123,7 +123,7 @@ internal static class VfxBundle
     private static void Fail(string why)
     {
         _stage = Stage.Failed;
-        Core.ModLog.Warn("VFX bundle not used: " + why + ". The dial falls back to the game-shader dial (0.5.0) or the painted dial.");
+        ModLog.Warn("VFX bundle not used: " + why + ". The dial falls back to the game-shader dial (0.5.0) or the painted dial.");
     }
 
     /// <summary>A fresh material with this one's properties, so the loaded prefab stays untouched.</summary>

@@ -128,7 +128,7 @@ internal static class AllyWounds
                     // When the player object is gone, -1 cast to ulong is sent as the id. The pop
                     // is empty: radius 0.5, no damage.
                     CogSync.HostPopAt((ulong)(r.Payload.Player != null && !r.Payload.Player.WasCollected ? (long)CogSync.NetId(r.Payload.Player) : -1L),
-                                      r.Payload.Element, at, 0.5f, false);
+                                      r.Payload.Element, at, 0.5f, false, false);
                 }
             }
 
@@ -170,7 +170,7 @@ internal static class AllyWounds
     private static void Pop(Wound<Refs> w)
     {
         Refs r = w.Payload;
-        float amount = WoundSystem.PopAmountOf(w, r.Element);
+        float amount = WoundSystem.PopAmountOf(w, r.Element, false);
         // Without a cog visual, the burst falls back to the point above the player, with radius
         // 0.5.
         Vector3 at = r.Cog != null ? r.Cog.Position : Above(r.Player);
@@ -181,7 +181,7 @@ internal static class AllyWounds
         bool hitSomething = BoltTrail.SparkBurst(at + Vector3.up * 0.4f, r.Element, 14, radius);
         BurstFx.Play(at, 1f, amount > 0f, r.Look, withRing: !hitSomething);
         SpellSound.Pop(at);
-        CogSync.HostPopAt(CogSync.NetId(r.Player), r.Element, at, radius, amount > 0f);
+        CogSync.HostPopAt(CogSync.NetId(r.Player), r.Element, at, radius, amount > 0f, false);
         Pops++;
         // Visuals, sound and the Pops count happen even for a zero burst; only the strike needs an
         // amount.

@@ -4,21 +4,6 @@ using System.IO;
 
 namespace SpellBrigadeHourglassMage.Spell;
 
-// The kinds of cog event sent to peers.
-public enum CogEventKind : byte
-{
-	/// <summary>
-	/// The byte values are written on the wire, so the order of the kinds is part of the protocol.
-	/// </summary>
-	State,
-	Stick,
-	Pop,
-	Flight,
-	Tick,
-	Damage,
-	Proc,
-}
-
 // One cog event on one enemy; which fields are on the wire depends on the kind.
 public struct CogEvent
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using SpellBrigadeHourglassMage.Spell.Impact;
-using SpellBrigadeHourglassMage.Spell.Transfer;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

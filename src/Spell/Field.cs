@@ -17,9 +17,9 @@ internal static class Field
     /// </summary>
     public static Material Create(string name, int queue)
     {
-        // Every style except Sawblade tries the dice copy. A missing or unsupported dice material
+        // Every style except Swirl tries the dice copy. A missing or unsupported dice material
         // falls back to the sawblade field.
-        if (SpellConfig.FieldStyle.Value != FieldStyleMode.Sawblade)
+        if (SpellConfig.FieldStyle.Value != FieldStyleMode.Swirl)
         {
             var src = SpellMaterials.FindByName(DiceName);
             if (src != null)

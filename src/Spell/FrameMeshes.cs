@@ -101,7 +101,7 @@ internal static class FrameMeshes
     }
 
     /// <summary>
-    /// The frame's material: the mod's sawblade material; when its shader is the PlantSpell one, the frame-material setting is the plant
+    /// The frame's material: the mod's sawblade material; when its shader is the PlantSpell one, the frame-material setting is Meshy
     /// mode and the frame mesh is there, it gets the frame's own textures, an emission colour (black for the cog, gold for the watch) and a
     /// flat normal map.
     /// </summary>
@@ -111,7 +111,7 @@ internal static class FrameMeshes
         if (Mats.TryGetValue(name, out var cached) && cached != null) return cached;
         var m = SpellMaterials.Sawblade("Frame_" + name, 2000);
         bool sawblade = m != null && m.shader != null && m.shader.name.Contains("PlantSpell");
-        if (m != null && sawblade && SpellConfig.FrameMaterial.Value == FrameMaterialMode.Plant && Get(name) != null)
+        if (m != null && sawblade && SpellConfig.FrameMaterial.Value == FrameMaterialMode.Meshy && Get(name) != null)
         {
             // The frame's own images: an albedo and an emission texture from the mod's folder.
             var synth = TextureFiles.Texture(name + ".png", true, TextureWrapMode.Repeat);

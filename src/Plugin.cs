@@ -47,11 +47,12 @@ public class Plugin : BasePlugin
 
         // Each group is patched inside its own try, so one failing group is logged and the rest
         // still load. LevelFreezePatch joins only when both VisualSelfTest and SelfTestMatrix are
-        // on.
+        // on; OneSpellPatch, self-test scaffolding, only while VisualSelfTest is on.
         foreach (var group in new[] { typeof(RepositoryPatches), typeof(NetworkSetup), typeof(MenuPatches), typeof(LobbyPatches),
                                        typeof(SavePatches), typeof(SkinLocks) }
                     .Concat(ModConfig.VisualSelfTest.Value && ModConfig.SelfTestMatrix.Value
-                        ? new[] { typeof(LevelFreezePatch) } : Array.Empty<Type>()))
+                        ? new[] { typeof(LevelFreezePatch) } : Array.Empty<Type>())
+                    .Concat(ModConfig.VisualSelfTest.Value ? new[] { typeof(OneSpellPatch) } : Array.Empty<Type>()))
         {
             ModLog.Step($"Load: patching {group.Name}");
             try { harmony.CreateClassProcessor(group).Patch(); }

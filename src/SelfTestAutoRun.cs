@@ -416,6 +416,14 @@ namespace SpellBrigadeHourglassMage
             catch (Exception e) { ModLog.Info("Self-test auto-run: lobby: the getters threw (" + e.Message + ")."); }
         }
 
+        // The end of a self-test: the lobby is put back first, then Tick quits the game a moment
+        // later, so the restore and its log lines land before the process ends.
+        public static void RestoreAndQuit()
+        {
+            RestoreCharacter();
+            _quitAt = Time.realtimeSinceStartup + 2f;
+        }
+
         // Puts the lobby back as the test found it: the character, the skins and
         // the covenants.
         public static void RestoreCharacter()

@@ -50,4 +50,21 @@ internal static partial class CheatDeathHook
         Save.Cooldown = ModConfig.CheatDeathCooldown.Value;
         Save.Immunity = ModConfig.CheatDeathImmunity.Value;
     }
+
+    /// <summary>
+    /// Only the local character's container is saved (LocalHealth, set each frame by
+    /// LastGrainSystem). A blocked hit deals nothing; a saved one leaves one life and asks the
+    /// Last Grain to open the bubble on its next update.
+    /// </summary>
+    private static void Prefix(PlayerHealthContainer __instance, ref float __0)
+    {
+        if (LocalHealth == 0 || __instance == null || __instance.Pointer != LocalHealth) return;
+        var result = Save.OnDamage(ref __0, __instance.CurrentHealth, UnityEngine.Time.time, oneHitCurse: false);
+        if (result == SaveResult.Block) Blocked++;
+        else if (result == SaveResult.Saved)
+        {
+            LastGrainSystem.SaveRequest = true;
+            ModLog.Info($"Last Grain: cheat-death save (save {Save.Saves}); the hit leaves {__0:0.#} damage.");
+        }
+    }
 }

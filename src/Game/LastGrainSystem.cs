@@ -96,6 +96,54 @@ namespace SpellBrigadeHourglassMage.Game
             return false;
         }
 
+        /// <summary>
+        /// The per-frame driver ("lastgrain" step): one tracked entry per client wearing the
+        /// character, each run through UpdateOne, then the slowed-enemy looks and the dial endings.
+        /// A new player manager means a new run or scene, so everything the old one held is dropped.
+        /// </summary>
+        public static void Tick(float now)
+        {
+            ActiveCenters.Clear();
+            var mgr = GameplayPlayerManager.Instance;
+            nint key = mgr != null ? mgr.Pointer : 0;
+            if (key != _savedFor) { ClearAll(); _savedFor = key; }
+            // LastGrainState keeps the settings object, so the config is copied into it in place.
+            var s = ModConfig.Settings();
+            _settings.HpThreshold = s.HpThreshold; _settings.Duration = s.Duration; _settings.Cooldown = s.Cooldown;
+            _settings.Radius = s.Radius; _settings.SlowFactor = s.SlowFactor;
+            CheatDeathHook.Configure();
+            LocalState = null;
+            CheatDeathHook.LocalHealth = 0;
+            var identities = mgr != null ? mgr.Identities : null;
+            foreach (var t in Players.Values) t.Seen = false;
+            for (int i = 0, n = identities != null ? identities.Count : 0; i < n; i++)
+            {
+                var identity = identities[i];
+                if (identity == null || !CharacterSetup.IsOurs(identity.Character)) continue;
+                if (!Players.TryGetValue(identity.OwnerClientId, out var t))
+                    Players[identity.OwnerClientId] = t = new Tracked(_settings) { Id = identity.OwnerClientId };
+                t.Seen = true;
+                t.Local = identity.IsOwner;
+                t.Player = FindPlayer(mgr, t.Id);
+                if (t.Local)
+                {
+                    LocalState = t.State;
+                    var hc = t.Player != null ? t.Player.HealthContainer : null;
+                    if (hc != null) CheatDeathHook.LocalHealth = hc.Pointer;
+                }
+                UpdateOne(t, now);
+            }
+            // A client that left the match takes its slows and its bubble with it.
+            // Removing while enumerating is allowed: Remove leaves a Dictionary's enumerators valid.
+            foreach (var t in Players.Values)
+                if (!t.Seen) { End(t); t.Bubble?.Destroy(); Players.Remove(t.Id); }
+            if (Players.Count > 0) ProjectilePatches.EnsureInstalled();
+            MarkSlowedEnemies();
+            BrassDialVisual.TickFlashes(now);
+            // The shrine's ending is timed on Time.time, the clock its Ended call was given.
+            ShrineVisual.TickEnding(Time.time);
+        }
+
         // The player a client is driving. Linear scan over the alive list, which is never more than the
         // players in the match.
         private static GameplayPlayer FindPlayer(GameplayPlayerManager mgr, ulong clientId)

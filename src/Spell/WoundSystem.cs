@@ -252,7 +252,7 @@ namespace SpellBrigadeHourglassMage.Spell
             }
             DotGuard.EndFrame();
             CogHitGuard.EndFrame();
-            if (SpellConfig.DebugHotkey.Value && CtrlWoundKey()) { DebugWoundNearest(now, 6, false); }
+            if (SpellConfig.DebugHotkey.Value && CtrlWoundKey()) { DebugWoundNearest(now, 6, false); DebugCapture.Schedule("pin", DebugCapture.WatchTimes); }
 
             // Dead wounds are gathered first and removed afterwards, outside the loop over
             // Book.All. Each one is out of the book before DiedEarly runs, so Nearest can't pick

@@ -12,7 +12,7 @@ public class HgaFileTests
 
     /// <summary>
     /// Hips at Blender (0, 0, 1); Head above it turned 90° about Blender Z; clip Idle (1 s) moves
-    /// the Head from rest-less zero to Blender x 2 and that turn. A fault breaks one thing.
+    /// the Head from the origin, unturned, to Blender x 2 and that turn. A fault breaks one thing.
     /// </summary>
     private static byte[] File(string fault = "")
     {

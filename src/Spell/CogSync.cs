@@ -258,6 +258,34 @@ internal static class CogSync
         catch (Exception e) { ModLog.ErrorThrottled("bt-ally-strike", e, Time.unscaledTime, 30f); }
     }
 
+    /// <summary>
+    /// The "bt-cogsync" step: the four named messages are registered on each new messaging manager, a client says
+    /// hello to the host once, and the host sends its cogs to the clients that have the mod. A session that ends
+    /// (no manager, or not listening) is forgotten.
+    /// </summary>
+    public static void Tick(float now)
+    {
+        var nm = NetworkManager.Singleton;
+        var cmm = nm != null && nm.IsListening ? nm.CustomMessagingManager : null;
+        if (cmm == null) { if (_registeredPtr != IntPtr.Zero) Reset(); return; }
+        if (cmm.Pointer != _registeredPtr)
+        {
+            // A new session: what the last one held goes before its handlers are replaced.
+            Reset();
+            cmm.RegisterNamedMessageHandler(HelloName, (Action<ulong, FastBufferReader>)OnHello);
+            cmm.RegisterNamedMessageHandler(StateName, (Action<ulong, FastBufferReader>)OnState);
+            cmm.RegisterNamedMessageHandler(AllyHitName, (Action<ulong, FastBufferReader>)OnAllyHit);
+            cmm.RegisterNamedMessageHandler(AllyStrikeName, (Action<ulong, FastBufferReader>)OnAllyStrike);
+            _registeredPtr = cmm.Pointer;
+        }
+        IsClient = !nm.IsServer;
+        if (!IsClient) { HostSend(nm, cmm, now); return; }
+        if (_helloSent || !nm.IsConnectedClient) return;
+        _helloSent = true;
+        Send(cmm, HelloName, NetworkManager.ServerClientId, CogSyncCodec.Hello(), NetworkDelivery.Reliable);
+        ModLog.Info("Borrowed Time: cog sync: hello sent to the host.");
+    }
+
     /// <summary>Forgets the registration, the clients, the queued events and the client's copies of the cogs.</summary>
     private static void Reset()
     {

@@ -31,6 +31,16 @@ internal static class SpellIconHook
     public static void EndFrame() => _otherPlayer = 0;
 
     /// <summary>
+    /// Another player's overview closes the icon swap while it shows: the count goes up, and the
+    /// flag tells the postfix to take it down again.
+    /// </summary>
+    private static void OverviewPrefix(GameplayPlayerIdentity __0, out bool __state)
+    {
+        __state = __0 != null && !__0.IsOwner;
+        if (__state) _otherPlayer++;
+    }
+
+    /// <summary>
     /// Undoes the other-player count of Show's prefix when that prefix left
     /// its flag set.
     /// </summary>

@@ -124,6 +124,34 @@ static class SpellUi
         return _data = spell;
     }
 
+    /// <summary>
+    /// The "bt-ui" step, once a second: the spell's own keys (<see cref="SpellTexts.Entries"/>) go into the game's
+    /// string table, again whenever a locale switch swaps the table. The host spell's own entries are left as
+    /// they are; only their keys are remembered, for <see cref="HostTitleNow"/>.
+    /// </summary>
+    public static void Tick(float real)
+    {
+        if (real < _next) return;
+        _next = real + 1f;
+        try
+        {
+            if (!LocalizationSettings.InitializationOperation.IsDone) return;
+            var table = LocalizationSettings.StringDatabase?.GetTable("Localization_Strings");
+            if (table == null) return;
+            if (_hostTitleKey == null)
+            {
+                var host = CharacterInfoDisplay.GetSpellData(Horatios.Host);
+                if (host != null) { _hostTitleKey = host.TitleEntry; _hostDescKey = host.DescriptionEntry; }
+            }
+            if (table.Pointer == _table) return;
+            foreach (var (key, text) in SpellTexts.Entries(SpellConfig.Settings())) Set(table, key, text);
+            // Set only after every entry went in, so a throw part way retries the table next time.
+            _table = table.Pointer;
+            ModLog.Info($"Borrowed Time: the spell's texts are in 'Localization_Strings' (host title key {_hostTitleKey ?? "not found yet"}).");
+        }
+        catch (Exception e) { ModLog.ErrorThrottled("bt-ui", e, real, 30f); }
+    }
+
     public static string HostTitleNow()
     {
         try

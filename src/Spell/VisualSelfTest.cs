@@ -1818,6 +1818,35 @@ static partial class VisualSelfTest
         return n;
     }
 
+    /// Soak with SelfTestSingleTarget, host only: the enemy nearest Horatio when none is kept becomes the kept
+    /// one, and every other active enemy is despawned as it comes (hunt targets and bosses stay, as in ClearEnemies)
+    static Enemy _kept;
+    static void KeepOneEnemy()
+    {
+        var me = Horatios.LocalHoratio?.currentGameplayPlayer;
+        var all = Enemy.AllEnemies;
+        if (me == null || all == null || !IsServer()) return;
+        var others = new System.Collections.Generic.List<Enemy>();
+        foreach (var e in all)
+            if (e != null && e.gameObject.activeInHierarchy && e.GetComponentInParent<HuntTarget>() == null
+                && e.GetComponentInChildren<HuntTarget>() == null && !IsBossEnemy(e)) others.Add(e);
+        if (_kept == null || !_kept.gameObject.activeInHierarchy)
+        {
+            _kept = null;
+            float best = float.MaxValue;
+            foreach (var e in others)
+            {
+                float d = (e.transform.position - me.transform.position).sqrMagnitude;
+                if (d < best) { best = d; _kept = e; }
+            }
+        }
+        foreach (var e in others)
+        {
+            var nob = e.NetworkObject;
+            if (e != _kept && nob != null && nob.IsSpawned) nob.Despawn(true);
+        }
+    }
+
     /// Switches the Test Kit's god mode in memory (its file untouched); returns the previous value
     static bool KitGod(bool on)
     {

@@ -31,7 +31,7 @@ internal static class RunnerSteps
     public static readonly Action SkinTour = () => SkinCaptureTour.Tick(Real);
 
     public static readonly Action BoltLate = ProjectileLook.LateFix;
-    public static readonly Action CogGuard = SpellBrigadeHourglassMage.Spell.CogGuard.LateCheck;
+    public static readonly Action CogGuard = CogHitGuard.EndFrame;
 
     public static readonly Action BtHoratios = Horatios.Tick;
 

@@ -903,7 +903,7 @@ static partial class VisualSelfTest
         {
             _nextLongShot = real + 5f;
             var (split, flying, orb) = ProjectileLook.DebugCounts();
-            ModLog.Info($"Visual self-test: long capture {_longShot}: {flying} bolt(s) of ours flying, {split} split, {orb} still showing the Orb; shrunk bolts' cogs hidden {ProjectileLook.TinyHidden}, cog guard hits {CogGuard.Hits}, pop shakes {WoundSystem.PopShakes.Allowed}/{WoundSystem.PopShakes.Skipped} skipped.");
+            ModLog.Info($"Visual self-test: long capture {_longShot}: {flying} bolt(s) of ours flying, {split} split, {orb} still showing the Orb; shrunk bolts' cogs hidden {ProjectileLook.TinyHidden}, cog guard hits {CogHitGuard.Hits}, pop shakes {WoundSystem.PopShakes.Allowed}/{WoundSystem.PopShakes.Skipped} skipped.");
             Shot($"long_{_longShot++:000}");
         }
         if (real < _waitUntil) return;
@@ -1366,7 +1366,7 @@ static partial class VisualSelfTest
             case 330:
             {
                 var (split, flying, orb) = ProjectileLook.DebugCounts();
-                ModLog.Info($"Visual self-test: burst capture {_burstShot}: {flying} bolt(s) of ours flying, {split} split, {orb} still showing the Orb; pop shakes {WoundSystem.PopShakes.Allowed} shown, {WoundSystem.PopShakes.Skipped} skipped; split bolts dressed {ProjectileLook.SplitCogs}, pooled restored {ProjectileLook.Restored}; shrunk bolts' cogs hidden {ProjectileLook.TinyHidden}, cog guard hits {CogGuard.Hits}.");
+                ModLog.Info($"Visual self-test: burst capture {_burstShot}: {flying} bolt(s) of ours flying, {split} split, {orb} still showing the Orb; pop shakes {WoundSystem.PopShakes.Allowed} shown, {WoundSystem.PopShakes.Skipped} skipped; split bolts dressed {ProjectileLook.SplitCogs}, pooled restored {ProjectileLook.Restored}; shrunk bolts' cogs hidden {ProjectileLook.TinyHidden}, cog guard hits {CogHitGuard.Hits}.");
                 Shot($"burst_{_burstShot:00}");
                 // A split-bolt close-up is taken on shots 1, 5, 9 and 13 of the sixteen.
                 if (_burstShot % 4 == 1)
@@ -1461,7 +1461,7 @@ static partial class VisualSelfTest
                 break;
             }
             case 301:
-                ModLog.Info($"Visual self-test: Soak done: {WoundSystem.DebugPopStats()} (grants '{ModConfig.SelfTestGrants.Value}'); shrunk bolts' cogs hidden {ProjectileLook.TinyHidden}, cog guard hits {CogGuard.Hits}, split bolts dressed {ProjectileLook.SplitCogs}.");
+                ModLog.Info($"Visual self-test: Soak done: {WoundSystem.DebugPopStats()} (grants '{ModConfig.SelfTestGrants.Value}'); shrunk bolts' cogs hidden {ProjectileLook.TinyHidden}, cog guard hits {CogHitGuard.Hits}, split bolts dressed {ProjectileLook.SplitCogs}.");
                 _step = 999;
                 break;
 

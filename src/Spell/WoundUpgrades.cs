@@ -225,6 +225,42 @@ namespace SpellBrigadeHourglassMage.Spell
             catch (Exception e) { ModLog.Info("Borrowed Time: couldn't add the red upgrades to the item repository (" + e.Message + "); the details guard covers them."); }
         }
 
+        /// <summary>Every 2 s (Tick): 204–207 as red upgrades of the host spell. Each is a copy of one of the host
+        /// spell's own reds on the red store's list (its card art and rarity), renamed to our keys; its data also goes
+        /// into the item repository for the details panel. An upgrade stays on the list while a Horatio is in the run
+        /// and the local one may still pick it, and comes off it otherwise.</summary>
+        private static void SyncStore()
+        {
+            var list = Database()?.spellVariantItems;
+            if (list == null) return;
+            var me = Horatios.LocalHoratio;
+            foreach (int v in WoundVariants.Ours)
+            {
+                if (!Items.TryGetValue(v, out var item) || item == null || item.WasCollected)
+                {
+                    SpellVariantItem donor = null;
+                    foreach (SpellVariantItem it in list)
+                        if (it?.Data != null && it.Data.Spell == Horatios.Host && !WoundVariants.Ours.Contains((int)it.Data.Variant)) { donor = it; break; }
+                    if (donor == null) { ModLog.WarnOnce("bt-store-donor", $"Borrowed Time: the red store has no red upgrade of {Horatios.Host} to copy; 204-207 aren't offered."); return; }
+                    var d = UnityEngine.Object.Instantiate(donor.Data);
+                    d.Variant = (SpellVariant)v;
+                    d.TitleEntry = TitleKey(v);
+                    d.DescriptionEntry = DescKey(v);
+                    item = UnityEngine.Object.Instantiate(donor);
+                    item.Data = d;
+                    // Only these dictionaries hold the copies, so they must survive unused-asset unloads.
+                    d.hideFlags = item.hideFlags = HideFlags.DontUnloadUnusedAsset;
+                    Data[v] = d;
+                    Items[v] = item;
+                }
+                int picks = me != null ? GameStacks(me.OwnerClientId, v) : 0;
+                bool offer = Horatios.Count > 0 && WoundVariants.Offerable(picks, WoundVariants.MaxStacks(v, SpellConfig.SplitGenerationsMax.Value));
+                if (offer != list.Contains(item)) { if (offer) list.Add(item); else list.Remove(item); }
+            }
+            if (list.Pointer != _dbList) { _dbList = list.Pointer; ModLog.Info("Borrowed Time: red upgrades 204-207 joined the red store (offered while a Horatio plays)."); }
+            RegisterInRepository();
+        }
+
         private static bool AllFound()
         {
             foreach (int v in WoundVariants.Ours)

@@ -138,7 +138,7 @@ internal static class ProjectileLook
         foreach (var b in Bolts.Values)
         {
             if (b.P == null || !b.P.isActiveAndEnabled) continue;
-            if (b.Dressed) { flying++; if (b.P.IsSplit) split++; }
+            if (b.Dressed) { flying++; if (b.P.DamageInfo?.IsSplit == true) split++; }
             var (host, horatio) = Whose(b.P);
             if (host && horatio && (!b.Dressed || b.Vanilla.Exists(r => r != null && r.enabled))) orb++;
         }
@@ -158,7 +158,7 @@ internal static class ProjectileLook
         float now = Time.time;
         foreach (var b in Bolts.Values)
             if (b.Dressed && !b.Tiny && b.P != null && b.P.isActiveAndEnabled && (element < 0 || b.Element == element)
-                && (!split || b.P.IsSplit) && now - b.Born >= minAge && now - b.Born <= maxAge)
+                && (!split || b.P.DamageInfo?.IsSplit == true) && now - b.Born >= minAge && now - b.Born <= maxAge)
                 return b;
         return null;
     }
@@ -198,7 +198,7 @@ internal static class ProjectileLook
         if (b.Fresh)
         {
             b.Fresh = false;
-            if (b.P.IsSplit)
+            if (b.P.DamageInfo?.IsSplit == true)
             {
                 SplitCogs++;
                 // The host flies the bolts, and only it knows which enemies carry a cog.

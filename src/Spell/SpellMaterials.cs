@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using UnityEngine;
+using SpellBrigadeHourglassMage.Core;
 using SpellBrigadeHourglassMage.Game;
 
 namespace SpellBrigadeHourglassMage.Spell;

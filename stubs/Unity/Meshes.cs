@@ -74,6 +74,8 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
+        /// <summary>One triangle list per mesh here: one sub-mesh once triangles are set.</summary>
+        public int subMeshCount => _triangles.Length > 0 ? 1 : 0;
 
         public Il2CppStructArray<Vector3> vertices { get => _vertices; set => _vertices = Copy(value); }
         public Il2CppStructArray<Vector3> normals { get => _normals; set => _normals = Copy(value); }

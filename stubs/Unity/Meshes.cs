@@ -30,6 +30,12 @@ namespace UnityEngine
                       new Vector3(Math.Max(b.x, point.x), Math.Max(b.y, point.y), Math.Max(b.z, point.z)));
         }
 
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.min);
+            Encapsulate(bounds.max);
+        }
+
         public void SetMinMax(Vector3 min, Vector3 max)
         {
             extents = (max - min) * 0.5f;
@@ -64,6 +70,7 @@ namespace UnityEngine
     {
         private Vector3[] _vertices = Array.Empty<Vector3>(), _normals = Array.Empty<Vector3>();
         private Vector2[] _uv = Array.Empty<Vector2>();
+        private Vector4[] _tangents = Array.Empty<Vector4>();
         private Color[] _colors = Array.Empty<Color>();
         private int[] _triangles = Array.Empty<int>();
         private Matrix4x4[] _bindposes = Array.Empty<Matrix4x4>();
@@ -80,6 +87,7 @@ namespace UnityEngine
         public Il2CppStructArray<Vector3> vertices { get => _vertices; set => _vertices = Copy(value); }
         public Il2CppStructArray<Vector3> normals { get => _normals; set => _normals = Copy(value); }
         public Il2CppStructArray<Vector2> uv { get => _uv; set => _uv = Copy(value); }
+        public Il2CppStructArray<Vector4> tangents { get => _tangents; set => _tangents = Copy(value); }
         public Il2CppStructArray<Color> colors { get => _colors; set => _colors = Copy(value); }
 
         public Il2CppStructArray<Color32> colors32
@@ -123,6 +131,7 @@ namespace UnityEngine
             _vertices = Array.Empty<Vector3>();
             _normals = Array.Empty<Vector3>();
             _uv = Array.Empty<Vector2>();
+            _tangents = Array.Empty<Vector4>();
             _colors = Array.Empty<Color>();
             _triangles = Array.Empty<int>();
             _boneWeights = Array.Empty<BoneWeight>();

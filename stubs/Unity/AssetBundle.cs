@@ -18,7 +18,7 @@ namespace UnityEngine
 
         private AssetBundle() { }
 
-        public static AssetBundle LoadFromFile(string path)
+        internal static AssetBundle LoadFromFile(string path)
         {
             var full = Path.GetFullPath(path);
             if (!File.Exists(full) || Open.Contains(full)) return null;
@@ -53,7 +53,7 @@ namespace UnityEngine
 
         public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new(LoadFromFile(path));
 
-        public Object LoadAsset(string name, Il2CppSystem.Type type) =>
+        internal Object LoadAsset(string name, Il2CppSystem.Type type) =>
             _assets.FirstOrDefault(a => a != null && a.name == name && type.Managed.IsInstanceOfType(a));
 
         public AssetBundleRequest LoadAssetAsync(string name, Il2CppSystem.Type type) => new(LoadAsset(name, type));

@@ -21,14 +21,11 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
 
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-        public float aspect => (float)pixelWidth / Math.Max(1, pixelHeight);
+        /// <summary>Width over height of what the camera draws into: its target, or the screen.</summary>
+        private float Aspect => targetTexture != null ? (float)targetTexture.width / Math.Max(1, targetTexture.height) : (float)Screen.width / Math.Max(1, Screen.height);
 
         private static IEnumerable<Camera> Enabled() =>
             Object.Live.OfType<Camera>().Where(c => c.isActiveAndEnabled && c.gameObject.scene.IsValid());
@@ -48,13 +45,7 @@ namespace UnityEngine
             var p = Quaternion.Inverse(t.rotation) * (position - t.position);
             float halfH = orthographic ? orthographicSize : MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad) * p.z;
             if (halfH == 0f) return new Vector3(0.5f, 0.5f, p.z);
-            return new Vector3(0.5f + p.x / (halfH * aspect) * 0.5f, 0.5f + p.y / halfH * 0.5f, p.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+            return new Vector3(0.5f + p.x / (halfH * Aspect) * 0.5f, 0.5f + p.y / halfH * 0.5f, p.z);
         }
     }
 
@@ -93,10 +84,8 @@ namespace UnityEngine
 
     public partial struct AnimatorStateInfo
     {
-        public int shortNameHash { get; internal set; }
         public float length { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash;
     }
 
     public partial class Animator : Behaviour
@@ -170,7 +159,6 @@ namespace UnityEngine
             _lastTime = t;
             return new AnimatorStateInfo
             {
-                shortNameHash = StringToHash(now.Name),
                 length = now.Length,
                 normalizedTime = now.Length > 0f ? _stateTime / now.Length : 0f,
             };

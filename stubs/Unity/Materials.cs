@@ -1,16 +1,12 @@
 // Stand-in for the engine's shaders and materials (UnityEngine.Shader, Material, MaterialPropertyBlock,
 // UnityEngine.Rendering's enums): a shader declares its properties by name, a material keeps the values
 // set on it by property id, a copy takes the source's values. Nothing is drawn.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
 
@@ -123,34 +119,17 @@ namespace UnityEngine
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => _values.Values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => _values.Get(nameID, 0f);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
         public void SetColor(int nameID, Color value) => _values.Values[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => _values.Values.TryGetValue(nameID, out var v) && v is Vector4 w ? new Color(w.x, w.y, w.z, w.w) : _values.Get(nameID, new Color(0f, 0f, 0f, 0f));
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => _values.Values[nameID] = value;
         public Vector4 GetVector(int nameID) => _values.Values.TryGetValue(nameID, out var v) && v is Color c ? new Vector4(c.r, c.g, c.b, c.a) : _values.Get(nameID, new Vector4(0f, 0f, 0f, 0f));
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => _values.Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => _values.Get<Texture>(nameID, null);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public string[] shaderKeywords
-        {
-            get => _keywords.ToArray();
-            set => _keywords = new HashSet<string>(value ?? Array.Empty<string>());
-        }
     }
 
     /// <summary>Per-renderer overrides; a renderer hands out and takes copies.</summary>
@@ -158,16 +137,10 @@ namespace UnityEngine
     {
         internal PropertyValues Values = new();
 
-        public bool isEmpty => Values.Values.Count == 0;
-        public void Clear() => Values.Values.Clear();
         public void SetFloat(int nameID, float value) => Values.Values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => Values.Get(nameID, 0f);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public bool HasFloat(int nameID) => Values.Has<float>(nameID);
         public bool HasFloat(string name) => HasFloat(Shader.PropertyToID(name));
-        public void SetColor(int nameID, Color value) => Values.Values[nameID] = value;
-        public Color GetColor(int nameID) => Values.Get(nameID, new Color(0f, 0f, 0f, 0f));
-        public bool HasColor(int nameID) => Values.Has<Color>(nameID);
     }
 }

@@ -36,16 +36,10 @@ namespace UnityEngine
             Encapsulate(bounds.max);
         }
 
-        public void SetMinMax(Vector3 min, Vector3 max)
+        private void SetMinMax(Vector3 min, Vector3 max)
         {
             extents = (max - min) * 0.5f;
             center = min + extents;
-        }
-
-        public bool Contains(Vector3 point)
-        {
-            Vector3 a = min, b = max;
-            return point.x >= a.x && point.x <= b.x && point.y >= a.y && point.y <= b.y && point.z >= a.z && point.z <= b.z;
         }
 
         /// <summary>The box around these bounds' corners carried through <paramref name="m"/>.</summary>
@@ -122,8 +116,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetTriangles(Il2CppStructArray<int> triangles, int submesh) => this.triangles = triangles;
-
         private static T[] Copy<T>(Il2CppArrayBase<T> a) => a == null ? Array.Empty<T>() : (T[])a;
 
         public void Clear()
@@ -159,8 +151,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             _normals = n;
         }
-
-        public void RecalculateTangents() { }
 
         internal static Mesh Quad()
         {
@@ -215,7 +205,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -258,7 +247,6 @@ namespace UnityEngine
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.Values = _block.Values.Copy();
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block.Values = properties?.Values.Copy() ?? new PropertyValues();
-        public bool HasPropertyBlock() => !_block.isEmpty;
 
         /// <summary>World-space box around what the renderer draws.</summary>
         public Bounds bounds => WorldBounds();
@@ -328,7 +316,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public bool emitting { get; set; } = true;
         public void Clear() { }
     }
 

@@ -9,17 +9,14 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Donut = 17, Rectangle = 18 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
 
     public partial class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderer(IntPtr pointer) : base(pointer) { }
-        public ParticleSystemRenderMode renderMode { get; set; }
     }
 
     public sealed partial class ParticleSystem : Component
@@ -32,9 +29,9 @@ namespace UnityEngine
         private int _maxParticles = 1000;
         private ParticleSystemSimulationSpace _space;
         private ParticleSystemScalingMode _scaling = ParticleSystemScalingMode.Local;
-        private bool _emissionOn = true, _shapeOn = true, _noiseOn;
+        private bool _emissionOn = true, _shapeOn = true;
         private ParticleSystemShapeType _shape = ParticleSystemShapeType.Cone;
-        private float _radius = 1f, _angle = 25f, _arc = 360f, _radiusThickness = 1f;
+        private float _radius = 1f;
 
         // The simulation.
         private bool _awake, _playing, _emitting;
@@ -143,8 +140,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get { Sync(); return _playing; } }
-        public bool isEmitting { get { Sync(); return _emitting; } }
-        public bool isStopped { get { Sync(); return !_playing; } }
         public int particleCount { get { Sync(); return _deaths.Count; } }
 
         public MainModule main => new(this);
@@ -164,9 +159,6 @@ namespace UnityEngine
             public MinMaxCurve startSpeed { get => _ps._speed.Copy(); set => _ps._speed = value.Copy(); }
             public MinMaxCurve startSize { get => _ps._size.Copy(); set => _ps._size = value.Copy(); }
             public MinMaxGradient startColor { get => _ps._color.Copy(); set => _ps._color = value.Copy(); }
-            public float startLifetimeMultiplier { get => _ps._lifetime.Multiplier; set { _ps.Sync(); _ps._lifetime = _ps._lifetime.Scaled(value); } }
-            public float startSpeedMultiplier { get => _ps._speed.Multiplier; set => _ps._speed = _ps._speed.Scaled(value); }
-            public float startSizeMultiplier { get => _ps._size.Multiplier; set => _ps._size = _ps._size.Scaled(value); }
             public MinMaxCurve gravityModifier { get => new(_ps._gravity); set => _ps._gravity = value.Mean; }
             public int maxParticles { get => _ps._maxParticles; set { _ps.Sync(); _ps._maxParticles = Math.Max(0, value); } }
             public ParticleSystemSimulationSpace simulationSpace { get => _ps._space; set => _ps._space = value; }
@@ -191,9 +183,6 @@ namespace UnityEngine
             public bool enabled { get => _ps._shapeOn; set => _ps._shapeOn = value; }
             public ParticleSystemShapeType shapeType { get => _ps._shape; set => _ps._shape = value; }
             public float radius { get => _ps._radius; set => _ps._radius = value; }
-            public float angle { get => _ps._angle; set => _ps._angle = value; }
-            public float arc { get => _ps._arc; set => _ps._arc = value; }
-            public float radiusThickness { get => _ps._radiusThickness; set => _ps._radiusThickness = value; }
         }
 
         public sealed class NoiseModule
@@ -201,7 +190,6 @@ namespace UnityEngine
             private readonly ParticleSystem _ps;
             internal NoiseModule(ParticleSystem ps) { _ps = ps; }
 
-            public bool enabled { get => _ps._noiseOn; set => _ps._noiseOn = value; }
             public float strengthMultiplier { get => _ps._noiseStrength; set => _ps._noiseStrength = value; }
         }
 
@@ -238,21 +226,12 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>A colour (gradients are not kept here); a class, as MinMaxCurve.</summary>
         public sealed class MinMaxGradient
         {
-            public ParticleSystemGradientMode mode { get; set; }
             public Color color { get; set; }
-            public Color colorMin { get; set; }
-            public Color colorMax { get; set; }
 
-            public MinMaxGradient(Color color) { this.color = color; colorMax = color; }
-
-            public MinMaxGradient(Color min, Color max)
-            {
-                mode = ParticleSystemGradientMode.TwoColors;
-                colorMin = min;
-                colorMax = max;
-            }
+            public MinMaxGradient(Color color) { this.color = color; }
 
             public static implicit operator MinMaxGradient(Color color) => new(color);
 

@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R8 = 63 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
 
     public partial struct Rect
@@ -18,12 +17,7 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
         public Vector2 size => new(width, height);
-        public Vector2 center => new(x + width / 2f, y + height / 2f);
         public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
     }
 
@@ -32,17 +26,15 @@ namespace UnityEngine
         public Texture() { }
         public Texture(IntPtr pointer) : base(pointer) { }
 
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; internal set; }
+        public int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public sealed partial class Texture2D : Texture
     {
         internal Color32[] Pixels;
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
@@ -51,7 +43,6 @@ namespace UnityEngine
         {
             if (width <= 0 || height <= 0) throw new ArgumentException($"Texture has out of range width / height ({width}x{height})");
             format = textureFormat;
-            mipmapCount = mipChain ? 1 + (int)Math.Log2(Math.Max(width, height)) : 1;
             Resize(width, height);
         }
 
@@ -60,13 +51,10 @@ namespace UnityEngine
         /// <summary>New pixels, cleared; the engine's new textures start blank.</summary>
         internal void Resize(int w, int h)
         {
-            base.width = w;
-            base.height = h;
+            width = w;
+            height = h;
             Pixels = new Color32[w * h];
         }
-
-        public override int width { get => base.width; set => throw new InvalidOperationException("Texture2D's size is set by Reinitialize"); }
-        public override int height { get => base.height; set => throw new InvalidOperationException("Texture2D's size is set by Reinitialize"); }
 
         private static Texture2D _white, _black;
         public static Texture2D whiteTexture => _white ??= Filled("UnityWhite", new Color32(255, 255, 255, 255));
@@ -96,24 +84,6 @@ namespace UnityEngine
             for (int i = 0; i < Pixels.Length; i++) Pixels[i] = Stored(colors[i]);
         }
 
-        public Il2CppStructArray<Color> GetPixels()
-        {
-            var a = new Color[Pixels.Length];
-            for (int i = 0; i < a.Length; i++) a[i] = Pixels[i];
-            return new Il2CppStructArray<Color>(a);
-        }
-
-        public void SetPixels(Il2CppStructArray<Color> colors)
-        {
-            if (colors.Length != Pixels.Length) throw new ArgumentException($"SetPixels called with {colors.Length} pixels for a {width}x{height} texture");
-            for (int i = 0; i < Pixels.Length; i++) Pixels[i] = Stored(colors[i]);
-        }
-
-        public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = Stored(color);
-        }
 
         /// <summary>Uploads to the (absent) graphics device: the pixels are already where they are read.</summary>
         public void Apply() { }
@@ -131,9 +101,9 @@ namespace UnityEngine
             if (x0 < 0 || y0 < 0 || x0 + w > sw || y0 + h > sh)
                 throw new ArgumentException($"Trying to read pixel out of bounds: {source} of {sw}x{sh}");
             var blank = rt != null ? new Color32(0, 0, 0, 0) : new Color32(0, 0, 0, 255);
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                    SetPixel(destX + x, destY + y, blank);
+            for (int y = destY; y < destY + h; y++)
+                for (int x = destX; x < destX + w; x++)
+                    if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = Stored(blank);
         }
     }
 
@@ -175,20 +145,16 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         private Sprite() { }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
-            if (rect.x < 0 || rect.y < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
+            if (rect.x < 0 || rect.y < 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException($"Could not create sprite: rect {rect} is outside the {texture.width}x{texture.height} texture");
-            return new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { texture = texture, rect = rect };
         }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
     }
 
     public static partial class QualitySettings

@@ -186,7 +186,7 @@ namespace UnityEngine.Localization.Settings
             locale ??= LocalizationSettings.SelectedLocale;
             var key = (tableReference, locale.Identifier.Code);
             if (!_tables.TryGetValue(key, out var t))
-                _tables[key] = t = new StringTable { TableCollectionName = tableReference, LocaleIdentifier = locale.Identifier };
+                _tables[key] = t = new StringTable { LocaleIdentifier = locale.Identifier };
             return t;
         }
     }
@@ -204,7 +204,6 @@ namespace UnityEngine.Localization.Tables
     {
         private readonly Dictionary<string, StringTableEntry> _entries = new();
 
-        public string TableCollectionName { get; internal set; }
         public LocaleIdentifier LocaleIdentifier { get; internal set; }
 
         public StringTableEntry GetEntry(string key) => _entries.TryGetValue(key, out var e) ? e : null;

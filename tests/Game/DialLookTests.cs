@@ -98,7 +98,7 @@ public class DialLookTests
             Yaw(DialTiming.HourAngle(el, rem), Part(root, "HourPivot"));
             float fade = DialTiming.Fade(el, rem) * ModConfig.BubbleIntensity.Value;
             for (int i = 0; i < 12; i++)
-                Near(DialTiming.NumeralAlpha(i, el) * fade, Part(root, "Numeral" + i).GetComponent<MeshRenderer>().sharedMaterial.color.a);
+                Near(DialTiming.NumeralAlpha(i, el) * fade, Part(root, "Numeral" + i).GetComponent<MeshRenderer>().sharedMaterial.GetColor(Shader.PropertyToID("_Color")).a);
         }
         clock.Destroy();
         Host.RunFrames(1);

@@ -16,7 +16,7 @@ namespace UnityEngine
         /// <summary>RGB for the opaque formats, RGBA otherwise; every row unfiltered.</summary>
         public static Il2CppStructArray<byte> EncodeToPNG(this Texture2D tex)
         {
-            bool alpha = tex.format is not (TextureFormat.RGB24 or TextureFormat.RGB565);
+            bool alpha = tex.format != TextureFormat.RGB24;
             int w = tex.width, h = tex.height, bpp = alpha ? 4 : 3;
             var raw = new byte[(w * bpp + 1) * h];
             for (int y = 0, o = 0; y < h; y++)

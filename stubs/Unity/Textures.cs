@@ -8,7 +8,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R8 = 63 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
 
@@ -67,14 +67,8 @@ namespace UnityEngine
             return t;
         }
 
-        /// <summary>What the format keeps of a pixel: RGB formats are opaque, Alpha8 keeps alpha alone.</summary>
-        private Color32 Stored(Color32 c) => format switch
-        {
-            TextureFormat.RGB24 or TextureFormat.RGB565 => new Color32(c.r, c.g, c.b, 255),
-            TextureFormat.Alpha8 => new Color32(255, 255, 255, c.a),
-            TextureFormat.R8 => new Color32(c.r, 0, 0, 255),
-            _ => c,
-        };
+        /// <summary>What the format keeps of a pixel: RGB24 is opaque.</summary>
+        private Color32 Stored(Color32 c) => format == TextureFormat.RGB24 ? new Color32(c.r, c.g, c.b, 255) : c;
 
         public Il2CppStructArray<Color32> GetPixels32() => new(Pixels);
 

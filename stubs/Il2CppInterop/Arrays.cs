@@ -6,9 +6,17 @@ using System.Collections.Generic;
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppArrayBase<T> : Il2CppSystem.Object, IEnumerable<T>
+    public class Il2CppArrayBase<T> : Il2CppSystem.Object, IEnumerable<T>, UnityEngine.ICopyable
     {
-        private readonly T[] _items;
+        private T[] _items;
+
+        object UnityEngine.ICopyable.CopyWith(Func<object, object> remap)
+        {
+            var copy = (Il2CppArrayBase<T>)MemberwiseClone();
+            copy.Reborn();
+            copy._items = System.Array.ConvertAll(_items, e => (T)remap(e));
+            return copy;
+        }
 
         internal Il2CppArrayBase(long size) { _items = new T[size]; }
         internal Il2CppArrayBase(T[] arr) { _items = (T[])arr.Clone(); }

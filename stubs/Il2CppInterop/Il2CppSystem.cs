@@ -30,7 +30,6 @@ namespace Il2CppSystem
         private Guid(System.Guid value) { _value = value; }
 
         public static Guid Parse(string input) => new(System.Guid.Parse(input));
-        public static Guid NewGuid() => new(System.Guid.NewGuid());
 
         public bool Equals(Guid other) => _value == other._value;
         public override bool Equals(object obj) => obj is Guid g && Equals(g);
@@ -43,18 +42,22 @@ namespace Il2CppSystem
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : Object
+    public class List<T> : Object, UnityEngine.ICopyable
     {
         private readonly System.Collections.Generic.List<T> _items = new();
+
+        object UnityEngine.ICopyable.CopyWith(Func<object, object> remap)
+        {
+            var copy = new List<T>();
+            foreach (var e in _items) copy.Add((T)remap(e));
+            return copy;
+        }
 
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);
-        public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void Insert(int index, T item) => _items.Insert(index, item);
         public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
         public void Clear() => _items.Clear();
         public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
     }

@@ -77,6 +77,9 @@ namespace Il2CppInterop.Runtime
     }
 }
 
+// The plug-in imports this namespace (field wrappers of injected classes) without using a member of it.
+namespace Il2CppInterop.Runtime.InteropTypes.Fields { }
+
 namespace Il2CppInterop.Runtime.Injection
 {
     /// <summary>Records the managed classes made known to the game's runtime; the engine adds only

@@ -11,7 +11,6 @@ namespace UnityEngine
 
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f, 1f);
-        public static Color clear => new(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color a, Color b, float t)
         {

@@ -60,12 +60,11 @@ namespace UnityEngine.InputSystem.Controls
     public partial class KeyControl
     {
         private readonly Keyboard _keyboard;
-        public Key keyCode { get; }
+        private readonly Key keyCode;
 
         internal KeyControl(Keyboard keyboard, Key key) { _keyboard = keyboard; keyCode = key; }
 
         public bool isPressed => _keyboard.IsDown(keyCode);
         public bool wasPressedThisFrame => _keyboard.IsDown(keyCode) && !_keyboard.WasDown(keyCode);
-        public bool wasReleasedThisFrame => !_keyboard.IsDown(keyCode) && _keyboard.WasDown(keyCode);
     }
 }

@@ -86,8 +86,6 @@ namespace UnityEngine
             c.Step(this);
             return c;
         }
-
-        public void StopAllCoroutines() => Routines.Clear();
     }
 
     public sealed class Coroutine

@@ -25,13 +25,13 @@ namespace UnityEngine.SceneManagement
         private static Scene _active = new(1, "Start");
         private static string _pending;
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+        internal static event Action<Scene, LoadSceneMode> sceneLoaded;
 
         public static Scene GetActiveScene() => _active;
 
         internal static Scene Of(int handle) => handle == KeptHandle ? Kept : handle == _active.handle ? _active : new Scene(handle, "");
 
-        public static void LoadScene(string sceneName) => _pending = sceneName;
+        internal static void LoadScene(string sceneName) => _pending = sceneName;
 
         /// <summary>The frame after LoadScene: the old scene's objects go, the new scene is active.</summary>
         internal static void LoadPending()

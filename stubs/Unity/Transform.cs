@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _pos; set => _pos = value; }
         public Quaternion localRotation { get => _rot; set => _rot = value; }
         public Vector3 localScale { get => _scale; set => _scale = value; }
-        public Vector3 localEulerAngles { get => _rot.eulerAngles; set => _rot = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -53,8 +52,8 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix =>
             Parent is null ? Matrix4x4.InverseTRS(_pos, _rot, _scale) : Matrix4x4.InverseTRS(_pos, _rot, _scale) * Parent.worldToLocalMatrix;
 
-        public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
-        public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
+        internal Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
+        internal Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
 
         // ---- hierarchy ----
 

@@ -93,11 +93,13 @@ namespace UnityEngine
         private readonly IEnumerator _routine;
         internal object Waiting;
         private float _until;
+        private int _frame;
 
         internal Coroutine(IEnumerator routine) { _routine = routine; }
 
         /// <summary>Due in this phase of the frame: after Update (null, WaitForSeconds) or at its end.</summary>
-        internal bool Due(bool endOfFrame) => endOfFrame ? Waiting is WaitForEndOfFrame : Waiting is not WaitForEndOfFrame && Time.time >= _until;
+        internal bool Due(bool endOfFrame) =>
+            endOfFrame ? Waiting is WaitForEndOfFrame : Waiting is not WaitForEndOfFrame && Time.frameCount > _frame && Time.time >= _until;
 
         internal void Step(MonoBehaviour owner)
         {
@@ -106,6 +108,7 @@ namespace UnityEngine
             catch (Exception e) { Engine.Report(e); more = false; }
             if (!more) { owner.Routines.Remove(this); return; }
             Waiting = _routine.Current;
+            _frame = Time.frameCount;
             _until = Waiting is WaitForSeconds w ? Time.time + w.Seconds : 0f;
         }
     }

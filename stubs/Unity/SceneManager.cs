@@ -41,7 +41,7 @@ namespace UnityEngine.SceneManagement
             _pending = null;
             int old = _active.handle;
             foreach (var go in Object.Live.OfType<GameObject>().ToList())
-                if (go.transform.parent is null && go.SceneHandle == old && (go.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
+                if (!go.Destroyed && go.transform.parent is null && go.SceneHandle == old && (go.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
                     go.DestroyNow();
             _active = new Scene(old + 1, name);
             Time.LevelLoaded();

@@ -32,8 +32,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-
-        public static implicit operator T[](Il2CppArrayBase<T> arr) => arr == null ? null : (T[])arr._items.Clone();
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged

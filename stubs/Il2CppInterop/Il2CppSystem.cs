@@ -2,6 +2,7 @@
 // Dictionary, Action, Guid) and for DelegateSupport, which turns a managed delegate into one of them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Il2CppSystem
 {
@@ -82,17 +83,12 @@ namespace Il2CppInterop.Runtime
     public static class DelegateSupport
     {
         /// <summary>Wraps <paramref name="delegate"/> in the runtime delegate type <typeparamref name="TIl2Cpp"/>;
-        /// throws when the signatures differ, as the real conversion does.</summary>
+        /// throws when the signatures differ.</summary>
         public static TIl2Cpp ConvertDelegate<TIl2Cpp>(System.Delegate @delegate) where TIl2Cpp : Il2CppSystem.Delegate
         {
-            var invoke = typeof(TIl2Cpp).GetMethod("Invoke");
-            var want = @delegate.Method.GetParameters();
-            var have = invoke.GetParameters();
-            if (want.Length != have.Length)
-                throw new ArgumentException($"{@delegate.GetType().Name} does not match {typeof(TIl2Cpp).Name}");
-            for (int i = 0; i < have.Length; i++)
-                if (want[i].ParameterType != have[i].ParameterType)
-                    throw new ArgumentException($"{@delegate.GetType().Name} does not match {typeof(TIl2Cpp).Name}");
+            var want = typeof(TIl2Cpp).GetMethod("Invoke").GetParameters().Select(p => p.ParameterType);
+            if (!want.SequenceEqual(@delegate.Method.GetParameters().Select(p => p.ParameterType)))
+                throw new ArgumentException($"{@delegate.GetType()} does not match {typeof(TIl2Cpp)}");
             return (TIl2Cpp)Activator.CreateInstance(typeof(TIl2Cpp),
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { @delegate }, null);
         }

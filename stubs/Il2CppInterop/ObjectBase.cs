@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
-    public abstract class Il2CppObjectBase
+    public abstract partial class Il2CppObjectBase
     {
         private static long _next = 0x10000000;
 
@@ -38,7 +38,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppSystem
 {
-    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    public partial class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         public Object() { }
         public Object(IntPtr pointer) : base(pointer) { }

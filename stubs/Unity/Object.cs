@@ -111,7 +111,6 @@ namespace UnityEngine
             new(Live.Where(o => type.IsInstanceOfType(o)).ToArray());
 
         public static T FindObjectOfType<T>() where T : Object => (T)InScene(typeof(T)).FirstOrDefault();
-        public static Il2CppArrayBase<T> FindObjectsOfType<T>() where T : Object => new(InScene(typeof(T)).Cast<T>().ToArray());
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) => new(InScene(type.Managed).ToArray());
 
         // ---- Instantiate ----

@@ -6,9 +6,20 @@ using System.Collections.Generic;
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public class Il2CppArrayBase<T> : Il2CppSystem.Object, IEnumerable<T>
+    public class Il2CppArrayBase<T> : Il2CppSystem.Object, IEnumerable<T>, UnityEngine.ICopyable
     {
-        private readonly T[] _items;
+        private T[] _items;
+
+        /// <summary>A managed copy, as the wrappers give (the plug-in writes EncodeToPNG's bytes to a file).</summary>
+        public static implicit operator T[](Il2CppArrayBase<T> arr) => arr == null ? null : (T[])arr._items.Clone();
+
+        object UnityEngine.ICopyable.CopyWith(Func<object, object> remap)
+        {
+            var copy = (Il2CppArrayBase<T>)MemberwiseClone();
+            copy.Reborn();
+            copy._items = System.Array.ConvertAll(_items, e => (T)remap(e));
+            return copy;
+        }
 
         internal Il2CppArrayBase(long size) { _items = new T[size]; }
         internal Il2CppArrayBase(T[] arr) { _items = (T[])arr.Clone(); }
@@ -24,8 +35,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-
-        public static implicit operator T[](Il2CppArrayBase<T> arr) => arr == null ? null : (T[])arr._items.Clone();
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged

@@ -2,6 +2,7 @@
 // Dictionary, Action, Guid) and for DelegateSupport, which turns a managed delegate into one of them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Il2CppSystem
 {
@@ -30,7 +31,6 @@ namespace Il2CppSystem
         private Guid(System.Guid value) { _value = value; }
 
         public static Guid Parse(string input) => new(System.Guid.Parse(input));
-        public static Guid NewGuid() => new(System.Guid.NewGuid());
 
         public bool Equals(Guid other) => _value == other._value;
         public override bool Equals(object obj) => obj is Guid g && Equals(g);
@@ -43,18 +43,22 @@ namespace Il2CppSystem
 
 namespace Il2CppSystem.Collections.Generic
 {
-    public class List<T> : Object
+    public class List<T> : Object, UnityEngine.ICopyable
     {
         private readonly System.Collections.Generic.List<T> _items = new();
+
+        object UnityEngine.ICopyable.CopyWith(Func<object, object> remap)
+        {
+            var copy = new List<T>();
+            foreach (var e in _items) copy.Add((T)remap(e));
+            return copy;
+        }
 
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);
-        public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void Insert(int index, T item) => _items.Insert(index, item);
         public bool Contains(T item) => _items.Contains(item);
-        public int IndexOf(T item) => _items.IndexOf(item);
         public void Clear() => _items.Clear();
         public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -79,17 +83,12 @@ namespace Il2CppInterop.Runtime
     public static class DelegateSupport
     {
         /// <summary>Wraps <paramref name="delegate"/> in the runtime delegate type <typeparamref name="TIl2Cpp"/>;
-        /// throws when the signatures differ, as the real conversion does.</summary>
+        /// throws when the signatures differ.</summary>
         public static TIl2Cpp ConvertDelegate<TIl2Cpp>(System.Delegate @delegate) where TIl2Cpp : Il2CppSystem.Delegate
         {
-            var invoke = typeof(TIl2Cpp).GetMethod("Invoke");
-            var want = @delegate.Method.GetParameters();
-            var have = invoke.GetParameters();
-            if (want.Length != have.Length)
-                throw new ArgumentException($"{@delegate.GetType().Name} does not match {typeof(TIl2Cpp).Name}");
-            for (int i = 0; i < have.Length; i++)
-                if (want[i].ParameterType != have[i].ParameterType)
-                    throw new ArgumentException($"{@delegate.GetType().Name} does not match {typeof(TIl2Cpp).Name}");
+            var want = typeof(TIl2Cpp).GetMethod("Invoke").GetParameters().Select(p => p.ParameterType);
+            if (!want.SequenceEqual(@delegate.Method.GetParameters().Select(p => p.ParameterType)))
+                throw new ArgumentException($"{@delegate.GetType()} does not match {typeof(TIl2Cpp)}");
             return (TIl2Cpp)Activator.CreateInstance(typeof(TIl2Cpp),
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new object[] { @delegate }, null);
         }

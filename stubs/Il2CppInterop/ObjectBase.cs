@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
-    public abstract class Il2CppObjectBase
+    public abstract partial class Il2CppObjectBase
     {
         private static long _next = 0x10000000;
 
@@ -38,7 +38,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppSystem
 {
-    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    public partial class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
         public Object() { }
         public Object(IntPtr pointer) : base(pointer) { }
@@ -76,6 +76,9 @@ namespace Il2CppInterop.Runtime
         public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.Of(typeof(T));
     }
 }
+
+// The plug-in imports this namespace (field wrappers of injected classes) without using a member of it.
+namespace Il2CppInterop.Runtime.InteropTypes.Fields { }
 
 namespace Il2CppInterop.Runtime.Injection
 {

@@ -169,7 +169,7 @@ namespace UnityEngine
             var n = new Vector3[24];
             var uv = new Vector2[24];
             var t = new int[36];
-            Vector3[] axes = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+            Vector3[] axes = { Vector3.right, -Vector3.right, Vector3.up, -Vector3.up, Vector3.forward, Vector3.back };
             for (int f = 0; f < 6; f++)
             {
                 Vector3 a = axes[f], u = Math.Abs(a.y) > 0.5f ? Vector3.right : Vector3.up, r = Vector3.Cross(u, a);

@@ -1,3 +1,4 @@
+using Il2CppInterop.Runtime;
 using System;
 using System.IO;
 using System.Linq;
@@ -11,7 +12,7 @@ using Xunit;
 namespace SpellBrigadeHourglassMage.Tests.Game;
 
 /// <summary>J10: the bubble's dials, built by the code and animated by Show, on the engine stand-in.</summary>
-[Collection("Engine")]
+[Collection("Host")]
 public class DialLookTests
 {
     static DialLookTests()
@@ -24,7 +25,7 @@ public class DialLookTests
     }
 
     private static Transform Part(string root, string path) =>
-        UnityEngine.Object.FindObjectsOfType<GameObject>().Last(g => g.name == root).transform.Find(path);
+        UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<GameObject>()).Select(o => o.TryCast<GameObject>()).Last(g => g.name == root).transform.Find(path);
 
     private static float Alpha(Transform part) => part.GetComponent<MeshRenderer>().sharedMaterial.GetFloat("_alpha");
 

@@ -22,6 +22,8 @@ public class DialLookTests
         ModConfig.Init(new ConfigFile(Path.Combine(folder, "dial.cfg"), true));
         // The game's magic-circle glow, which the game-style dial copies for its parts.
         _ = new Material(Shader.Find(GameVfx.GlowShader)) { name = "magiccircle_rune_01" };
+        // The game's first scene loads on the first frame and clears what was made before it.
+        Host.RunFrames(1);
     }
 
     private static Transform Part(string root, string path) =>

@@ -192,12 +192,13 @@ internal static class GameData
             };
             for (int e = 1; e <= 8; e++) res.EmoteContainer.emotes.Add(new EmoteData { Emote = (Emote)e, Icon = portrait });
             res.Modifiers.Add(new StartingStatModifier { StatType = (StatType)(c % 7), Value = 1 + c % 3 });
-            foreach (int skin in new[] { 102 + c, 302 + c })
+            for (int k = 0; k < 2; k++)
             {
+                int skin = 102 + 200 * k + c;
                 var s = new CharacterSkinResource
                 {
-                    name = $"CharacterSkin_{res.name}_{skin}", SkinId = (SkinId)skin,
-                    NameEntry = $"Skin_{skin}_Name", DescriptionEntry = $"Skin_{skin}_Description", IsIncludedInDemo = true,
+                    name = $"CharacterSkin_{res.name}_{k}", SkinId = (SkinId)skin,
+                    NameEntry = $"Skin_{res.name}_{k}", DescriptionEntry = $"Skin_Description_{res.name}_{k}", IsIncludedInDemo = true,
                     GameplayPrefab = Bodies.Prefab($"GameplayPlayer_{res.name}_{skin}", skin),
                     PortraitImage = portrait, PortraitLockedImage = portrait, GameplayPortrait = portrait,
                     hideFlags = HideFlags.DontUnloadUnusedAsset,

@@ -50,6 +50,14 @@ public static partial class GameScenes
         return go.AddComponent<T>();
     }
 
+    /// <summary>The text of <paramref name="key"/> in the selected language; the key itself when the table lacks it.</summary>
+    internal static string Text(string key) =>
+        LocalizationSettings.StringDatabase.GetTable(Strings)?.GetEntry(key)?.Value ?? key;
+
+    /// <summary>The key of a skin's lock text: its name's key, marked locked ("Skin_X_1" → "Skin_Locked_X_1").</summary>
+    internal static string LockKey(CharacterSkinResource skin) =>
+        skin.NameEntry.StartsWith("Skin_") ? "Skin_Locked_" + skin.NameEntry.Substring(5) : skin.NameEntry + "_Locked";
+
     private static void Boot()
     {
         GameData.Load();
@@ -58,8 +66,12 @@ public static partial class GameScenes
         var table = texts.GetTable(Strings);
         foreach (var c in GameData.Vanilla)
         {
-            table.AddEntry($"Character_{c.name}", c.name);
-            foreach (var s in c.CharacterSkins) table.AddEntry(s.NameEntry, $"{c.name} {(int)s.SkinId}");
+            table.AddEntry($"Character_{(int)c.Id}", c.name);
+            foreach (var s in c.CharacterSkins)
+            {
+                table.AddEntry(s.NameEntry, $"{c.name} {(int)s.SkinId}");
+                if (s.SkinId.IsPrestigeSkin()) table.AddEntry(LockKey(s), $"Prestige {c.name} once");
+            }
         }
         foreach (var stat in System.Enum.GetValues<StatType>()) table.AddEntry($"Stat_{stat}", stat.ToString());
 

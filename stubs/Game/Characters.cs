@@ -82,7 +82,7 @@ public static class SkinIdExtensions
 {
     public static Il2Cpp.List<SkinId> PrestigeSkins = new();
 
-    public static bool IsPrestigeSkin(this SkinId skin) => PrestigeSkins.Contains(skin);
+    internal static bool IsPrestigeSkin(this SkinId skin) => PrestigeSkins.Contains(skin);
 }
 
 public static class CharacterResourceRepository

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using SpellBrigadeHourglassMage.Core;
 using UnityEngine;
 
 namespace SpellBrigadeHourglassMage.Game;

@@ -52,7 +52,7 @@ public class Enemy : NetworkBehaviourWithSlowDown
 
     public Hitbox hitbox;
     public Transform visualsRoot;
-    internal float Speed = 2f, ContactDamage = 1f, AttackEvery = 2f, Experience = 1f, Health = 12f;
+    internal float Speed = 2f, ContactDamage = 1f, CorruptedDamage = 10f, AttackEvery = 3f, Experience = 1f, Health = 12f;
     /// <summary>How near it comes before it stops (shooters keep their distance).</summary>
     internal float KeepAway = 1.1f;
     private float _nextAttack, _flash;
@@ -101,11 +101,12 @@ public class Enemy : NetworkBehaviourWithSlowDown
         }
     }
 
+    /// <summary>A contact hit: on a player, on the owner's machine; a corrupted enemy's on its own kind is harder.</summary>
     private void Strike(Transform target)
     {
         var acid = GetComponentInChildren<AcidEffectHandler>();
-        var info = new EnemyDamageInfo { Attacker = this, Damage = ContactDamage * (acid != null ? acid.DamageDealtFactor : 1f) };
         var player = target.GetComponent<GameplayPlayer>();
+        var info = new EnemyDamageInfo { Attacker = this, Damage = (player != null ? ContactDamage : CorruptedDamage) * (acid != null ? acid.DamageDealtFactor : 1f) };
         if (player != null) player.HealthContainer.RemoveHealthOnOwner(info.Damage, info);
         else target.GetComponent<Enemy>()?.hitbox?.Hit(info);
     }
@@ -170,7 +171,7 @@ public class Enemy : NetworkBehaviourWithSlowDown
 public class EnemyShooter : NetworkBehaviourWithSlowDown
 {
     internal GameObject Projectile;
-    internal float Every = 3f, Range = 12f;
+    internal float Every = 4f, Range = 12f;
     private float _next;
 
     public EnemyShooter(IntPtr pointer) : base(pointer) { }
@@ -199,7 +200,7 @@ public class EnemyProjectile : MonoBehaviour
     internal const float Reach = 0.7f;
 
     internal Enemy Shooter;
-    internal float Speed = 6f, Damage = 2f, Life = 4f;
+    internal float Speed = 6f, Damage = 1f, Life = 4f;
     private float _age;
 
     public EnemyProjectile(IntPtr pointer) : base(pointer) { }
@@ -232,7 +233,7 @@ public class HomingProjectile : MonoBehaviour
     private const float TurnPerSecond = 90f;
 
     internal Enemy Shooter;
-    internal float Speed = 4f, Boost = 0.5f, Damage = 2f, Life = 6f;
+    internal float Speed = 4f, Boost = 0.5f, Damage = 1f, Life = 6f;
     private float _age;
 
     public HomingProjectile(IntPtr pointer) : base(pointer) { }

@@ -78,37 +78,38 @@ internal static class RunAssets
         return ps;
     }
 
-    /// <summary>A bolt of the spell in the element: its glow in the element's colour, a muzzle flash, and the
-    /// spell's own parts.</summary>
+    /// <summary>A bolt of the spell in the element; under "Visual" its glow in the element's colour, a muzzle flash
+    /// and the spell's own parts.</summary>
     private static GameObject SpellPrefab(SpellType spell, ElementType element)
     {
         var root = Bodies.Asset($"{spell}_{element}");
         root.AddComponent<PlayerProjectile>();
+        var look = Child(root, "Visual");
         var c = Theme.GetElementColor(element);
         var unlit = Shader.Find("Universal Render Pipeline/Unlit");
         var particles = Shader.Find("Universal Render Pipeline/Particles/Unlit");
         var glow = spell == SpellType.Orb && element == ElementType.None ? "orb_default_glow" : $"{spell}_glow_{element}";
-        Shape(root, "Glow", Mat(glow, spell == SpellType.Orb ? particles : unlit, c * 2f));
-        Particles(root, "Muzzle", Mat($"{spell}_muzzle_{element}", particles, c), false).gameObject.SetActive(false);
+        Shape(look, "Glow", Mat(glow, spell == SpellType.Orb ? particles : unlit, c * 2f));
+        Particles(look, "Muzzle", Mat($"{spell}_muzzle_{element}", particles, c), false).gameObject.SetActive(false);
         switch (spell)
         {
             case SpellType.Sawblade:
-                Shape(root, "Blade", Mat("SawBlade_mesh_Default", Shader.Find("Universal Render Pipeline/Lit"), new Color(0.95f, 0.7f, 0.2f)));
-                Shape(root, "Core", Mat("SawBlade_Core_Default", Shader.Find("Shader Graphs/MagicCone"), c));
-                Shape(root, "Swirl", Mat("Sawblade_Swirl_Default", _sawblade, c));
+                Shape(look, "Blade", Mat("SawBlade_mesh_Default", Shader.Find("Universal Render Pipeline/Lit"), new Color(0.95f, 0.7f, 0.2f)));
+                Shape(look, "Core", Mat("SawBlade_Core_Default", Shader.Find("Shader Graphs/MagicCone"), c));
+                Shape(look, "Swirl", Mat("Sawblade_Swirl_Default", _sawblade, c));
                 break;
             case SpellType.AutoBallista:
-                var trail = Child(root, "Trail").AddComponent<TrailRenderer>();
+                var trail = Child(look, "Trail").AddComponent<TrailRenderer>();
                 trail.sharedMaterial = Mat($"AutoBallista_trail_{element}", particles, c);
                 trail.time = 0.3f;
-                Particles(root, "Ps_SparksLoop", Mat($"AutoBallista_sparks_{element}", particles, c), true);
-                Particles(root, "Ps_DespawnEffect", Mat($"AutoBallista_despawn_{element}", particles, c), false);
+                Particles(look, "Ps_SparksLoop", Mat($"AutoBallista_sparks_{element}", particles, c), true);
+                Particles(look, "Ps_DespawnEffect", Mat($"AutoBallista_despawn_{element}", particles, c), false);
                 break;
             case SpellType.WebLine:
-                Shape(root, "Bell", Mat("bell_armor_default", Shader.Find("Shader Graphs/MagicGlow"), c));
+                Shape(look, "Bell", Mat("bell_armor_default", Shader.Find("Shader Graphs/MagicGlow"), c));
                 break;
             case SpellType.MagicMissile:
-                Shape(root, "Dice", Mat("Dice_Default", _dice, c));
+                Shape(look, "Dice", Mat("Dice_Default", _dice, c));
                 break;
         }
         return root;

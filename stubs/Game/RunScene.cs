@@ -116,8 +116,8 @@ public static partial class GameScenes
 /// <summary>Runs the run: enemies spawned around the players on the host, the camera on the local player, the end.</summary>
 public class RunDirector : Singleton<RunDirector>
 {
-    private const float SpawnEvery = 1.5f;
-    private const int Cap = 14;
+    private const float SpawnEvery = 4f;
+    private const int Cap = 8;
 
     internal int Kills;
     internal Transform Rig, EndScreenRoot;
@@ -145,7 +145,7 @@ public class RunDirector : Singleton<RunDirector>
     {
         var enemy = Spawn(prefab, at).GetComponent<Enemy>();
         int level = NetworkSingleton<PartyLevelManager>.Instance?.GetLevel() ?? 1;
-        enemy.hitbox.HealthContainer.Fill(enemy.Health * (1f + 0.15f * (level - 1)));
+        enemy.hitbox.HealthContainer.Fill(enemy.Health * (1f + 0.1f * (level - 1)));
         return enemy;
     }
 

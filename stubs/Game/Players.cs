@@ -174,7 +174,7 @@ public class GameplayPlayerIdentity : NetworkBehaviour
 
 public class GameplayPlayer : NetworkBehaviour
 {
-    private const float RegenPerSecond = 3f;
+    private const float RegenPerSecond = 5f;
 
     public PlayerHealthContainer HealthContainer { get; internal set; }
     public PlayerMotor PlayerMotor { get; internal set; }

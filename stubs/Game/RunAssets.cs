@@ -189,7 +189,7 @@ internal static class RunAssets
         {
             var shooter = root.AddComponent<EnemyShooter>();
             shooter.Projectile = shot;
-            enemy.KeepAway = 7f;
+            enemy.KeepAway = 4f;
         }
         return net;
     }

@@ -2,6 +2,7 @@
 // overview and store panel, the level-up effect, the players spawned from their skins' GameplayPrefab, a statue
 // and a crate near the start) and the run director, which spawns enemies around the players (on the host),
 // and ends the run with the end screen once every player is dead. Kept objects and prefabs come at boot.
+using System;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -44,7 +45,7 @@ public static partial class GameScenes
         cam.AddComponent<CameraShaker>();
         director.Rig = rig.transform;
 
-        var fx = Object.Instantiate(RunAssets.LevelUpEffect);
+        var fx = UnityEngine.Object.Instantiate(RunAssets.LevelUpEffect);
         fx.AddComponent<LevelUpEffectsTrigger>().effect = fx.transform.Find("Burst").GetComponent<ParticleSystem>();
         director.EndScreenRoot = Hud();
 
@@ -113,11 +114,11 @@ public static partial class GameScenes
     }
 }
 
-/// <summary>Runs the run: enemies spawned around the players on the host, the camera on the local player, the end.</summary>
+/// <summary>Runs the run: enemies spawned around the players on the host, faster as the party levels up; the camera
+/// on the local player; the end.</summary>
 public class RunDirector : Singleton<RunDirector>
 {
-    private const float SpawnEvery = 4f;
-    private const int Cap = 8;
+    private const int Cap = 16;
 
     internal int Kills;
     internal Transform Rig, EndScreenRoot;
@@ -207,9 +208,9 @@ public class RunDirector : Singleton<RunDirector>
         var players = Singleton<GameplayPlayerManager>.Instance;
         if (players != null && players.Identities.Count > 0 && players.AlivePlayers.Count == 0) { End(); return; }
         if (!IsServer || Time.deltaTime <= 0f || Time.time < _nextSpawn) return;
-        _nextSpawn = Time.time + SpawnEvery;
-        if (Enemy.AllEnemies.Count >= Cap) return;
         int level = NetworkSingleton<PartyLevelManager>.Instance?.GetLevel() ?? 1, roll = GameRandom.Next(20);
+        _nextSpawn = Time.time + Math.Max(1f, 3f - 0.2f * (level - 1));
+        if (Enemy.AllEnemies.Count >= Cap) return;
         var kind = level >= 5 && roll < 4 ? RunAssets.Seeker : level >= 3 && roll < 9 ? RunAssets.Spitter : RunAssets.Grunt;
         var away = Quaternion.Euler(0f, GameRandom.Next() * 360f, 0f) * (Vector3.forward * (14f + 4f * GameRandom.Next()));
         SpawnEnemy(kind, Centre() + away);

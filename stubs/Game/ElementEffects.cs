@@ -17,12 +17,13 @@ public class FireEffectSettings : Il2CppSystem.Object
     public int NumberOfBurns = 4;
     public float SecondsBetweenBurns = 0.5f;
     /// <summary>Each burn's share of the hit that set it.</summary>
-    public float BurnDamageFactor = 0.25f;
+    internal float BurnDamageFactor = 0.25f;
 }
 
 public class IceEffectSettings : Il2CppSystem.Object
 {
-    public float ChillDuration = 2f, ChillAmount = 0.3f;
+    public float ChillDuration = 2f;
+    internal float ChillAmount = 0.3f;
 }
 
 public class IceDoubleEffectSettings : Il2CppSystem.Object
@@ -34,13 +35,14 @@ public class IceDoubleEffectSettings : Il2CppSystem.Object
 
 public class AcidEffectSettings : Il2CppSystem.Object
 {
-    public float AcidDuration = 3f, ResistanceReduction = 0.1f, WeakenAmount = 0.3f;
+    public float AcidDuration = 3f, ResistanceReduction = 0.1f;
+    internal float WeakenAmount = 0.3f;
 }
 
 public class LightningEffectSettings : Il2CppSystem.Object
 {
     public int NumberOfLightningRicochets = 2;
-    public float BounceDamageFactor = 0.5f, BounceRange = 6f;
+    internal float BounceDamageFactor = 0.5f, BounceRange = 6f;
 }
 
 /// <summary>The game's element numbers, one asset.</summary>
@@ -58,12 +60,12 @@ public class ElementEffectConfiguration : UnityEngine.Object
 public class FireEffectConfig : Il2CppSystem.Object
 {
     /// <summary>Each burn's damage.</summary>
-    public float Damage { get; }
+    internal float Damage { get; }
     public int NumberOfBurns { get; }
     public float SecondsBetweenBurns { get; }
-    public DamageInfo DamageInfo { get; }
+    internal DamageInfo DamageInfo { get; }
     /// <summary>Adds its burns to a burn already running instead of starting over.</summary>
-    public bool Stacks { get; }
+    internal bool Stacks { get; }
     public FireTheme Theme { get; }
 
     public FireEffectConfig(float damage, int numberOfBurns, float secondsBetweenBurns, DamageInfo damageInfo, bool stacks, FireTheme theme)

@@ -168,7 +168,7 @@ public class Enemy : NetworkBehaviourWithSlowDown
 }
 
 /// <summary>An enemy's ranged attack: a plain or a homing projectile at a player in range.</summary>
-public class EnemyShooter : NetworkBehaviourWithSlowDown
+internal class EnemyShooter : NetworkBehaviourWithSlowDown
 {
     internal GameObject Projectile;
     internal float Every = 4f, Range = 12f;

@@ -164,14 +164,14 @@ public class PlayerIdentification : Il2CppSystem.Object
 public class CachedSpellStat : Il2CppSystem.Object
 {
     public SpellType Spell;
-    public ElementType Element;
-    public float DamageDealt;
+    internal ElementType Element;
+    internal float DamageDealt;
 }
 
 public class PlayerData : Il2CppSystem.Object
 {
     public PlayerIdentification PlayerIdentification;
-    public Il2Cpp.List<CachedSpellStat> Spells = new();
+    internal Il2Cpp.List<CachedSpellStat> Spells = new();
 }
 
 /// <summary>The damage each player's spells dealt this run.</summary>

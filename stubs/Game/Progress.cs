@@ -12,7 +12,7 @@ using Il2Cpp = Il2CppSystem.Collections.Generic;
 
 public class PartyLevelState : Il2CppSystem.Object
 {
-    public int Level;
+    internal int Level;
     public float CurrentExperience, RequiredExperience;
 }
 
@@ -91,17 +91,18 @@ public class LevelUpEffectsTrigger : MonoBehaviour
 
 public class StoreItem : UnityEngine.Object
 {
-    public string TitleEntry, DescriptionEntry;
+    public string TitleEntry;
+    internal string DescriptionEntry;
 
     internal virtual string Title => TitleEntry;
     internal virtual void Apply(GameplayPlayerIdentity player) { }
 }
 
 /// <summary>A bonus in percent to one of the player's stats.</summary>
-public class StatItem : StoreItem
+internal class StatItem : StoreItem
 {
-    public StatType StatType;
-    public float Percent;
+    internal StatType StatType;
+    internal float Percent;
 
     internal override void Apply(GameplayPlayerIdentity player) => player.stats.AddBonus(StatType, Percent);
 }
@@ -109,16 +110,16 @@ public class StatItem : StoreItem
 /// <summary>A new spell, or a level of one already equipped.</summary>
 public class SpellItem : StoreItem
 {
-    public SpellType Spell;
+    internal SpellType Spell;
 
     internal override void Apply(GameplayPlayerIdentity player) => player.GetComponent<SpellEquipper>()?.EquipSpell(this);
 }
 
 /// <summary>An element for an equipped spell: a plain spell takes it, a single element pairs or doubles with it.</summary>
-public class ElementItem : StoreItem
+internal class ElementItem : StoreItem
 {
-    public SpellType Spell;
-    public ElementType Element;
+    internal SpellType Spell;
+    internal ElementType Element;
 
     internal override void Apply(GameplayPlayerIdentity player)
     {

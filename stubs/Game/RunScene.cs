@@ -116,7 +116,7 @@ public static partial class GameScenes
 
 /// <summary>Runs the run: enemies spawned around the players on the host, faster as the party levels up; the camera
 /// on the local player; the end.</summary>
-public class RunDirector : Singleton<RunDirector>
+internal class RunDirector : Singleton<RunDirector>
 {
     private const int Cap = 16;
 

@@ -4,8 +4,8 @@ using UnityEngine;
 namespace SpellBrigadeHourglassMage.Game;
 
 /// <summary>
-/// Borrowed Time's own icon container: a copy of the host spell's, answering every element with the
-/// mod's icon (<see cref="Spell.SpellUi.IconFile"/>), so the host keeps his own container untouched.
+/// Borrowed Time's own icon container: a copy of the host spell's whose icon is the mod's
+/// (<see cref="Spell.SpellUi.IconFile"/>), so the host keeps his own container untouched.
 /// One copy is made and kept for the life of the process.
 /// </summary>
 internal static class SpellIcons
@@ -25,8 +25,6 @@ internal static class SpellIcons
         mine.name = "HourglassMage_BorrowedTimeIcons";
         // Only a static field holds the copy, so it must survive unused-asset unloads.
         mine.hideFlags = HideFlags.DontUnloadUnusedAsset;
-        // Without per-element icons every element falls back to the default one, ours.
-        mine.Icons.Clear();
         mine.DefaultIcon = icon;
         _from = host.Pointer;
         ModLog.Info($"Borrowed Time: its own icon container made from '{host.name}'.");

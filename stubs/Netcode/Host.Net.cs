@@ -37,6 +37,10 @@ namespace StandInHost
             return obj.NetworkObjectId;
         }
 
+        /// <summary>The prefabs registered at run time (AddNetworkPrefab) on the game's NetworkManager, with their hashes.</summary>
+        public static IReadOnlyList<(UnityEngine.GameObject Prefab, uint Hash)> AddedNetworkPrefabs =>
+            Session.NetworkConfig.Prefabs.Added.Select(p => (p.Prefab, p.Prefab.GetComponent<NetworkObject>().GlobalObjectIdHash)).ToList();
+
         private static NetworkManager Session =>
             NetworkManager.Singleton ?? throw new InvalidOperationException("The game has no NetworkManager.");
 

@@ -143,6 +143,7 @@ public class MenuJobsTests
         Assert.Equal((CharacterId)1000, Player.GetSelectedCharacter());
         try
         {
+            // open: the last of 1001..1003 that the rank and prestige open (1000: none).
             foreach (var (rank, prestige, open) in new[] { (1, 0, 1000), (3, 0, 1001), (6, 0, 1002), (1, 1, 1003) })
             {
                 LoadWith(rank, prestige);

@@ -71,7 +71,7 @@ namespace Unity.Netcode
             return true;
         }
 
-        /// <summary>Ends the session: the peers are gone and every spawned object is despawned.</summary>
+        /// <summary>Ends the session: the peers are gone, every spawned object is despawned and the local id is the default again.</summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
             foreach (var o in Spawned) o.IsSpawned = false;
@@ -80,6 +80,7 @@ namespace Unity.Netcode
             ConnectedClients.Clear();
             CustomMessagingManager = null;
             IsServer = IsClient = IsListening = IsConnectedClient = false;
+            LocalClientId = ServerClientId;
         }
 
         /// <summary>Registers a prefab at run time. With the same prefabs required of every peer (Netcode's
@@ -111,6 +112,8 @@ namespace Unity.Netcode
                 peer = new RemotePeer(ServerClientId);
                 LocalClientId = _nextClientId++;
                 IsConnectedClient = true;
+                // Scene synchronization: the client loads the host's scene (the one it stands in).
+                UnityEngine.SceneManagement.SceneManager.LoadScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
             }
             Peers[peer.ClientId] = peer;
             return peer;

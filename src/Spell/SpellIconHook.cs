@@ -32,12 +32,10 @@ internal static class SpellIconHook
 
     /// <summary>
     /// Another player's overview closes the icon swap while it shows: the count goes up, and the
-    /// flag tells the postfix to take it down again. The local player's first overview can come in the
-    /// frame they spawn, before the runner's pass has listed them: the pass runs now.
+    /// flag tells the postfix to take it down again.
     /// </summary>
     private static void OverviewPrefix(GameplayPlayerIdentity __0, out bool __state)
     {
-        if (__0 != null && __0.IsOwner && Horatios.LocalHoratio == null) Horatios.Tick();
         __state = __0 != null && !__0.IsOwner;
         if (__state) _otherPlayer++;
     }

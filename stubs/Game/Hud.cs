@@ -88,13 +88,15 @@ public class GameplaySpellOverviewUI : MonoBehaviour
 
     public GameplaySpellOverviewUI(IntPtr pointer) : base(pointer) { }
 
-    /// <summary>Shows every spell of <paramref name="player"/> again (after a spell or an element changed).</summary>
-    internal static void Refresh(GameplayPlayerIdentity player)
+    /// <summary>The HUD redraws the overview each frame: every player's spells, as they stand now.</summary>
+    private void LateUpdate()
     {
-        var ui = FindObjectOfType<GameplaySpellOverviewUI>();
-        if (ui == null || player?.stats == null) return;
-        foreach (var spell in player.stats.Equipped)
-            ui.Show(player, spell, CharacterInfoDisplay.GetSpellData(spell)?.Configuration);
+        var players = GameplayPlayerManager.Instance?.Identities;
+        if (players == null) return;
+        foreach (var player in players)
+            if (player?.stats != null)
+                foreach (var spell in player.stats.Equipped)
+                    Show(player, spell, CharacterInfoDisplay.GetSpellData(spell)?.Configuration);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -261,7 +261,6 @@ public class SpellEquipper : MonoBehaviour
         var identity = Identity;
         if (identity == null) return;
         identity.stats.Equip(spell);
-        GameplaySpellOverviewUI.Refresh(identity);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -124,7 +124,6 @@ internal class ElementItem : StoreItem
     internal override void Apply(GameplayPlayerIdentity player)
     {
         player.stats.AddElement(Spell, Element);
-        GameplaySpellOverviewUI.Refresh(player);
     }
 }
 

@@ -331,7 +331,9 @@ namespace SpellBrigadeHourglassMage
             {
                 // Written before the change, so a cut-short run can be undone on a later launch.
                 // With no covenants the file is empty, and MaybeUndoAbstinence then removes only
-                // Abstinence. A failed write doesn't stop the change.
+                // Abstinence. A failed write doesn't stop the change. The folder is made first: on a
+                // first launch the mod's save has not made it yet.
+                Directory.CreateDirectory(Path.GetDirectoryName(AbstinenceMarker));
                 System.IO.File.WriteAllText(AbstinenceMarker, string.Join(";", _origModifiers.ConvertAll(m => $"{(int)m.Item1}={m.Item2}")));
             }
             catch (Exception) { }

@@ -35,8 +35,7 @@ public class SpellAttributes : Il2CppSystem.Object
     }
 
     /// <summary>Casts a second, damage and bolts a cast of each spell kind as it starts; every spell has
-    /// Duration and ReloadSpeed 1 (multipliers), and its Damage (the spell's own base, which its bolts'
-    /// ProjectileDamage starts from).</summary>
+    /// Duration and ReloadSpeed 1 (multipliers).</summary>
     internal static SpellAttributes For(SpellType spell)
     {
         var (rate, damage, bolts) = spell switch
@@ -49,7 +48,7 @@ public class SpellAttributes : Il2CppSystem.Object
             _ => (1.2f, 12f, 1f),
         };
         var a = new SpellAttributes();
-        foreach (var (type, value) in new[] { (StatType.SpreadsPerSecond, rate), (StatType.ProjectileDamage, damage), (StatType.Damage, damage),
+        foreach (var (type, value) in new[] { (StatType.SpreadsPerSecond, rate), (StatType.ProjectileDamage, damage),
                      (StatType.NumProjectiles, bolts), (StatType.Duration, 1f), (StatType.ReloadSpeed, 1f) })
             a.Stats.Add(new Stat { StatType = type, baseValue = value });
         return a;

@@ -71,14 +71,12 @@ namespace SpellBrigadeHourglassMage.Game {
         public static void Update(IList<Enemy> inside, float now, float dt) {
             // Any entry not seen in this frame's list stays Inside = false and starts fading out.
             foreach (var l in Live.Values) l.Inside = false;
-            int fresh = 0;
             foreach (var e in inside) {
                 if (e == null) continue;
                 if (!Live.TryGetValue(e.Pointer, out var l)) {
-                    // A new enemy is admitted only while fresh plus Live.Count stays below
-                    // MaxEnemies. fresh also counts enemies already lit, so the cap binds before
-                    // Live itself reaches 24.
-                    if (fresh + Live.Count >= MaxEnemies) continue;            // the rest get their rim on a later frame
+                    // A new enemy is admitted only while Live, lit and fading ones alike, stays
+                    // below MaxEnemies.
+                    if (Live.Count >= MaxEnemies) continue;            // the rest get their rim on a later frame
                     if (IsCorrupted(e)) {
                         // Each corrupted enemy is counted and logged once; later frames skip it
                         // silently.
@@ -93,7 +91,6 @@ namespace SpellBrigadeHourglassMage.Game {
                     if (l == null) continue;                                   // no rim-capable material: nothing to swap
                     Live[e.Pointer] = l;
                 }
-                fresh++;
                 l.Inside = true;
             }
             if (Live.Count == 0) return;

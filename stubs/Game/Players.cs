@@ -94,9 +94,11 @@ public class PlayerStats : Il2CppSystem.Object, IPlayerStats
     }
 
     /// <summary>The spell's base value with the character's bonus and the buffs on it; red upgrades add bolts
-    /// (Multishot) and damage (Overcharge, +25 % a pick). 0 for a spell not equipped.</summary>
+    /// (Multishot) and damage (Overcharge, +25 % a pick); a spell's Damage is the damage of its hits (its
+    /// ProjectileDamage). 0 for a spell not equipped.</summary>
     public float GetSpellValue(SpellType spell, StatType stat)
     {
+        if (stat == StatType.Damage) stat = StatType.ProjectileDamage;
         var s = attributeForSpells.TryGetValue(spell, out var a) ? a.GetStat(stat) : null;
         if (s == null) return 0f;
         if (stat == StatType.NumProjectiles) return s.baseValue + Stacks(spell, Reds.Multishot);

@@ -326,7 +326,7 @@ public static class WoundMath
     public static float DotDamage(WoundDotMode mode, float cogDamage, float fraction, int ticks)
         => mode switch
         {
-            WoundDotMode.TicksOnly => System.Math.Max(0f, cogDamage) * fraction,
+            WoundDotMode.TicksPlusPop => System.Math.Max(0f, cogDamage) * fraction,
             WoundDotMode.PopOnly => 0f,
             _ => System.Math.Max(0f, cogDamage) * fraction * (1f + 0.2f * System.Math.Max(0, ticks)),
         };

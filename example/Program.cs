@@ -1,7 +1,8 @@
 // The start. It plays the loader's part and no more: the game folder (the first argument, else
 // "Game" beside this program), the plug-in created with its log and its config file at
 // <game>/BepInEx/config/<GUID>.cfg (BasePlugin opens both), Load() called, then the engine's frames
-// run until the game quits or the frame limit (--frames N, default 36000: ten minutes at 60 fps).
+// run until the game quits or the frame limit (--frames N, default 36000: ten minutes at 60 fps), where
+// the game is closed as a player closes it.
 using SpellBrigadeHourglassMage;
 using StandInHost;
 
@@ -16,4 +17,7 @@ for (int i = 0; i < args.Length; i++)
 Host.PointAt(game);
 new Plugin().Load();
 int run = Host.RunFrames(frames);
-Console.WriteLine(Host.HasQuit ? $"The game quit after {run} frames." : $"Stopped at the frame limit after {run} frames.");
+bool quit = Host.HasQuit;
+// At the frame limit the game is closed as a player closes it, so it still exits cleanly.
+if (!quit) Host.Close();
+Console.WriteLine(quit ? $"The game quit after {run} frames." : $"Closed at the frame limit after {run} frames.");

@@ -36,6 +36,13 @@ namespace StandInHost
             Keyboard.current.Hold(modifiers);
         }
 
+        /// <summary>The player closes the game: the quit runs as Application.Quit's does, to the end of its frame.</summary>
+        public static void Close()
+        {
+            Application.Quit();
+            Engine.Frame();
+        }
+
         /// <summary>True once Application.Quit was called and its frame has ended.</summary>
         public static bool HasQuit => Engine.HasQuit;
 

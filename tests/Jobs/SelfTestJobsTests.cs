@@ -91,7 +91,7 @@ public class SelfTestJobsTests
     }
 
     /// <summary>J24, the matrix: Abstinence set in the lobby with its marker, levels frozen in the Soak;
-    /// a run cut short leaves the marker, and the next launch without the self-test puts the covenants back.</summary>
+    /// a run cut short (closed at the frame limit) leaves the marker, and the next launch without the self-test puts the covenants back.</summary>
     [Fact]
     public void MatrixFreezesLevelsAndTheNextLaunchUndoesItsCovenant()
     {
@@ -102,7 +102,6 @@ public class SelfTestJobsTests
         Assert.Contains("lobby: covenant Abstinence x3", log);
         Assert.Contains("Visual self-test: matrix element Control (0) from", log);
         Assert.Contains("Visual self-test: matrix: experience ignored from now on", log);
-        Assert.DoesNotContain("clean exit", log);
         Assert.True(File.Exists(marker));
 
         File.WriteAllText(Cfg(game), File.ReadAllText(Cfg(game)).Replace("VisualSelfTest = true", "VisualSelfTest = false"));

@@ -77,8 +77,6 @@ namespace Il2CppInterop.Runtime
     }
 }
 
-// The plug-in imports this namespace (field wrappers of injected classes) without using a member of it.
-namespace Il2CppInterop.Runtime.InteropTypes.Fields { }
 
 namespace Il2CppInterop.Runtime.Injection
 {

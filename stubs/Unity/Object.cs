@@ -10,9 +10,6 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.SceneManagement;
 
-// The plug-in imports this namespace (code-stripping attributes) without using a member of it.
-namespace UnityEngine.Scripting { }
-
 namespace UnityEngine
 {
     [Flags]

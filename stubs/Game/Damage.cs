@@ -61,8 +61,6 @@ public class Hitbox : MonoBehaviour
     internal static readonly List<Hitbox> Active = new();
 
     public HealthContainer HealthContainer { get; set; }
-    /// <summary>How far from its centre a projectile reaches it.</summary>
-    internal float Radius = 0.6f;
 
     public Hitbox(IntPtr pointer) : base(pointer) { }
 

@@ -218,13 +218,7 @@ public class FireVisualizer : MonoBehaviour
 {
     public FireVisualizer(IntPtr pointer) : base(pointer) { }
 
-    internal FireTheme Theme;
-
-    public void PlayEffect(FireTheme theme)
-    {
-        Theme = theme;
-        GetComponent<ParticleSystem>()?.Play();
-    }
+    public void PlayEffect(FireTheme theme) => GetComponent<ParticleSystem>()?.Play();
 
     public void StopEffect() => GetComponent<ParticleSystem>()?.Stop();
 }
@@ -347,14 +341,11 @@ public class CorruptionVisualizer : MonoBehaviour
     private static readonly IntPtr NativeMethodInfoPtr_PlayHitEffect = StandInMethodInfo.For(typeof(CorruptionVisualizer), nameof(PlayHitEffect));
     private static readonly int DarkCorruption = Shader.PropertyToID("_DarkCorruption");
 
-    internal CorruptionState State;
-
     public CorruptionVisualizer(IntPtr pointer) : base(pointer) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowCorruptionFactor(float factor, CorruptionState corruptionState)
     {
-        State = corruptionState;
         var enemy = GetComponentInParent<Enemy>();
         var root = enemy != null && enemy.visualsRoot != null ? enemy.visualsRoot : transform;
         var block = new MaterialPropertyBlock();

@@ -269,36 +269,22 @@ public class HomingProjectile : MonoBehaviour
 public class PetrifiedEnemy : MonoBehaviour
 {
     private static readonly IntPtr NativeMethodInfoPtr_OnEnable = StandInMethodInfo.For(typeof(PetrifiedEnemy), nameof(OnEnable));
-    internal static readonly List<PetrifiedEnemy> Standing = new();
 
     public PetrifiedEnemy(IntPtr pointer) : base(pointer) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnEnable()
-    {
-        if (!Standing.Contains(this)) Standing.Add(this);
-        Structures.Wire(gameObject);
-    }
-
-    private void OnDisable() => Standing.Remove(this);
+    private void OnEnable() => Structures.Wire(gameObject);
 }
 
 /// <summary>A prop that breaks when its health runs out.</summary>
 public class BreakableProp : MonoBehaviour
 {
     private static readonly IntPtr NativeMethodInfoPtr_OnEnable = StandInMethodInfo.For(typeof(BreakableProp), nameof(OnEnable));
-    internal static readonly List<BreakableProp> Standing = new();
 
     public BreakableProp(IntPtr pointer) : base(pointer) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnEnable()
-    {
-        if (!Standing.Contains(this)) Standing.Add(this);
-        Structures.Wire(gameObject);
-    }
-
-    private void OnDisable() => Standing.Remove(this);
+    private void OnEnable() => Structures.Wire(gameObject);
 }
 
 /// <summary>Marks the enemy a run's hunt is after.</summary>

@@ -177,8 +177,6 @@ public class CharacterModelVisualizer : MonoBehaviour
 
     public Il2CppReferenceArray<MenuSkinVisual> CharacterSkinVisuals;
     public Il2Cpp.Dictionary<SkinId, MenuSkinVisual> characterModels;
-    internal SkinId Shown;
-    internal bool Ready;
 
     public CharacterModelVisualizer(IntPtr pointer) : base(pointer) { }
 
@@ -190,13 +188,11 @@ public class CharacterModelVisualizer : MonoBehaviour
         foreach (var v in CharacterSkinVisuals) if (v != null) characterModels[v.SkinId] = v;
     }
 
-    /// <summary>Shows the skin's model alone; a ready player's model stands ready.</summary>
+    /// <summary>Shows the skin's model alone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(SkinId skinId, bool isReady)
     {
         foreach (var kv in characterModels) kv.Value.gameObject.SetActive(kv.Key == skinId);
-        Shown = skinId;
-        Ready = isReady;
     }
 }
 
@@ -204,7 +200,6 @@ public class OutfitButton : MonoBehaviour
 {
     public CharacterSkinResource characterSkin;
     internal TextMeshProUGUI label;
-    internal bool Locked;
 
     public OutfitButton(IntPtr pointer) : base(pointer) { }
 
@@ -212,8 +207,7 @@ public class OutfitButton : MonoBehaviour
     {
         characterSkin = skin;
         name = $"OutfitButton ({(int)skin.SkinId})";
-        Locked = !CharacterAvailabilityChecker.IsSkinAvailable(skin.SkinId);
-        label.text = GameScenes.Text(Locked ? GameScenes.LockKey(skin) : skin.NameEntry);
+        label.text = GameScenes.Text(CharacterAvailabilityChecker.IsSkinAvailable(skin.SkinId) ? skin.NameEntry : GameScenes.LockKey(skin));
     }
 }
 

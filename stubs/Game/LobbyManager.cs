@@ -1,6 +1,6 @@
 // Stand-in for the game's lobby session: the availability checks, the lobby manager (each player's character
-// and skin, covenants, ready states) and the ready button; when every player is ready the run starts
-// (the network as host for a solo game, then the "Run" scene) with what the lobby settled (RunSetup).
+// and skin, ready states) and the ready button; when every player is ready the run starts (the network as
+// host for a solo game, then the "Run" scene).
 // Also the lobby scene's build.
 using System;
 using System.Collections.Generic;
@@ -28,20 +28,12 @@ public static class CharacterAvailabilityChecker
         CharacterSkinResourceRepository.Get(skin) is { } s && !s.IsLockedByProgression();
 }
 
-/// <summary>What the lobby settled for the run: each player's character and skin, and the covenants.</summary>
-internal static class RunSetup
-{
-    internal static readonly List<(ulong Client, CharacterId Character, SkinId Skin)> Players = new();
-    internal static readonly List<(ModifierIdentifier Modifier, int Stacks)> Modifiers = new();
-}
-
 public class MainMenuManager : NetworkSingleton<MainMenuManager>
 {
     private static readonly IntPtr NativeMethodInfoPtr_SyncCharacter = StandInMethodInfo.For(typeof(MainMenuManager), nameof(SyncCharacter), Type.EmptyTypes);
     private static readonly IntPtr NativeMethodInfoPtr_SyncCharacter_1 = StandInMethodInfo.For(typeof(MainMenuManager), nameof(SyncCharacter), new[] { typeof(CharacterId), typeof(SkinId) });
 
     private readonly Dictionary<ulong, (CharacterId Character, SkinId Skin, bool Ready)> _players = new();
-    private readonly List<(ModifierIdentifier, int)> _modifiers = new();
 
     public bool IsInitialized { get; private set; }
 
@@ -76,13 +68,9 @@ public class MainMenuManager : NetworkSingleton<MainMenuManager>
 
     public bool IsLocalPlayerReady() => _players.TryGetValue(Local, out var p) && p.Ready;
 
-    /// <summary>The lobby's covenants become the local player's.</summary>
-    public void SetModifiersOnServer()
-    {
-        _modifiers.Clear();
-        foreach (var m in SingletonPersistent<LocalPlayer>.Instance.GetActiveModifiers())
-            if (m != null) _modifiers.Add((m.ModifierIdentifier, m.StackNumber));
-    }
+    /// <summary>Sends the local player's covenants to the host; the run reads them from the local player (the
+    /// host's own), so the lobby keeps no copy.</summary>
+    public void SetModifiersOnServer() { }
 
     internal void SetReady(bool ready)
     {
@@ -95,10 +83,6 @@ public class MainMenuManager : NetworkSingleton<MainMenuManager>
     /// <summary>Everyone is ready: the game is saved as a run in progress, the network starts and the run loads.</summary>
     private void StartRun()
     {
-        RunSetup.Players.Clear();
-        foreach (var (client, p) in _players) RunSetup.Players.Add((client, p.Character, p.Skin));
-        RunSetup.Modifiers.Clear();
-        RunSetup.Modifiers.AddRange(_modifiers);
         var player = SingletonPersistent<LocalPlayer>.Instance;
         player.RunInProgress = true;
         player.Save();

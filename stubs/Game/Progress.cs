@@ -12,7 +12,6 @@ using Il2Cpp = Il2CppSystem.Collections.Generic;
 
 public class PartyLevelState : Il2CppSystem.Object
 {
-    internal int Level;
     public float CurrentExperience, RequiredExperience;
 }
 
@@ -40,7 +39,7 @@ public class PartyLevelManager : NetworkSingleton<PartyLevelManager>
 
     public int GetLevel() => _level;
 
-    public PartyLevelState GetState() => new() { Level = _level, CurrentExperience = _current, RequiredExperience = Required(_level) };
+    public PartyLevelState GetState() => new() { CurrentExperience = _current, RequiredExperience = Required(_level) };
 
     /// <summary>Adds the experience; each level reached plays the level-up and offers a store.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

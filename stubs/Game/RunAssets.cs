@@ -215,7 +215,6 @@ internal static class RunAssets
         else root.AddComponent<BreakableProp>();
         var hitbox = Child(root, "Hitbox").AddComponent<Hitbox>();
         hitbox.HealthContainer = hc;
-        hitbox.Radius = 0.8f;
         Shape(root, "Model", Mat($"{name}_Mat", Shader.Find("Universal Render Pipeline/Lit"), new Color(0.6f, 0.6f, 0.6f)), Mesh.Cube());
         return net;
     }

@@ -59,7 +59,8 @@ internal static class Bodies
         return go;
     }
 
-    private static GameObject Child(Transform parent, string name)
+    /// <summary>A new object under <paramref name="parent"/>.</summary>
+    internal static GameObject Child(Transform parent, string name)
     {
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);

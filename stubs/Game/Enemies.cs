@@ -33,14 +33,15 @@ public class NetworkBehaviourWithSlowDown : NetworkBehaviour
         if (owner != null) _stacks.Remove(owner.Pointer);
     }
 
-    /// <summary>What is left of the part's speed: 1 unslowed.</summary>
-    internal float SlowDownMultiplier
+    /// <summary>What is left of its speed (1 unslowed): the strongest slow stack, then the ice on it.</summary>
+    internal float Pace
     {
         get
         {
             float m = 1f;
             foreach (var f in _stacks.Values) m = Math.Min(m, 1f - Math.Clamp((1f - SlowResistance) * f, 0f, 0.99f));
-            return m;
+            var ice = GetComponentInChildren<IceEffectHandler>();
+            return m * (ice != null ? ice.SpeedFactor : 1f);
         }
     }
 }
@@ -69,16 +70,6 @@ public class Enemy : NetworkBehaviourWithSlowDown
     {
         HealthOf.Died += Die;
         HealthOf.Damaged += (_, _) => _flash = 1f;
-    }
-
-    /// <summary>What is left of its speed: the slow stacks and the ice on it.</summary>
-    internal float Pace
-    {
-        get
-        {
-            var ice = GetComponentInChildren<IceEffectHandler>();
-            return SlowDownMultiplier * (ice != null ? ice.SpeedFactor : 1f);
-        }
     }
 
     internal bool Corrupted => GetComponentInChildren<DarkEffectHandler>() is { IsCorrupted: true };
@@ -179,7 +170,7 @@ internal class EnemyShooter : NetworkBehaviourWithSlowDown
     private void Update()
     {
         if (!IsServer || Time.deltaTime <= 0f || Projectile == null) return;
-        float pace = SlowDownMultiplier * (GetComponentInChildren<IceEffectHandler>()?.SpeedFactor ?? 1f);
+        float pace = Pace;
         var player = Enemy.NearestPlayer(transform.position, Range);
         if (player == null || pace <= 0f || Time.time < _next) return;
         _next = Time.time + Every / pace;

@@ -50,8 +50,9 @@ public static partial class GameScenes
         return go.AddComponent<T>();
     }
 
-    /// <summary>The text of <paramref name="key"/> in the selected language; the key itself when the table lacks it.</summary>
-    internal static string Text(string key) =>
+    /// <summary>The text of <paramref name="key"/> in the selected language; the key itself when the table lacks it
+    /// (no key, no text).</summary>
+    internal static string Text(string key) => key == null ? "" :
         LocalizationSettings.StringDatabase.GetTable(Strings)?.GetEntry(key)?.Value ?? key;
 
     /// <summary>The key of a skin's lock text: its name's key, marked locked ("Skin_X_1" → "Skin_Locked_X_1").</summary>

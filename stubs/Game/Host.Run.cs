@@ -14,7 +14,7 @@ namespace StandInHost
 
         /// <summary>The titles of the open store's cards, in order; empty while no store is open.</summary>
         public static IReadOnlyList<string> StoreCards =>
-            OpenStore?.activeImprovementCards is { } cards ? Enumerable.Range(0, cards.Count).Select(i => GameTexts.Get(cards[i].storeItem.Title)).ToList() : new List<string>();
+            OpenStore?.activeImprovementCards is { } cards ? Enumerable.Range(0, cards.Count).Select(i => GameScenes.Text(cards[i].storeItem.Title)).ToList() : new List<string>();
 
         /// <summary>Picks the open store's card <paramref name="index"/>; false when there is no such card.</summary>
         public static bool PickStoreCard(int index)

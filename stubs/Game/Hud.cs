@@ -8,16 +8,8 @@ using Il2CppInterop.Runtime.Runtime;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization.Components;
-using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 using Il2Cpp = Il2CppSystem.Collections.Generic;
-
-/// <summary>The game's texts by key, from its string table (the key itself when it has none).</summary>
-internal static class GameTexts
-{
-    internal static string Get(string key) =>
-        key == null ? "" : LocalizationSettings.StringDatabase.GetTable(GameScenes.Strings)?.GetEntry(key)?.Value ?? key;
-}
 
 /// <summary>Shakes the camera it sits on: the shake's offset fades over its duration.</summary>
 public class CameraShaker : Singleton<CameraShaker>
@@ -204,7 +196,7 @@ public class CharacterEntry : MonoBehaviour
     {
         var id = playerData.PlayerIdentification;
         var character = CharacterResourceRepository.Get(id.CharacterId);
-        EndScreen.Text(transform, "Name", GameTexts.Get(character != null ? $"Character_{character.name}" : id.CharacterId.ToString()));
+        EndScreen.Text(transform, "Name", GameScenes.Text(character != null ? $"Character_{character.name}" : id.CharacterId.ToString()));
         GetComponentInChildren<SpellEntryGroup>().Show(playerData.Spells);
     }
 }
@@ -240,7 +232,7 @@ public class SpellEntry : MonoBehaviour
         var data = CharacterInfoDisplay.GetSpellData(stats.Spell);
         var icon = EndScreen.Child(transform, "Icon");
         (icon.GetComponent<Image>() ?? icon.AddComponent<Image>()).sprite = data?.Configuration?.IconContainer?.GetIcon(stats.Element);
-        EndScreen.Text(transform, "Title", GameTexts.Get(data?.TitleEntry ?? stats.Spell.ToString()));
+        EndScreen.Text(transform, "Title", GameScenes.Text(data?.TitleEntry ?? stats.Spell.ToString()));
         EndScreen.Text(transform, "Damage", Mathf.RoundToInt(stats.DamageDealt).ToString());
     }
 }

@@ -111,19 +111,7 @@ public class MainMenuReadyButton : MonoBehaviour
 public static partial class GameScenes
 {
     /// <summary>A child object of <paramref name="parent"/>, with a component of type T.</summary>
-    private static T Part<T>(Transform parent, string name) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        return go.AddComponent<T>();
-    }
-
-    private static GameObject Node(Transform parent, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        return go;
-    }
+    private static T Part<T>(Transform parent, string name) where T : Component => Bodies.Child(parent, name).AddComponent<T>();
 
     /// <summary>The lobby's prefabs (assets): a stat row and an outfit button.</summary>
     private static GameObject _statRow, _outfitButton;
@@ -154,14 +142,14 @@ public static partial class GameScenes
         ui.SetActive(false);
         var panel = ui.AddComponent<CharacterPanel>();
         panel.models = models;
-        panel.content = Node(ui.transform, "CharacterSelect");
+        panel.content = Bodies.Child(ui.transform, "CharacterSelect");
         panel.content.SetActive(false);
         var selector = ui.AddComponent<CharacterSelector>();
         selector.panel = panel;
-        var grid = Node(panel.content.transform, "Grid").transform;
+        var grid = Bodies.Child(panel.content.transform, "Grid").transform;
         for (int i = 0; i < GameData.Characters + 3; i++)
         {
-            if (i >= GameData.Characters) { Node(grid, "CharacterSelectButton (Empty)"); continue; }
+            if (i >= GameData.Characters) { Bodies.Child(grid, "CharacterSelectButton (Empty)"); continue; }
             var button = Part<CharacterButton>(grid, "CharacterSelectButton");
             button.portrait = button.gameObject.AddComponent<Image>();
             selector.characterButtons.Add(button);
@@ -175,7 +163,7 @@ public static partial class GameScenes
         spell.description = Part<TextMeshProUGUI>(spell.transform, "Description");
         spell.icon = Part<Image>(spell.transform, "Icon");
         var stats = panel.info.stats = Part<CharacterUIVisualizer>(panel.info.transform, "Stats");
-        stats.statEntryParent = Node(stats.transform, "Entries").transform;
+        stats.statEntryParent = Bodies.Child(stats.transform, "Entries").transform;
         if (_statRow == null)
         {
             _statRow = Bodies.Asset("StatEntry");
@@ -187,7 +175,7 @@ public static partial class GameScenes
 
         var outfits = Part<OutfitPanel>(ui.transform, "OutfitPanel");
         outfits.models = models;
-        outfits.content = Node(outfits.transform, "Outfits");
+        outfits.content = Bodies.Child(outfits.transform, "Outfits");
         outfits.content.SetActive(false);
         outfits.selector = Part<OutfitSelector>(outfits.content.transform, "OutfitSelector");
         outfits.selector.panel = panel;

@@ -309,7 +309,7 @@ public class StorePanel : Singleton<StorePanel>
             go.transform.SetParent(Cards, false);
             var card = go.AddComponent<StoreCard>();
             card.storeItem = item;
-            go.AddComponent<TextMeshProUGUI>().text = GameTexts.Get(item.Title);
+            go.AddComponent<TextMeshProUGUI>().text = GameScenes.Text(item.Title);
             activeImprovementCards.Add(card);
         }
         foreach (var spell in player.stats.Equipped)

@@ -50,16 +50,9 @@ internal static class RunAssets
         return m;
     }
 
-    private static GameObject Child(GameObject parent, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
     private static Renderer Shape(GameObject parent, string name, Material material, Mesh mesh = null)
     {
-        var go = Child(parent, name);
+        var go = Bodies.Child(parent.transform, name);
         go.AddComponent<MeshFilter>().sharedMesh = mesh ?? Mesh.Quad();
         var r = go.AddComponent<MeshRenderer>();
         r.sharedMaterial = material;
@@ -68,7 +61,7 @@ internal static class RunAssets
 
     private static ParticleSystem Particles(GameObject parent, string name, Material material, bool loop)
     {
-        var ps = Child(parent, name).AddComponent<ParticleSystem>();
+        var ps = Bodies.Child(parent.transform, name).AddComponent<ParticleSystem>();
         var main = ps.main;
         main.loop = loop;
         main.playOnAwake = loop;
@@ -84,7 +77,7 @@ internal static class RunAssets
     {
         var root = Bodies.Asset($"{spell}_{element}");
         root.AddComponent<PlayerProjectile>();
-        var look = Child(root, "Visual");
+        var look = Bodies.Child(root.transform, "Visual");
         var c = Theme.GetElementColor(element);
         var unlit = Shader.Find("Universal Render Pipeline/Unlit");
         var particles = Shader.Find("Universal Render Pipeline/Particles/Unlit");
@@ -99,7 +92,7 @@ internal static class RunAssets
                 Shape(look, "Swirl", Mat("Sawblade_Swirl_Default", _sawblade, c));
                 break;
             case SpellType.AutoBallista:
-                var trail = Child(look, "Trail").AddComponent<TrailRenderer>();
+                var trail = Bodies.Child(look.transform, "Trail").AddComponent<TrailRenderer>();
                 trail.sharedMaterial = Mat($"AutoBallista_trail_{element}", particles, c);
                 trail.time = 0.3f;
                 Particles(look, "Ps_SparksLoop", Mat($"AutoBallista_sparks_{element}", particles, c), true);
@@ -177,10 +170,10 @@ internal static class RunAssets
         Particles(root, "Lightning", null, false).gameObject.AddComponent<LightningEffectHandler>();
         fire.fireVisualizer = Particles(root, "Fire", null, false).gameObject.AddComponent<FireVisualizer>();
         Particles(root, "Corruption", null, false).gameObject.AddComponent<CorruptionVisualizer>();
-        var hitbox = Child(root, "Hitbox").AddComponent<Hitbox>();
+        var hitbox = Bodies.Child(root.transform, "Hitbox").AddComponent<Hitbox>();
         hitbox.HealthContainer = hc;
         enemy.hitbox = hitbox;
-        var visuals = Child(root, "Visuals");
+        var visuals = Bodies.Child(root.transform, "Visuals");
         enemy.visualsRoot = visuals.transform;
         var body = Shape(visuals, "Body", Mat($"{name}_Mat", _enemy, color), Mesh.Cube());
         body.transform.localPosition = new Vector3(0f, 0.6f, 0f);
@@ -213,7 +206,7 @@ internal static class RunAssets
         hc.Fill(health);
         if (petrified) root.AddComponent<PetrifiedEnemy>();
         else root.AddComponent<BreakableProp>();
-        var hitbox = Child(root, "Hitbox").AddComponent<Hitbox>();
+        var hitbox = Bodies.Child(root.transform, "Hitbox").AddComponent<Hitbox>();
         hitbox.HealthContainer = hc;
         Shape(root, "Model", Mat($"{name}_Mat", Shader.Find("Universal Render Pipeline/Lit"), new Color(0.6f, 0.6f, 0.6f)), Mesh.Cube());
         return net;

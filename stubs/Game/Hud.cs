@@ -194,9 +194,7 @@ public class CharacterEntry : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(PlayerData playerData)
     {
-        var id = playerData.PlayerIdentification;
-        var character = CharacterResourceRepository.Get(id.CharacterId);
-        EndScreen.Text(transform, "Name", GameScenes.Text(character != null ? $"Character_{character.name}" : id.CharacterId.ToString()));
+        EndScreen.Text(transform, "Name", GameScenes.Text($"Character_{(int)playerData.PlayerIdentification.CharacterId}"));
         GetComponentInChildren<SpellEntryGroup>().Show(playerData.Spells);
     }
 }

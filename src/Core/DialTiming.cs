@@ -1,4 +1,5 @@
 using System;
+using static SpellBrigadeHourglassMage.Core.BrassTiming;
 
 namespace SpellBrigadeHourglassMage.Core;
 
@@ -60,6 +61,4 @@ public static class DialTiming
         const float s = 1.70158f;
         return 1f + (s + 1f) * MathF.Pow(t - 1f, 3) + s * MathF.Pow(t - 1f, 2);
     }
-
-    private static float Clamp01(float x) => x < 0f ? 0f : (x > 1f ? 1f : x);
 }

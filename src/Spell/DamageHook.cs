@@ -33,7 +33,7 @@ internal static class DamageHook
 
     /// <summary>One patch on the exact overload declared on <paramref name="type"/>, refused when its native code is
     /// not its own (NativeCode.CanPatch); <paramref name="without"/> tells the log what is lost then. Shared by the
-    /// guards and DamagePopupSync.</summary>
+    /// guards, DamagePopupSync and ProjectileLook.</summary>
     internal static bool Patch(Harmony harmony, Type type, string name, Type[] args, Type hooks, string prefix, string postfix, string without)
     {
         var label = type.Name + "." + name;

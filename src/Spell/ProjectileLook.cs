@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -18,8 +17,6 @@ namespace SpellBrigadeHourglassMage.Spell;
 /// </summary>
 internal static class ProjectileLook
 {
-    const string Label = "PlayerProjectile.OnEnable";
-
     sealed class Bolt
     {
         public PlayerProjectile P;
@@ -46,22 +43,10 @@ internal static class ProjectileLook
     /// <summary>Pooled bolts given their own look back.</summary>
     public static int Restored { get; private set; }
 
-    public static void Install(Harmony harmony)
-    {
-        try
-        {
-            var m = typeof(PlayerProjectile).GetMethod("OnEnable",
-                BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            if (m == null || !NativeCode.CanPatch(m, Label, out string proof))
-            {
-                ModLog.Warn($"Borrowed Time: not patching {Label}; the bolts keep the host spell's look.");
-                return;
-            }
-            harmony.Patch(m, postfix: new HarmonyMethod(AccessTools.Method(typeof(ProjectileLook), nameof(OnEnable))));
-            ModLog.Info($"Borrowed Time: bolts dressed as cogs as they enable ({Label}, {proof}).");
-        }
-        catch (Exception e) { ModLog.Warn($"Borrowed Time: could not patch {Label} ({e.Message}); the bolts keep the host spell's look."); }
-    }
+    /// <summary>Bolts are registered as they enable (a postfix on PlayerProjectile.OnEnable).</summary>
+    public static void Install(Harmony harmony) =>
+        DamageHook.Patch(harmony, typeof(PlayerProjectile), "OnEnable", Type.EmptyTypes, typeof(ProjectileLook),
+            null, nameof(OnEnable), "the bolts keep the host spell's look");
 
     static void OnEnable(PlayerProjectile __instance)
     {

@@ -107,11 +107,10 @@ namespace SpellBrigadeHourglassMage.Game
             var mgr = GameplayPlayerManager.Instance;
             nint key = mgr != null ? mgr.Pointer : 0;
             if (key != _savedFor) { ClearAll(); _savedFor = key; }
-            // LastGrainState keeps the settings object, so the config is copied into it in place
-            // (read straight from the entries, with no new settings object each frame).
-            _settings.HpThreshold = ModConfig.HpThreshold.Value; _settings.Duration = ModConfig.Duration.Value;
-            _settings.Cooldown = ModConfig.Cooldown.Value; _settings.Radius = ModConfig.Radius.Value;
-            _settings.SlowFactor = ModConfig.SlowFactor.Value;
+            // LastGrainState keeps the settings object, so the config is copied into it in place.
+            var s = ModConfig.Settings();
+            _settings.HpThreshold = s.HpThreshold; _settings.Duration = s.Duration; _settings.Cooldown = s.Cooldown;
+            _settings.Radius = s.Radius; _settings.SlowFactor = s.SlowFactor;
             CheatDeathHook.Configure();
             LocalState = null;
             CheatDeathHook.LocalHealth = 0;

@@ -120,8 +120,6 @@ namespace BepInEx.Configuration
             if (saveOnInit) Save();
         }
 
-        public IEnumerable<ConfigEntryBase> Entries => _entries;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 

@@ -10,7 +10,6 @@ namespace BepInEx
         public static string GameRootPath { get; internal set; } = Environment.CurrentDirectory;
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -67,12 +67,10 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
 
-        public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
         public void Add(TKey key, TValue value) => _items.Add(key, value);
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
-        public bool Remove(TKey key) => _items.Remove(key);
         public void Clear() => _items.Clear();
         public System.Collections.Generic.Dictionary<TKey, TValue>.Enumerator GetEnumerator() => _items.GetEnumerator();
     }

@@ -17,9 +17,6 @@ namespace StandInHost
         /// Returns the remote game's client id.</summary>
         public static ulong ConnectPeer() => Session.Connect().ClientId;
 
-        /// <summary>The remote game leaves; a local client whose host leaves is shut down.</summary>
-        public static void DisconnectPeer(ulong peer) => Session.Disconnect(peer);
-
         /// <summary>The messages named <paramref name="name"/> the local game sent to the remote game, in order.</summary>
         public static IReadOnlyList<NamedMessage> SentTo(ulong peer, string name) =>
             Peer(peer).Received.Where(m => m.Name == name).ToList();
@@ -27,15 +24,6 @@ namespace StandInHost
         /// <summary>The remote game sends a named message of these bytes to the local game.</summary>
         public static void SendFrom(ulong peer, string name, byte[] bytes) =>
             Session.CustomMessagingManager.Deliver(Peer(peer).ClientId, name, bytes);
-
-        /// <summary>The remote host spawns <paramref name="obj"/> on the local client, owned by <paramref name="owner"/>;
-        /// returns its network id.</summary>
-        public static ulong SpawnFromPeer(ulong peer, NetworkObject obj, ulong owner)
-        {
-            if (Peer(peer).ClientId != NetworkManager.ServerClientId) throw new InvalidOperationException("Only the host spawns objects.");
-            obj.SpawnOn(Session, owner);
-            return obj.NetworkObjectId;
-        }
 
         /// <summary>The prefabs registered at run time (AddNetworkPrefab) on the game's NetworkManager, with their hashes.</summary>
         public static IReadOnlyList<(UnityEngine.GameObject Prefab, uint Hash)> AddedNetworkPrefabs =>

@@ -17,7 +17,6 @@ namespace Unity.Netcode
         public NetworkConfig NetworkConfig { get; set; } = new();
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -117,14 +116,6 @@ namespace Unity.Netcode
             }
             Peers[peer.ClientId] = peer;
             return peer;
-        }
-
-        /// <summary>A remote game leaves; when it is this client's host, the session ends.</summary>
-        internal void Disconnect(ulong clientId)
-        {
-            if (!Peers.Remove(clientId)) return;
-            if (IsServer) ConnectedClients.Remove(clientId);
-            else Shutdown();
         }
     }
 

@@ -140,11 +140,8 @@ namespace UnityEngine
         public bool GetBool(int id) => Value(id) != 0f;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(int id, bool value) => Set(id, value ? 1f : 0f);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public float GetFloat(int id) => Value(id);
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public void SetFloat(int id, float value) => Set(id, value);
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
 
         /// <summary>The state now current and how far into it the animator has played (at its speed).</summary>
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)

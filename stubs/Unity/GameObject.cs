@@ -47,7 +47,6 @@ namespace UnityEngine
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Il2CppSystem.Type componentType) => AddComponent(componentType.Managed);
 
         /// <summary>Made through the class's (IntPtr) constructor, as the runtime makes injected classes.</summary>
         internal Component AddComponent(Type type)
@@ -82,7 +81,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Il2CppSystem.Type type) => Components.FirstOrDefault(type.Managed.IsInstanceOfType);
-        public Il2CppArrayBase<T> GetComponents<T>() => new(Components.OfType<T>().ToArray());
         public T GetComponentInChildren<T>(bool includeInactive = false) => Below(includeInactive).OfType<T>().FirstOrDefault();
         public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive) =>
             Below(includeInactive).FirstOrDefault(type.Managed.IsInstanceOfType);
@@ -116,9 +114,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Owner.GetComponent<T>();
         public Component GetComponent(Il2CppSystem.Type type) => Owner.GetComponent(type);
-        public Il2CppArrayBase<T> GetComponents<T>() => Owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => Owner.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive) => Owner.GetComponentInChildren(type, includeInactive);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive = false) => Owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => Owner.GetComponentInParent<T>(includeInactive);
         public Il2CppArrayBase<T> GetComponentsInParent<T>(bool includeInactive = false) => Owner.GetComponentsInParent<T>(includeInactive);

@@ -1,7 +1,5 @@
 // The stand-in host's controls (no counterpart in the real host): what a test or the example does
 // from outside the game: point at the game folder, run frames, press keys, see whether it quit.
-using System;
-using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using UnityEngine;
@@ -17,9 +15,6 @@ namespace StandInHost
             Directory.CreateDirectory(gameFolder);
             Paths.GameRootPath = Path.GetFullPath(gameFolder);
         }
-
-        /// <summary>Unscaled seconds each frame lasts (1/60 by default).</summary>
-        public static float FrameSeconds { get => Time.FrameSeconds; set => Time.FrameSeconds = value; }
 
         /// <summary>Runs up to <paramref name="frames"/> frames; stops early when the game quits. Returns the frames run.</summary>
         public static int RunFrames(int frames)
@@ -45,8 +40,5 @@ namespace StandInHost
 
         /// <summary>True once Application.Quit was called and its frame has ended.</summary>
         public static bool HasQuit => Engine.HasQuit;
-
-        /// <summary>Exceptions the scripts' messages and coroutines threw (the engine logs them and goes on).</summary>
-        public static IReadOnlyList<Exception> Errors => Engine.Errors;
     }
 }

@@ -122,8 +122,7 @@ namespace UnityEngine
         public float GetFloat(int nameID) => _values.Get(nameID, 0f);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => _values.Values[nameID] = value;
-        public Color GetColor(int nameID) => _values.Values.TryGetValue(nameID, out var v) && v is Vector4 w ? new Color(w.x, w.y, w.z, w.w) : _values.Get(nameID, new Color(0f, 0f, 0f, 0f));
-        public void SetVector(int nameID, Vector4 value) => _values.Values[nameID] = value;
+        public Color GetColor(int nameID) => _values.Get(nameID, new Color(0f, 0f, 0f, 0f));
         public Vector4 GetVector(int nameID) => _values.Values.TryGetValue(nameID, out var v) && v is Color c ? new Vector4(c.r, c.g, c.b, c.a) : _values.Get(nameID, new Vector4(0f, 0f, 0f, 0f));
         public void SetTexture(int nameID, Texture value) => _values.Values[nameID] = value;
         public Texture GetTexture(int nameID) => _values.Get<Texture>(nameID, null);

@@ -126,14 +126,10 @@ namespace UnityEngine
     /// <summary>The frame loop, run by the host's controls.</summary>
     internal static class Engine
     {
-        internal static readonly List<Exception> Errors = new();
         internal static bool QuitAsked, HasQuit;
 
-        internal static void Report(Exception e)
-        {
-            Errors.Add(e);
+        internal static void Report(Exception e) =>
             Console.Error.WriteLine($"[engine] {e.GetType().Name}: {e.Message}\n{e.StackTrace}");
-        }
 
         private static List<MonoBehaviour> Running() => MonoBehaviour.All.Where(b => b.Runs).ToList();
 

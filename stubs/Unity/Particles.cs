@@ -107,7 +107,6 @@ namespace UnityEngine
         }
 
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -116,18 +115,6 @@ namespace UnityEngine
                 s.Sync();
                 s._emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s._deaths.Clear();
-                s.Sync();
-            }
-        }
-
-        public void Clear() => Clear(true);
-
-        public void Clear(bool withChildren)
-        {
-            foreach (var s in Systems(withChildren))
-            {
-                s.Sync();
-                s._deaths.Clear();
                 s.Sync();
             }
         }

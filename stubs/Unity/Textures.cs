@@ -82,7 +82,6 @@ namespace UnityEngine
         /// <summary>Uploads to the (absent) graphics device: the pixels are already where they are read.</summary>
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         /// <summary>Copies a block of the active render target (the screen when none is) into the texture at
         /// (destX, destY). Render targets here hold the blank frame: cleared for a render texture, opaque

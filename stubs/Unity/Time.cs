@@ -1,5 +1,5 @@
 // Stand-in for the engine's clock and surroundings (UnityEngine.Time, Application, Screen,
-// Resources, AsyncOperation). The clock is the host's: each frame lasts Host.FrameSeconds of
+// Resources, AsyncOperation). The clock is the host's: each frame lasts 1/60 s of
 // unscaled time, so a run is the same however fast the machine is.
 using System;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        internal static float FrameSeconds = 1f / 60f;
+        private const float FrameSeconds = 1f / 60f;
         private static float _levelLoadTime;
 
         public static float time { get; private set; }
@@ -53,8 +53,5 @@ namespace UnityEngine
     {
         /// <summary>Every live object of the type: assets, inactive and hidden ones included.</summary>
         public static Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) => Object.AllOf(type.Managed);
-
-        /// <summary>Assets stay loaded on this host: nothing counts as unused.</summary>
-        public static AsyncOperation UnloadUnusedAssets() => new();
     }
 }

@@ -37,9 +37,8 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException($"Texture has out of range width / height ({width}x{height})");
             format = textureFormat;
@@ -77,7 +76,6 @@ namespace UnityEngine
             if (colors.Length != Pixels.Length) throw new ArgumentException($"SetPixels32 called with {colors.Length} pixels for a {width}x{height} texture");
             for (int i = 0; i < Pixels.Length; i++) Pixels[i] = Stored(colors[i]);
         }
-
 
         /// <summary>Uploads to the (absent) graphics device: the pixels are already where they are read.</summary>
         public void Apply() { }

@@ -61,7 +61,6 @@ namespace UnityEngine
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, Parent)) return;

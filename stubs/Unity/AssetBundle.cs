@@ -67,24 +67,19 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>A request that is done from the frame after it was made.</summary>
     public partial class AssetBundleCreateRequest : AsyncOperation
     {
-        private readonly int _frame = Time.frameCount;
         private readonly AssetBundle _bundle;
         internal AssetBundleCreateRequest(AssetBundle bundle) { _bundle = bundle; }
 
-        public new bool isDone => Time.frameCount > _frame;
         public AssetBundle assetBundle => isDone ? _bundle : null;
     }
 
     public partial class AssetBundleRequest : AsyncOperation
     {
-        private readonly int _frame = Time.frameCount;
         private readonly Object _asset;
         internal AssetBundleRequest(Object asset) { _asset = asset; }
 
-        public new bool isDone => Time.frameCount > _frame;
         public Object asset => isDone ? _asset : null;
     }
 }

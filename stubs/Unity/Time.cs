@@ -44,9 +44,11 @@ namespace UnityEngine
         public static int height { get; internal set; } = 1080;
     }
 
+    /// <summary>An operation begun this frame, done from the next frame on.</summary>
     public partial class AsyncOperation : YieldInstruction
     {
-        public bool isDone { get; internal set; } = true;
+        private readonly int _frame = Time.frameCount;
+        public bool isDone => Time.frameCount > _frame;
     }
 
     public static partial class Resources

@@ -37,9 +37,8 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0) throw new ArgumentException($"Texture has out of range width / height ({width}x{height})");
             format = textureFormat;
@@ -78,11 +77,9 @@ namespace UnityEngine
             for (int i = 0; i < Pixels.Length; i++) Pixels[i] = Stored(colors[i]);
         }
 
-
         /// <summary>Uploads to the (absent) graphics device: the pixels are already where they are read.</summary>
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         /// <summary>Copies a block of the active render target (the screen when none is) into the texture at
         /// (destX, destY). Render targets here hold the blank frame: cleared for a render texture, opaque

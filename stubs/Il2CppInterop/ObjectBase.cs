@@ -30,6 +30,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
         internal static IntPtr NewPointer() => new IntPtr(Interlocked.Add(ref _next, 0x20));
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
+
+        public T Cast<T>() where T : Il2CppObjectBase =>
+            this as T ?? throw new InvalidCastException($"Can't cast object of type {GetType().Name} to type {typeof(T).Name}");
     }
 }
 

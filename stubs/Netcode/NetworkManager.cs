@@ -17,6 +17,7 @@ namespace Unity.Netcode
         public NetworkConfig NetworkConfig { get; set; } = new();
         public bool IsServer { get; private set; }
         public bool IsClient { get; private set; }
+        public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }

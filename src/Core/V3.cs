@@ -1,3 +1,5 @@
+using System;
+
 namespace SpellBrigadeHourglassMage.Core;
 
 /// <summary>
@@ -16,4 +18,7 @@ public readonly struct V3
         new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 
     public static float Dot(V3 a, V3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+
+    /// <summary>For the log lines, which write their numbers invariant.</summary>
+    public override string ToString() => FormattableString.Invariant($"({X:0.###}, {Y:0.###}, {Z:0.###})");
 }

@@ -9,8 +9,6 @@ namespace SpellBrigadeHourglassMage.Spell;
 /// ClientDamageNumbers All, for the bolts) and a client with the mod shows them through the game's own popups.</summary>
 internal static class DamagePopupSync
 {
-    private static int _sent, _shown;
-
     public static void Install(Harmony harmony) =>
         DamageHook.Patch(harmony, typeof(DamagePopupManager), "ShowDamage",
             new[] { typeof(float), typeof(Vector3), typeof(bool), typeof(DamagePopupType) },
@@ -32,7 +30,7 @@ internal static class DamagePopupSync
             var player = info.TryCast<PlayerDamageInfo>();
             CogSync.HostDamage(CogSync.NetId(enemy), player != null ? player.OwnerClientId : 0UL, damage, DamageHook.Amount,
                 info.Element, isCritical, (byte)popupType, hostOnly);
-            if (_sent++ == 0) ModLog.Info("Borrowed Time: first damage number sent to clients.");
+            ModLog.InfoOnce("bt-popup-sent", "Borrowed Time: first damage number sent to clients.");
         }
         catch (Exception e) { ModLog.ErrorThrottled("bt-popup-send", e, Time.realtimeSinceStartup); }
     }
@@ -47,7 +45,7 @@ internal static class DamagePopupSync
             var popups = Singleton<DamagePopupManager>.Instance;
             if (popups == null) return;
             popups.ShowDamage(e.Radius, enemy.position, (e.Flags & 1) != 0, (DamagePopupType)e.Fill);
-            if (_shown++ == 0) ModLog.Info("Borrowed Time: first damage number from the host shown.");
+            ModLog.InfoOnce("bt-popup-shown", "Borrowed Time: first damage number from the host shown.");
         }
         catch (Exception ex) { ModLog.ErrorThrottled("bt-popup-show", ex, Time.realtimeSinceStartup); }
     }

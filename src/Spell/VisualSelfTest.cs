@@ -1818,33 +1818,35 @@ static partial class VisualSelfTest
         return n;
     }
 
-    /// Soak with SelfTestSingleTarget, host only: the enemy nearest Horatio when none is kept becomes the kept
-    /// one, and every other active enemy is despawned as it comes (hunt targets and bosses stay, as in ClearEnemies)
-    static Enemy _kept;
+    /// Soak with SelfTestSingleTarget, host only: the enemy nearest Horatio when none is kept becomes the dummy,
+    /// and every other active enemy is despawned as it comes (hunt targets and bosses stay, as in ClearEnemies)
     static void KeepOneEnemy()
     {
         var me = Horatios.LocalHoratio?.currentGameplayPlayer;
         var all = Enemy.AllEnemies;
         if (me == null || all == null || !IsServer()) return;
-        var others = new System.Collections.Generic.List<Enemy>();
+        var others = new List<Enemy>();
         foreach (var e in all)
             if (e != null && e.gameObject.activeInHierarchy && e.GetComponentInParent<HuntTarget>() == null
                 && e.GetComponentInChildren<HuntTarget>() == null && !IsBossEnemy(e)) others.Add(e);
-        if (_kept == null || !_kept.gameObject.activeInHierarchy)
+        if (_dummy == null || !_dummy.gameObject.activeInHierarchy)
         {
-            _kept = null;
+            _dummy = null;
             float best = float.MaxValue;
             foreach (var e in others)
             {
                 float d = (e.transform.position - me.transform.position).sqrMagnitude;
-                if (d < best) { best = d; _kept = e; }
+                if (d < best) { best = d; _dummy = e; }
             }
         }
         foreach (var e in others)
         {
             var nob = e.NetworkObject;
-            if (e != _kept && nob != null && nob.IsSpawned) nob.Despawn(true);
+            if (e != _dummy && nob != null && nob.IsSpawned) { nob.Despawn(true); _despawned++; }
         }
+        // Logged once, at the first sweep that despawns anything; the count goes on growing unlogged.
+        if (_despawned > 0 && _loggedDummy++ == 0)
+            ModLog.Info($"Visual self-test: single target: kept {_dummy?.name} as the dummy, despawned {_despawned} other enemies.");
     }
 
     /// Switches the Test Kit's god mode in memory (its file untouched); returns the previous value

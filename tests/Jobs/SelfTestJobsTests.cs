@@ -110,6 +110,16 @@ public class SelfTestJobsTests
         Assert.False(File.Exists(marker));
     }
 
+    /// <summary>J24, Soak with SelfTestSingleTarget: one enemy kept as the dummy, the others despawned as they
+    /// come, their count logged once.</summary>
+    [Fact]
+    public void SingleTargetSoakKeepsOneEnemy()
+    {
+        var log = Log(Game.Launch(AutoRun + "SelfTestScope = Soak\nSelfTestSingleTarget = true\n", 2000));
+        var kept = Assert.Single(Regex.Matches(log, @"single target: kept Enemy_\w+\(Clone\) as the dummy, despawned (\d+) other enemies"));
+        Assert.True(int.Parse(kept.Groups[1].Value) > 0);
+    }
+
     /// <summary>J25: the skin tour walks in, shoots the unlock gates and a run as skin 1002, puts rank,
     /// prestige and selection back and quits.</summary>
     [Fact]

@@ -51,20 +51,28 @@ public static partial class GameScenes
 
         var local = SingletonPersistent<LocalPlayer>.Instance;
         if (local != null) local.RunInProgress = true;
+        var clients = new System.Collections.Generic.List<ulong>();
+        if (nm.IsServer) foreach (var c in nm.ConnectedClients) clients.Add(c.Key);
+        else
+        {
+            // The host's spawns reach a client: its host's player (and any other peer's) and its own.
+            clients.AddRange(nm.Peers.Keys);
+            if (local != null) clients.Add(nm.LocalClientId);
+        }
+        int i = 0;
+        foreach (var client in clients)
+        {
+            // Each player on the character and skin its own game picked.
+            bool mine = client == nm.LocalClientId && local != null;
+            nm.Peers.TryGetValue(client, out var peer);
+            RunDirector.SpawnPlayer(client, mine ? local.GetSelectedCharacter() : peer?.Character ?? default,
+                mine ? local.GetSelectedSkin() : peer?.Skin ?? default, new Vector3(2f * i++, 0f, 0f));
+        }
         if (nm.IsServer)
         {
-            var clients = new System.Collections.Generic.List<ulong>();
-            foreach (var c in nm.ConnectedClients) clients.Add(c.Key);
-            int i = 0;
-            foreach (var client in clients)
-            {
-                bool mine = client == nm.LocalClientId && local != null;
-                RunDirector.SpawnPlayer(client, mine ? local.GetSelectedCharacter() : default, mine ? local.GetSelectedSkin() : default, new Vector3(2f * i++, 0f, 0f));
-            }
             RunDirector.Spawn(RunAssets.Statue, new Vector3(6f, 0f, 5f));
             RunDirector.Spawn(RunAssets.Crate, new Vector3(-5f, 0f, 4f));
         }
-        else if (local != null) RunDirector.SpawnPlayer(nm.LocalClientId, local.GetSelectedCharacter(), local.GetSelectedSkin(), Vector3.zero);
     }
 
     private static GameObject Ui(Transform parent, string name)

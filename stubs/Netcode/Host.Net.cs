@@ -13,9 +13,11 @@ namespace StandInHost
     public static partial class Host
     {
         /// <summary>Connects a remote game to the local game's started session: a client of the local host
-        /// or server (ids 1, 2, ...), or the host (id 0) of a local client, which is then connected.
+        /// or server (ids 1, 2, ...), or the host (id 0) of a local client, which is then connected. Its player
+        /// plays the character and skin given (by default character 0, in its default skin) in the run.
         /// Returns the remote game's client id.</summary>
-        public static ulong ConnectPeer() => Session.Connect().ClientId;
+        public static ulong ConnectPeer(int characterId = 0, int skinId = 0) =>
+            Session.Connect((CharacterId)characterId, (SkinId)skinId).ClientId;
 
         /// <summary>The messages named <paramref name="name"/> the local game sent to the remote game, in order.</summary>
         public static IReadOnlyList<NamedMessage> SentTo(ulong peer, string name) =>

@@ -50,12 +50,15 @@ namespace Unity.Netcode
         }
     }
 
-    /// <summary>A remote game of the session: what the local game sent it, in order.</summary>
+    /// <summary>A remote game of the session: the character and skin its player picked, and what the local game
+    /// sent it, in order.</summary>
     internal sealed class RemotePeer
     {
         internal readonly ulong ClientId;
+        internal readonly CharacterId Character;
+        internal readonly SkinId Skin;
         internal readonly List<StandInHost.NamedMessage> Received = new();
-        internal RemotePeer(ulong clientId) { ClientId = clientId; }
+        internal RemotePeer(ulong clientId, CharacterId character, SkinId skin) { ClientId = clientId; Character = character; Skin = skin; }
     }
 
     public struct FastBufferWriter : IDisposable

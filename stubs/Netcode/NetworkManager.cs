@@ -96,20 +96,21 @@ namespace Unity.Netcode
 
         internal ulong NextObjectId() => _nextObjectId++;
 
-        /// <summary>A remote game joins: as a client of this host or server, or as the host of this client.</summary>
-        internal RemotePeer Connect()
+        /// <summary>A remote game joins, its player on <paramref name="character"/> in <paramref name="skin"/>: as a
+        /// client of this host or server, or as the host of this client.</summary>
+        internal RemotePeer Connect(CharacterId character, SkinId skin)
         {
             if (!IsListening) throw new InvalidOperationException("The local game's network is not started.");
             RemotePeer peer;
             if (IsServer)
             {
-                peer = new RemotePeer(_nextClientId++);
+                peer = new RemotePeer(_nextClientId++, character, skin);
                 ConnectedClients.Add(peer.ClientId, new NetworkClient { ClientId = peer.ClientId });
             }
             else
             {
                 if (Peers.Count > 0) throw new InvalidOperationException("A client has one host.");
-                peer = new RemotePeer(ServerClientId);
+                peer = new RemotePeer(ServerClientId, character, skin);
                 LocalClientId = _nextClientId++;
                 IsConnectedClient = true;
                 // Scene synchronization: the client loads the host's scene (the one it stands in).

@@ -99,19 +99,19 @@ public class CoopJobsTests
         finally { Leave(); }
     }
 
-    /// <summary>J19 (issue 12): on a client, a hit of the host's spell on this player is reported to the host,
-    /// and the host's strike is applied to this player.</summary>
+    /// <summary>J19: on a client, a hit of the host's Orb on this player, the host playing the Hourglass
+    /// Mage, is reported to the host as a bolt, and the host's strike is applied to this player.</summary>
     [Fact]
     public void ClientReportsAnAllyHitAndTakesTheStrike()
     {
-        var host = CoopRun(asHost: false);
+        var host = CoopRun(asHost: false, peerCharacter: 1000);
         try
         {
             var me = NetworkManager.Singleton.LocalClientId;
             var health = Object.FindObjectsOfType(Il2CppType.Of<PlayerHealthContainer>()).OfType<PlayerHealthContainer>().Single(h => h.IsOwner);
             health.GetComponentInChildren<Hitbox>().Hit(new PlayerSpellDamageInfo(0, SpellType.Orb) { Damage = 12f });
             var hit = AllyCodec.DecodeHit(Payload(Assert.Single(Host.SentTo(host, AllyHit))))!.Value;
-            Assert.Equal((me, 0UL, 12f), (hit.Target, hit.Source, hit.Lost));
+            Assert.Equal((me, 0UL, 12f, true), (hit.Target, hit.Source, hit.Lost, hit.Bolt));
 
             float before = health.CurrentHealth;
             Host.SendFrom(host, AllyStrike, Framed(AllyCodec.EncodeStrike(me, 0, 20f, (ushort)ElementType.None, true, 0f)));
@@ -174,14 +174,14 @@ public class CoopJobsTests
     }
 
     /// <summary>A run as the Hourglass Mage with a remote game in the session: the local game hosts and the
-    /// remote one joins it, or the remote one hosts and the local game joins (its lobby, then its run).
-    /// Returns the remote game's client id.</summary>
-    private static ulong CoopRun(bool asHost)
+    /// remote one joins it, or the remote one hosts and the local game joins (its lobby, then its run); the
+    /// remote game's player on <paramref name="peerCharacter"/>. Returns the remote game's client id.</summary>
+    private static ulong CoopRun(bool asHost, int peerCharacter = 0)
     {
         ToLobby();
         var nm = NetworkManager.Singleton;
         Assert.True(asHost ? nm.StartHost() : nm.StartClient());
-        var peer = Host.ConnectPeer();
+        var peer = Host.ConnectPeer(peerCharacter);
         Game.Frames(2);
         Game.ToRun();
         Game.Frames(2);

@@ -14,12 +14,12 @@ namespace FMODUnity
         /// <summary>The banks the game loads when it starts, with the paths of their events and snapshots.</summary>
         internal static readonly (string Name, string[] Paths)[] Banks =
         {
-            ("Master", new[] { "snapshot:/DarkSludge", "snapshot:/PauseMenu", "event:/Music/Lobby", "event:/Music/Run" }),
+            ("Master", new[] { "snapshot:/DarkSludge", "event:/Music/Lobby" }),
             ("SFX", new[]
             {
                 "event:/SFX/Spells/Bell/Bell_Spawn", "event:/SFX/Spells/Bell/Bell_Detonate",
                 "event:/SFX/Spells/Buzzsaw/Buzzsaw_Throw", "event:/SFX/Spells/Buzzsaw/Buzzsaw_Impact",
-                "event:/SFX/UI/TimerTick", "event:/SFX/UI/TimerTick_FinalSeconds", "event:/SFX/UI/ButtonClick",
+                "event:/SFX/UI/TimerTick", "event:/SFX/UI/TimerTick_FinalSeconds",
                 "event:/SFX/Props/Crystal_Shatter", "event:/SFX/Player/Player_Hurt", "event:/SFX/Enemies/Enemy_Death",
             }),
         };

@@ -55,11 +55,10 @@ public class SpellAttributes : Il2CppSystem.Object
     }
 }
 
-/// <summary>The red upgrades of the game's own spells.</summary>
+/// <summary>The red upgrade of the game's own spells.</summary>
 internal static class Reds
 {
-    internal const SpellVariant Split = (SpellVariant)200, Multishot = (SpellVariant)201, Overcharge = (SpellVariant)202;
-    internal static readonly SpellVariant[] All = { Split, Multishot, Overcharge };
+    internal const SpellVariant Split = (SpellVariant)200;
 }
 
 public class PlayerStats : Il2CppSystem.Object, IPlayerStats
@@ -93,16 +92,15 @@ public class PlayerStats : Il2CppSystem.Object, IPlayerStats
         return sum;
     }
 
-    /// <summary>The spell's base value with the character's bonus and the buffs on it; red upgrades add bolts
-    /// (Multishot) and damage (Overcharge, +25 % a pick); a spell's Damage is the damage of its hits (its
-    /// ProjectileDamage). 0 for a spell not equipped.</summary>
+    /// <summary>The spell's base value with the character's bonus and the buffs on it (its bolts: the base value);
+    /// a spell's Damage is the damage of its hits (its ProjectileDamage). 0 for a spell not equipped.</summary>
     public float GetSpellValue(SpellType spell, StatType stat)
     {
         if (stat == StatType.Damage) stat = StatType.ProjectileDamage;
         var s = attributeForSpells.TryGetValue(spell, out var a) ? a.GetStat(stat) : null;
         if (s == null) return 0f;
-        if (stat == StatType.NumProjectiles) return s.baseValue + Stacks(spell, Reds.Multishot);
-        float percent = GetCharacterValue(stat) + Buffs(stat) + (stat == StatType.ProjectileDamage ? 25f * Stacks(spell, Reds.Overcharge) : 0f);
+        if (stat == StatType.NumProjectiles) return s.baseValue;
+        float percent = GetCharacterValue(stat) + Buffs(stat);
         return s.baseValue * Math.Max(0f, 1f + percent / 100f);
     }
 

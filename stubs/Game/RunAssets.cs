@@ -235,19 +235,15 @@ internal static class RunAssets
             Store.SpellItems.Add(Item(new SpellItem { Spell = spell }, $"Store_Spell_{spell}", spell.ToString()));
             foreach (var e in new[] { ElementType.Fire, ElementType.Lightning, ElementType.Acid, ElementType.Ice, ElementType.Dark })
                 Store.ElementItems.Add(Item(new ElementItem { Spell = spell, Element = e }, $"Store_{spell}_{e}", $"{spell}: {e}"));
-            foreach (var v in Reds.All)
+            var d = new SpellVariantData
             {
-                var d = new SpellVariantData
-                {
-                    name = $"{spell}_{(int)v}", Spell = spell, Variant = v, hideFlags = HideFlags.DontUnloadUnusedAsset,
-                    TitleEntry = $"Variant_{spell}_{(int)v}", DescriptionEntry = $"Variant_{spell}_{(int)v}_Description",
-                };
-                string what = v == Reds.Split ? "Split" : v == Reds.Multishot ? "Multishot" : "Overcharge";
-                table.AddEntry(d.TitleEntry, $"{spell} {what}");
-                table.AddEntry(d.DescriptionEntry, what == "Split" ? "Bolts split in two on a hit." : what == "Multishot" ? "One more bolt a cast." : "+25% damage.");
-                StoreItemDataRepository.All.Add(d);
-                Store.spellVariantItems.Add(Item(new SpellVariantItem { Data = d }, $"Store_{d.name}", $"{spell} {what}"));
-            }
+                name = $"{spell}_{(int)Reds.Split}", Spell = spell, Variant = Reds.Split, hideFlags = HideFlags.DontUnloadUnusedAsset,
+                TitleEntry = $"Variant_{spell}_{(int)Reds.Split}", DescriptionEntry = $"Variant_{spell}_{(int)Reds.Split}_Description",
+            };
+            table.AddEntry(d.TitleEntry, $"{spell} Split");
+            table.AddEntry(d.DescriptionEntry, "Bolts split in two on a hit.");
+            StoreItemDataRepository.All.Add(d);
+            Store.spellVariantItems.Add(Item(new SpellVariantItem { Data = d }, $"Store_{d.name}", $"{spell} Split"));
         }
     }
 }

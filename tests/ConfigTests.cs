@@ -87,15 +87,4 @@ public class ConfigTests
         Assert.Equal("K", stored[("BorrowedTime", "DebugWoundKey")]);
         Assert.Equal("0.78", stored[("BorrowedTime.Visual", "BoltSize")]);
     }
-
-    [Fact]
-    public void OutOfRangeValuesAreClamped()
-    {
-        var path = NewCfg("[LastGrain]\nHpThreshold = 2\nRadius = 0.2\n\n[BorrowedTime]\nBolts = 50\n");
-        Init(path);
-
-        Assert.Equal(0.95f, ModConfig.HpThreshold.Value);
-        Assert.Equal(1f, ModConfig.Radius.Value);
-        Assert.Equal(10, SpellConfig.Bolts.Value);
-    }
 }

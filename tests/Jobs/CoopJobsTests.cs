@@ -47,7 +47,7 @@ public class CoopJobsTests
         finally { Leave(); }
     }
 
-    /// <summary>J18 (issue 12): a client says hello, then shows the host's cog on its own copy of the enemy
+    /// <summary>J18: a client says hello, then shows the host's cog on its own copy of the enemy
     /// (placed by the host's snapshot), the host's damage number and its element effect.</summary>
     [Fact]
     public void ClientShowsTheHostsCogsNumbersAndEffects()
@@ -99,7 +99,7 @@ public class CoopJobsTests
         finally { Leave(); }
     }
 
-    /// <summary>J19 (issue 12): on a client, a hit of the host's spell on this player is reported to the host,
+    /// <summary>J19: on a client, a hit of the host's spell on this player is reported to the host,
     /// and the host's strike is applied to this player.</summary>
     [Fact]
     public void ClientReportsAnAllyHitAndTakesTheStrike()

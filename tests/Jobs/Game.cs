@@ -67,18 +67,19 @@ public static class Game
     }
 
     /// <summary>
-    /// A launch of its own, for the jobs whose switches are read at start-up: the start program on a
-    /// fresh game folder whose config holds <paramref name="config"/> ("[Section]\nKey = value" lines),
+    /// A launch of its own, for the jobs whose switches are read at start-up: the start program (from
+    /// <paramref name="install"/>, by default the build's output) on a game folder (<paramref name="folder"/>,
+    /// by default a fresh one) whose config holds <paramref name="config"/> ("[Section]\nKey = value" lines),
     /// until the game quits or <paramref name="frames"/> have run. Returns the game folder.
     /// </summary>
-    public static string Launch(string config, int frames)
+    public static string Launch(string config, int frames, string? folder = null, string? install = null)
     {
-        var folder = Path.Combine(Path.GetTempPath(), "hgm-launch-" + Guid.NewGuid().ToString("N"));
+        folder ??= Path.Combine(Path.GetTempPath(), "hgm-launch-" + Guid.NewGuid().ToString("N"));
         var cfg = Path.Combine(folder, "BepInEx", "config", Plugin.Guid + ".cfg");
         Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
         File.WriteAllText(cfg, config);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+        start.ArgumentList.Add(Path.Combine(install ?? AppContext.BaseDirectory, "Example.dll"));
         start.ArgumentList.Add(folder);
         start.ArgumentList.Add("--frames");
         start.ArgumentList.Add(frames.ToString());

@@ -345,7 +345,7 @@ public class LastGrainJobsTests : IDisposable
         Assert.NotEqual(was, Minute(rig));
     }
 
-    /// <summary>Issue 4: the gold rim lights up to GoldRim.MaxEnemies of the enemies a bubble holds, no fewer.</summary>
+    /// <summary>The gold rim lights up to GoldRim.MaxEnemies of the enemies a bubble holds, no fewer.</summary>
     [Fact]
     public void GoldRimLightsUpToItsCapOfEnemies()
     {
@@ -359,7 +359,7 @@ public class LastGrainJobsTests : IDisposable
         Assert.Equal(GoldRim.MaxEnemies, lit);
     }
 
-    /// <summary>Issue 4: the brass dial applies BrassTiming's curves as the bubble runs: its size pops in after
+    /// <summary>The brass dial applies BrassTiming's curves as the bubble runs: its size pops in after
     /// the impact and shrinks with the release, its hand steps a tick a second.</summary>
     [Fact]
     public void BrassDialFollowsItsTimingCurves()

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -23,18 +22,6 @@ public class SelfTestJobsTests
     private static string Cfg(string game) => Path.Combine(game, "BepInEx", "config", Plugin.Guid + ".cfg");
     private static string[] Shots(string game, string dir) =>
         Directory.GetDirectories(Path.Combine(game, "BepInEx", "HourglassCaptures"), dir).SelectMany(Directory.GetFiles).ToArray();
-
-    /// <summary>The start program from <paramref name="install"/> (the plug-in's own folder) on an existing game folder.</summary>
-    private static void Start(string install, string game, int frames)
-    {
-        var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(install, "Example.dll"), game, "--frames", frames.ToString() })
-        { RedirectStandardOutput = true, RedirectStandardError = true };
-        using var p = Process.Start(start)!;
-        var err = p.StandardError.ReadToEndAsync();
-        p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, err.Result);
-    }
 
     /// <summary>J23: with VisualSelfTest on, the first spell equipped is the run's only one; later spell cards are refused.</summary>
     [Fact]
@@ -104,8 +91,7 @@ public class SelfTestJobsTests
         Assert.Contains("Visual self-test: matrix: experience ignored from now on", log);
         Assert.True(File.Exists(marker));
 
-        File.WriteAllText(Cfg(game), File.ReadAllText(Cfg(game)).Replace("VisualSelfTest = true", "VisualSelfTest = false"));
-        Start(AppContext.BaseDirectory, game, 30);
+        Game.Launch(File.ReadAllText(Cfg(game)).Replace("VisualSelfTest = true", "VisualSelfTest = false"), 30, game);
         Assert.Contains("a cut-short balance run had set Abstinence; covenants put back", Log(game));
         Assert.False(File.Exists(marker));
     }
@@ -147,16 +133,12 @@ public class SelfTestJobsTests
             .Append("  FX")
             .Concat("RimSparkles SandOrbit UnfoldBurst TickFlash OutroSuck".Split(' ').Select(n => $"    {n}: ParticleSystem ParticleSystemRenderer"))
             .Append("HourglassVfx_Slowed: ParticleSystem ParticleSystemRenderer"));
-        var withBundle = Path.Combine(Path.GetTempPath(), "hgm-launch-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.GetDirectoryName(Cfg(withBundle))!);
-        File.WriteAllText(Cfg(withBundle), config);
 
-        var bundled = Task.Run(() => Start(install, withBundle, 6000));
+        var bundled = Task.Run(() => Game.Launch(config, 6000, install: install));
         var log = Log(Game.Launch(config, 6000));
         Assert.Contains("VFX bundle not used: HourglassVfx.bundle not found next to the mod", log);
         Assert.Contains("Last Grain dial: game shader path", log);
-        bundled.Wait();
-        log = Log(withBundle);
+        log = Log(bundled.Result);
         Assert.Contains("VFX bundle loaded in", log);
         Assert.Contains("Last Grain dial: VFX bundle path", log);
     }

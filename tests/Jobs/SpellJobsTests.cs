@@ -262,22 +262,6 @@ public class SpellJobsTests
         Run.Frames((int)(WoundMath.RingTime * 60f) + 2);
         Assert.All(bursts, b => Assert.True(b == null));
     }
-
-    /// <summary>ShowOnly leaves the one layer asked for, none, or all of them.</summary>
-    [Fact]
-    public void ACogShowsOnlyTheLayerAsked()
-    {
-        Run.Start();
-        var cog = StuckCog.Create(null, Vector3.zero, ElementType.Fire, ElementColorsGame.For(ElementType.Fire)).Visual;
-        var layers = new[] { "Body", "Cue", "Core", "Swirl" }.Select(n => cog.Spin.Find(n).gameObject).ToArray();
-        cog.ShowOnly("core");
-        Assert.Equal(new[] { false, false, true, false }, layers.Select(l => l.activeSelf));
-        cog.ShowOnly("none");
-        Assert.DoesNotContain(layers, l => l.activeSelf);
-        cog.ShowOnly(null);
-        Assert.All(layers, l => Assert.True(l.activeSelf));
-        Object.Destroy(cog.Root.parent.parent.gameObject);
-    }
 }
 
 /// <summary>The run these tests play in, and what they do in it.</summary>

@@ -5,7 +5,7 @@ using System.IO;
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error, Warning, Info, Debug }
 
     public class ManualLogSource
     {

@@ -15,7 +15,7 @@ namespace FMOD
 
 namespace FMOD.Studio
 {
-    public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
+    public enum STOP_MODE { ALLOWFADEOUT }
 
     /// <summary>The handles the studio system gave out (never zero) and what each stands for.</summary>
     internal static class Handles

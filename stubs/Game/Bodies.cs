@@ -43,7 +43,7 @@ internal static class Bodies
     private static RuntimeAnimatorController Controller()
     {
         if (_controller != null) return _controller;
-        _controller = new RuntimeAnimatorController { name = "CharacterAnimator", hideFlags = HideFlags.DontUnloadUnusedAsset };
+        _controller = new RuntimeAnimatorController { name = "CharacterAnimator" };
         _controller.Parameters.Add(new AnimatorControllerParameter { name = "IsMoving", type = AnimatorControllerParameterType.Bool });
         _controller.Parameters.Add(new AnimatorControllerParameter { name = "SpeedMultiplier", type = AnimatorControllerParameterType.Float, defaultFloat = 1f });
         _controller.States.Add(("Run", 0.8f, "IsMoving"));
@@ -52,12 +52,7 @@ internal static class Bodies
     }
 
     /// <summary>An object of the game's assets: in no scene, so nothing on it wakes until it is instantiated.</summary>
-    internal static GameObject Asset(string name)
-    {
-        var go = new GameObject(name) { SceneHandle = 0 };
-        go.hideFlags = HideFlags.DontUnloadUnusedAsset;
-        return go;
-    }
+    internal static GameObject Asset(string name) => new(name) { SceneHandle = 0 };
 
     /// <summary>A new object under <paramref name="parent"/>.</summary>
     internal static GameObject Child(Transform parent, string name)
@@ -85,7 +80,7 @@ internal static class Bodies
         var body = Child(visuals.transform, "Body");
         var smr = body.AddComponent<SkinnedMeshRenderer>();
         _shader ??= Shader.Declare("Shader Graphs/Character", 2000, "_BaseMap", "_Color", "_DarkColor", "_DarkCorruption", "_DarkGlow", "_HitFlash");
-        smr.sharedMaterial = new Material(_shader) { name = $"Character_{skin}", hideFlags = HideFlags.DontUnloadUnusedAsset };
+        smr.sharedMaterial = new Material(_shader) { name = $"Character_{skin}" };
         smr.sharedMesh = Mesh(bones, body.transform);
         smr.bones = bones;
         smr.rootBone = bones[0];
@@ -97,7 +92,7 @@ internal static class Bodies
     /// <summary>A robe quad on the spine, bound to the skeleton's rest pose.</summary>
     private static Mesh Mesh(Transform[] bones, Transform body)
     {
-        var mesh = new Mesh { name = "Body", hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var mesh = new Mesh { name = "Body" };
         mesh.vertices = new[] { new Vector3(-0.3f, 0.5f, 0f), new Vector3(0.3f, 0.5f, 0f), new Vector3(-0.3f, 1.5f, 0f), new Vector3(0.3f, 1.5f, 0f) };
         mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
         var spine = new BoneWeight { boneIndex0 = 2, weight0 = 1f };

@@ -188,7 +188,6 @@ internal static class GameData
                 InitialPrestigeSpell = spells[(c + 3) % spells.Length],
                 MainMenuPortrait = portrait, MainMenuLockedPortrait = portrait, miniIcon = portrait,
                 EmoteContainer = new EmoteContainer(), IsIncludedInDemo = true, IsTestCharacter = c == TestCharacter,
-                hideFlags = HideFlags.DontUnloadUnusedAsset,
             };
             for (int e = 1; e <= 8; e++) res.EmoteContainer.emotes.Add(new EmoteData { Emote = (Emote)e, Icon = portrait });
             res.Modifiers.Add(new StartingStatModifier { StatType = (StatType)(c % 7), Value = 1 + c % 3 });
@@ -201,7 +200,6 @@ internal static class GameData
                     NameEntry = $"Skin_{res.name}_{k}", DescriptionEntry = $"Skin_Description_{res.name}_{k}", IsIncludedInDemo = true,
                     GameplayPrefab = Bodies.Prefab($"GameplayPlayer_{res.name}_{skin}", skin),
                     PortraitImage = portrait, PortraitLockedImage = portrait, GameplayPortrait = portrait,
-                    hideFlags = HideFlags.DontUnloadUnusedAsset,
                 };
                 res.CharacterSkins.Add(s);
                 VanillaSkins.Add(s);

@@ -10,7 +10,7 @@ using UnityEngine;
 
 public enum FireTheme { FireNormal = 0, FireDouble = 1, FireShockDouble = 2 }
 
-public enum CorruptionElementBehaviour { Hit = 0, OverTimeTick = 1 }
+public enum CorruptionElementBehaviour { Hit, OverTimeTick }
 
 public class FireEffectSettings : Il2CppSystem.Object
 {

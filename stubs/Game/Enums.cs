@@ -32,7 +32,7 @@ public enum DamagePopupType { Normal = 0 }
 
 public enum CorruptionState { None = 0 }
 
-public enum StoreType { Normal = 0, Red = 1 }
+public enum StoreType { Normal, Red }
 
 /// <summary>The emote wheel's slots, by number.</summary>
 public enum Emote { }

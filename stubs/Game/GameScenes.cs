@@ -77,7 +77,7 @@ public static partial class GameScenes
         foreach (var stat in System.Enum.GetValues<StatType>()) table.AddEntry($"Stat_{stat}", stat.ToString());
 
         var nm = Kept<NetworkManager>("NetworkManager");
-        var prefabs = new NetworkPrefabsList { name = "DefaultNetworkPrefabs", hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var prefabs = new NetworkPrefabsList { name = "DefaultNetworkPrefabs" };
         foreach (var s in GameData.VanillaSkins) prefabs.List.Add(new NetworkPrefab { Prefab = s.GameplayPrefab.gameObject });
         nm.NetworkConfig.Prefabs.NetworkPrefabsLists.Add(prefabs);
         Kept<LocalPlayer>("LocalPlayer");

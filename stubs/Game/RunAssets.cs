@@ -23,8 +23,8 @@ internal static class RunAssets
         _dice = Shader.Declare("Shader Graphs/Dice", 3000, "_Color_Texture", "_Emission_texture", "_Emission_Color");
         _enemy = Shader.Declare("Shader Graphs/Enemy", 2000, "_BaseMap", "_Color", "_DarkColor", "_DarkCorruption", "_DarkGlow", "_DarkEmmision",
             "_EmissionMap", "_DarkSmoothstep", "_DarkFresnelStrenght", "_FresnelStrength", "_HitFlash");
-        Theme = new ThemeResource { name = "ThemeResource", hideFlags = HideFlags.DontUnloadUnusedAsset };
-        ElementEffectConfiguration.Current = new ElementEffectConfiguration { name = "ElementEffectConfiguration", hideFlags = HideFlags.DontUnloadUnusedAsset };
+        Theme = new ThemeResource { name = "ThemeResource" };
+        ElementEffectConfiguration.Current = new ElementEffectConfiguration { name = "ElementEffectConfiguration" };
         foreach (var spell in Enum.GetValues<SpellType>())
         {
             var prefabs = CharacterInfoDisplay.GetSpellData(spell).Configuration.PrefabContainer;
@@ -44,7 +44,7 @@ internal static class RunAssets
 
     private static Material Mat(string name, Shader shader, Color color)
     {
-        var m = new Material(shader) { name = name, hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var m = new Material(shader) { name = name };
         foreach (var p in new[] { "_BaseColor", "_Color", "_Color1", "_EmissionColor", "_EmmisionColor", "_Emission_Color" })
             if (m.HasProperty(p)) m.SetColor(Shader.PropertyToID(p), color);
         return m;
@@ -112,7 +112,7 @@ internal static class RunAssets
     private static Texture2D Round(string name, bool ring)
     {
         const int n = 32;
-        var t = new Texture2D(n, n) { name = name, hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var t = new Texture2D(n, n) { name = name };
         var px = new Color32[n * n];
         for (int y = 0; y < n; y++)
             for (int x = 0; x < n; x++)
@@ -144,7 +144,6 @@ internal static class RunAssets
         Shape(root, "Circle", Mat("MagicCircle_LevelUp", Shader.Find("Shader Graphs/MagicCircle"), gold));
         var wall = Mesh.Quad();
         wall.name = "MagicCircleVfxWall";
-        wall.hideFlags = HideFlags.DontUnloadUnusedAsset;
         Shape(root, "Wall", Mat("MagicCircleVfxWall_Mat", Shader.Find("Shader Graphs/MagicCone"), gold), wall);
         Particles(root, "Burst", Mat("LevelUp_Burst", Shader.Find("Universal Render Pipeline/Particles/Unlit"), gold), false);
         return root;
@@ -220,11 +219,10 @@ internal static class RunAssets
         {
             item.name = item.TitleEntry = title;
             item.DescriptionEntry = title + "_Description";
-            item.hideFlags = HideFlags.DontUnloadUnusedAsset;
             table.AddEntry(title, text);
             return item;
         }
-        Store = new StoreItemDatabase { name = "StoreItemDatabase", hideFlags = HideFlags.DontUnloadUnusedAsset };
+        Store = new StoreItemDatabase { name = "StoreItemDatabase" };
         foreach (var (stat, percent) in new[] { (StatType.ProjectileDamage, 20f), (StatType.ReloadSpeed, 15f), (StatType.Duration, 20f), (StatType.XPGain, 25f) })
             Store.StatItems.Add(Item(new StatItem { StatType = stat, Percent = percent }, $"Store_{stat}", $"+{percent}% {stat}"));
         foreach (var spell in Enum.GetValues<SpellType>().Distinct())
@@ -237,7 +235,7 @@ internal static class RunAssets
                 Store.ElementItems.Add(Item(new ElementItem { Spell = spell, Element = e }, $"Store_{spell}_{e}", $"{spell}: {e}"));
             var d = new SpellVariantData
             {
-                name = $"{spell}_{(int)Reds.Split}", Spell = spell, Variant = Reds.Split, hideFlags = HideFlags.DontUnloadUnusedAsset,
+                name = $"{spell}_{(int)Reds.Split}", Spell = spell, Variant = Reds.Split,
                 TitleEntry = $"Variant_{spell}_{(int)Reds.Split}", DescriptionEntry = $"Variant_{spell}_{(int)Reds.Split}_Description",
             };
             table.AddEntry(d.TitleEntry, $"{spell} Split");

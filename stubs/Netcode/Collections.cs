@@ -2,5 +2,5 @@
 // buffer is managed memory, so the kind is only carried along.
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Temp }
 }

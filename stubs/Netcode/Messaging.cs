@@ -9,7 +9,7 @@ using Unity.Collections;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
 
     public class CustomMessagingManager : Il2CppSystem.Object
     {

@@ -49,21 +49,21 @@ namespace UnityEngine
         }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightType { Point }
+    public enum LightShadows { None }
 
     public partial class Light : Behaviour
     {
         public Light(IntPtr pointer) : base(pointer) { }
 
-        public LightType type { get; set; } = LightType.Point;
+        public LightType type { get; set; }
         public LightShadows shadows { get; set; }
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
     }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float, Bool }
 
     public partial class AnimatorControllerParameter : Il2CppSystem.Object
     {

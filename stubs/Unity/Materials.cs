@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum ShadowCastingMode { Off, On }
+    public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
@@ -24,7 +24,6 @@ namespace UnityEngine
             this.name = name;
             Queue = queue;
             Properties = new HashSet<int>(properties.Select(PropertyToID));
-            hideFlags = HideFlags.DontUnloadUnusedAsset;
         }
 
         /// <summary>A shader of the build, found by Find from then on. The game stand-in declares its own.</summary>

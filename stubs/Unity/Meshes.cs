@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Quad }
 
     public partial struct Bounds
     {
@@ -326,21 +326,15 @@ namespace UnityEngine
 
     public sealed partial class GameObject
     {
-        private static Mesh _quad, _cube;
+        private static Mesh _quad;
         private static Material _default;
 
-        /// <summary>A new object with a shared mesh of the primitive, the pipeline's default lit material
-        /// and a collider.</summary>
+        /// <summary>A new object with a shared mesh of the primitive (the quad), the pipeline's default lit
+        /// material and a collider.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
-            var mesh = type switch
-            {
-                PrimitiveType.Quad => _quad ??= Mesh.Quad(),
-                PrimitiveType.Cube => _cube ??= Mesh.Cube(),
-                _ => throw new NotSupportedException($"PrimitiveType.{type} has no mesh on this host"),
-            };
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshFilter>().sharedMesh = _quad ??= Mesh.Quad();
             go.AddComponent<MeshRenderer>().sharedMaterial = _default ??= new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Lit" };
             go.AddComponent<Collider>();
             return go;

@@ -12,12 +12,9 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
+    /// <summary>Combined and tested bit by bit; nothing is hidden on this host, so HideAndDontSave is DontSave.</summary>
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
-    }
+    public enum HideFlags { DontSave = 1, DontUnloadUnusedAsset = 2, HideAndDontSave = DontSave }
 
     /// <summary>A copy made by Instantiate: collections of the game's runtime copy themselves,
     /// passing each element through <c>remap</c>.</summary>

@@ -8,11 +8,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Donut = 17, Rectangle = 18 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+    public enum ParticleSystemCurveMode { Constant, TwoConstants }
+    public enum ParticleSystemShapeType { Sphere, Cone, Circle }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public partial class ParticleSystemRenderer : Renderer
     {

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0 }
+    public enum LoadSceneMode { Single }
 
     public partial struct Scene
     {

@@ -8,9 +8,9 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum SkinWeights { None = 0, OneBone = 1, TwoBones = 2, FourBones = 4, Unlimited = 255 }
+    public enum TextureFormat { RGB24, RGBA32 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum SkinWeights { FourBones }
 
     public partial struct Rect
     {
@@ -61,7 +61,7 @@ namespace UnityEngine
 
         private static Texture2D Filled(string name, Color32 c)
         {
-            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name, hideFlags = HideFlags.HideAndDontSave };
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
             Array.Fill(t.Pixels, c);
             return t;
         }
@@ -150,7 +150,7 @@ namespace UnityEngine
 
     public static partial class QualitySettings
     {
-        public static SkinWeights skinWeights { get; set; } = SkinWeights.FourBones;
+        public static SkinWeights skinWeights { get; set; }
     }
 
     public static partial class ScreenCapture

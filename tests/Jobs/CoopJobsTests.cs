@@ -47,7 +47,7 @@ public class CoopJobsTests
         finally { Leave(); }
     }
 
-    /// <summary>J18 (issue 12): a client says hello, then shows the host's cog on its own copy of the enemy
+    /// <summary>J18: a client says hello, then shows the host's cog on its own copy of the enemy
     /// (placed by the host's snapshot), the host's damage number and its element effect.</summary>
     [Fact]
     public void ClientShowsTheHostsCogsNumbersAndEffects()

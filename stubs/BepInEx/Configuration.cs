@@ -12,7 +12,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract string ToDescriptionString();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -34,9 +33,6 @@ namespace BepInEx.Configuration
             if (v.CompareTo(MaxValue) > 0) return MaxValue;
             return v;
         }
-
-        public override string ToDescriptionString() =>
-            $"# Acceptable value range: From {ConfigFile.Format(MinValue)} to {ConfigFile.Format(MaxValue)}";
     }
 
     public class ConfigDescription
@@ -57,13 +53,11 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
         public ConfigDescription Description { get; }
-        public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; }
-        public object DefaultValue { get; }
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description)
         {
-            ConfigFile = file; Section = section; Key = key; DefaultValue = defaultValue; Description = description;
+            ConfigFile = file; Section = section; Key = key; Description = description;
         }
 
         internal abstract void SetFromText(string text);
@@ -74,12 +68,11 @@ namespace BepInEx.Configuration
         private T _value;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, defaultValue, description)
+            : base(file, section, key, description)
         {
             _value = Clamp(defaultValue);
         }
 
-        public override Type SettingType => typeof(T);
         public override object BoxedValue => _value;
 
         public T Value
@@ -169,9 +162,6 @@ namespace BepInEx.Configuration
                 {
                     if (e.Description.Description.Length > 0)
                         foreach (var d in e.Description.Description.Split('\n')) sb.Append("## ").Append(d).Append('\n');
-                    sb.Append("# Setting type: ").Append(e.SettingType.Name).Append('\n');
-                    sb.Append("# Default value: ").Append(Format(e.DefaultValue)).Append('\n');
-                    if (e.Description.AcceptableValues != null) sb.Append(e.Description.AcceptableValues.ToDescriptionString()).Append('\n');
                     sb.Append(e.Key).Append(" = ").Append(Format(e.BoxedValue)).Append("\n\n");
                 }
                 foreach (var kv in _stored.Where(kv => kv.Key.Item1 == section && !_entries.Any(e => e.Section == section && e.Key == kv.Key.Item2)))
@@ -182,7 +172,7 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, sb.ToString());
         }
 
-        internal static string Format(object value) => value switch
+        private static string Format(object value) => value switch
         {
             null => "",
             bool b => b ? "true" : "false",

@@ -32,8 +32,9 @@ public class SpellJobsTests
         var old = Directory.GetFiles(dir);
         Host.Press(Key.F12, Key.LeftCtrl);
         Game.Frames(2);
-        var shot = File.ReadAllBytes(New("*_manual.png", old).Single());
-        Assert.Equal((Screen.width, Screen.height), (Big(shot, 16), Big(shot, 20)));
+        var shot = new Texture2D(1, 1);
+        Assert.True(shot.LoadImage(File.ReadAllBytes(New("*_manual.png", old).Single())));
+        Assert.Equal((Screen.width, Screen.height), (shot.width, shot.height));
 
         SpellConfig.DebugHotkey.Value = ModConfig.CaptureOnHotkey.Value = true;
         try
@@ -62,8 +63,6 @@ public class SpellJobsTests
         Assert.DoesNotContain(WoundVariants.Ours, v => WoundUpgrades.Has(0, v));
         Assert.Contains(Host.GuiLabels, l => l.text.EndsWith(" off."));
     }
-
-    static int Big(byte[] b, int at) => b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3];
 
     /// <summary>J15: the host spell is retuned once for the character, and its bolts fly as spinning cogs with the
     /// element's trail, their own look off; a bolt the pool hands to another player gets its own look back.</summary>

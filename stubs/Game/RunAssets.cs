@@ -34,9 +34,9 @@ internal static class RunAssets
                 for (int e = 1; e <= 20; e++) prefabs.Prefabs[(ElementType)e] = SpellPrefab(spell, (ElementType)e);
         }
         LevelUpEffect = MagicCircle();
-        Grunt = EnemyPrefab("Enemy_Grunt", new Color(0.5f, 0.6f, 0.4f), 12f, 2f, null);
-        Spitter = EnemyPrefab("Enemy_Spitter", new Color(0.6f, 0.4f, 0.5f), 10f, 1.6f, Shot("EnemyProjectile", false));
-        Seeker = EnemyPrefab("Enemy_Seeker", new Color(0.4f, 0.4f, 0.7f), 12f, 1.4f, Shot("HomingProjectile", true));
+        Grunt = EnemyPrefab("Enemy_Grunt", new Color(0.5f, 0.6f, 0.4f), 120f, 2f, null);
+        Spitter = EnemyPrefab("Enemy_Spitter", new Color(0.6f, 0.4f, 0.5f), 100f, 1.6f, Shot("EnemyProjectile", false));
+        Seeker = EnemyPrefab("Enemy_Seeker", new Color(0.4f, 0.4f, 0.7f), 120f, 1.4f, Shot("HomingProjectile", true));
         Statue = StructurePrefab("PetrifiedStatue", 400f, true);
         Crate = StructurePrefab("BreakableCrate", 60f, false);
         StoreData();

@@ -189,7 +189,7 @@ internal class RunDirector : Singleton<RunDirector>
         if (!IsServer) return;
         var centre = Centre();
         for (int i = 0; i < 6; i++)
-            SpawnEnemy(RunAssets.Grunt, centre + Quaternion.Euler(0f, 60f * i, 0f) * (Vector3.forward * 13f));
+            SpawnEnemy(i == 2 ? RunAssets.Spitter : i == 4 ? RunAssets.Seeker : RunAssets.Grunt, centre + Quaternion.Euler(0f, 60f * i, 0f) * (Vector3.forward * 13f));
         var hunted = SpawnEnemy(RunAssets.Grunt, centre + new Vector3(0f, 0f, 20f));
         hunted.gameObject.AddComponent<HuntTarget>();
         hunted.hitbox.HealthContainer.Fill(hunted.Health * 3f);

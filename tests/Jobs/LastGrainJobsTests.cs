@@ -233,6 +233,8 @@ public class LastGrainJobsTests : IDisposable
     public void BubblePlaysItsSoundsShakeRumbleAndSnapshot()
     {
         var me = FreshRun();
+        // The opening ring is put aside: its shooters' shots would land among the bubble's sounds.
+        foreach (var e in Enumerable.Range(0, Enemy.AllEnemies.Count).Select(i => Enemy.AllEnemies[i]).ToList()) e.gameObject.SetActive(false);
         Set(ModConfig.FeelSnapshot, true);
         Set(ModConfig.SoundActivation, "buzzsaw throw");
         var camera = Camera.main.transform;

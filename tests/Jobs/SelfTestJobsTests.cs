@@ -16,8 +16,8 @@ public class SelfTestJobsTests
     private const string AutoRun = "[Debug]\nVisualSelfTest = true\nSelfTestAutoRun = true\n";
 
     /// <summary>One unattended Full-scope launch, shared by J23 and J24 (the watchdog raised past the
-    /// scope's ~4 min of game time, so the scope ends by itself).</summary>
-    private static readonly Lazy<string> Full = new(() => Game.Launch(AutoRun + "SelfTestWatchdogMinutes = 6\n", 30000));
+    /// scope's ~6.3 min of game time, so the scope ends by itself).</summary>
+    private static readonly Lazy<string> Full = new(() => Game.Launch(AutoRun + "SelfTestWatchdogMinutes = 7\n", 30000));
 
     private static string Log(string game) => File.ReadAllText(Path.Combine(game, "BepInEx", "SpellBrigadeHourglassMage.log"));
     private static string Cfg(string game) => Path.Combine(game, "BepInEx", "config", Plugin.Guid + ".cfg");

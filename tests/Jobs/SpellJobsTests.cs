@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Il2CppInterop.Runtime;
 using SpellBrigadeHourglassMage.Core;
 using SpellBrigadeHourglassMage.Game;
@@ -119,10 +121,12 @@ public class SpellJobsTests
         Assert.True(wounded.CurrentHealth < health - 1f);
 
         int mark = Game.Log.Length;
+        float near = Run.Health(b).CurrentHealth;
         a.hitbox.Hit(new DamageInfo { Damage = 1000f });
         Run.Frames(2);
-        Assert.Matches(@"popped: [\d.]+ \(HitTicks: 4 ticks / 0 recorded\) as one None hit on 'Enemy_Grunt", Game.Log[mark..]);
-        Assert.True(b == null || Run.Health(b).CurrentHealth <= 0f);
+        var paid = Regex.Match(Game.Log[mark..], @"popped: ([\d.]+) \(HitTicks: 4 ticks / 0 recorded\) as one None hit on 'Enemy_Grunt");
+        Assert.True(paid.Success);
+        Assert.True(near - Run.Health(b).CurrentHealth >= float.Parse(paid.Groups[1].Value, CultureInfo.InvariantCulture) - 0.05f);
 
         Run.Frames(120);
         var c = Run.Spawn(2f);

@@ -42,13 +42,13 @@ public class SelfTestJobsTests
         var game = Full.Value;
         var log = Log(game);
         foreach (var line in new[] { "start menu: Play solo.", "lobby: ready.", "in a run as Horatio", "Visual self-test: Last Grain at 1.5 s",
-                     "element EarthAir (115)", "Visual self-test: Overkill: killed", "store open 2 s unattended: picked", "STEP  Visual self-test: done after",
+                     "element EarthAir (115)", "Visual self-test: Overkill: killed", "projectile slow (normal): PASS", "projectile slow (homing): PASS", "store open 2 s unattended: picked", "STEP  Visual self-test: done after",
                      "Self-test auto-run: character 0 and Hourglass skin 1000 selected again", "STEP  clean exit" })
             Assert.Contains(line, log);
         Assert.DoesNotContain("watchdog", log);
         Assert.Equal(4, Shots(game, "outfit_*").Length);
         var shots = Shots(game, "selftest_*").Select(Path.GetFileName).ToArray();
-        foreach (var tag in new[] { "lastgrain_0.1s", "lastgrain_end_flash", "bolt_Default", "wound_Default_full", "wound_EarthAir_50", "dot_numbers", "overkill_jump" })
+        foreach (var tag in new[] { "lastgrain_0.1s", "lastgrain_end_flash", "bolt_Default", "wound_Default_full", "wound_EarthAir_50", "dot_numbers", "overkill_jump", "haste_horatio", "chain_depth1", "pop_Default" })
             Assert.Contains(shots, s => s!.EndsWith("_" + tag + ".png"));
         Assert.Contains("VisualSelfTest = false", File.ReadAllText(Cfg(game)));
         Assert.Contains("\"SelectedCharacter\": 0", File.ReadAllText(Path.Combine(game, "SaveData", "player_save.json")));

@@ -293,7 +293,7 @@ namespace SpellBrigadeHourglassMage.Spell
 
             if (_s.DotMode != WoundDotMode.PopOnly)
             {
-                foreach (Wound<Refs> wb in Book.All)
+                foreach (Wound<Refs> wb in new List<Wound<Refs>>(Book.All))
                 {
                     if (now < wb.NextDot) { continue; }
                     // NextDot is advanced before the age check below, so a wound too young to tick

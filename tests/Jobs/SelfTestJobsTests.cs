@@ -46,6 +46,7 @@ public class SelfTestJobsTests
                      "Self-test auto-run: character 0 and Hourglass skin 1000 selected again", "STEP  clean exit" })
             Assert.Contains(line, log);
         Assert.DoesNotContain("watchdog", log);
+        Assert.DoesNotContain(" ERROR ", log);
         Assert.Equal(4, Shots(game, "outfit_*").Length);
         var shots = Shots(game, "selftest_*").Select(Path.GetFileName).ToArray();
         foreach (var tag in new[] { "lastgrain_0.1s", "lastgrain_end_flash", "bolt_Default", "wound_Default_full", "wound_EarthAir_50", "dot_numbers", "overkill_jump", "haste_horatio", "chain_depth1", "pop_Default" })

@@ -75,7 +75,7 @@ public class ConfigTests
         Assert.Equal(6f, ModConfig.Duration.Value);
         Assert.Equal(DialStyleMode.BrassSepia, ModConfig.DialStyle.Value);
         Assert.True(ModConfig.RadiusMigrated && ModConfig.DurationMigrated && ModConfig.DialStyleMigrated);
-        Assert.Equal(4f, SpellConfig.Cooldown.Value);
+        Assert.Equal(3.4f, SpellConfig.Cooldown.Value);
         Assert.Equal("K", SpellConfig.DebugWoundKey.Value);
         Assert.Equal(0.78f, SpellConfig.BoltSize.Value);
 
@@ -83,7 +83,7 @@ public class ConfigTests
         Assert.Equal("7.8", stored[("LastGrain", "Radius")]);
         Assert.Equal("6", stored[("LastGrain", "Duration")]);
         Assert.Equal("BrassSepia", stored[("Visual", "DialStyle")]);
-        Assert.Equal("4", stored[("BorrowedTime", "Cooldown")]);
+        Assert.Equal("3.4", stored[("BorrowedTime", "Cooldown")]);
         Assert.Equal("K", stored[("BorrowedTime", "DebugWoundKey")]);
         Assert.Equal("0.78", stored[("BorrowedTime.Visual", "BoltSize")]);
     }

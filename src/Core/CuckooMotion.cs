@@ -69,7 +69,7 @@ public sealed class CuckooMotion
         // About one bob per 0.4 s, at least one. A 1.2 s call gives 3 half-sine bobs, each peaking
         // at 25.
         float calls = MathF.Max(1f, MathF.Round(_callTime / 0.4f));
-        Bob = u > 0f && u < _callTime ? 25f * MathF.Max(0f, MathF.Sin(u / _callTime * calls * MathF.PI)) : 0f;
+        Bob = u > 0f && u < _callTime ? 25f * MathF.Abs(MathF.Sin(u / _callTime * calls * MathF.PI)) : 0f;
     }
 
     private static float EaseOut(float x) { x = Math.Clamp(x, 0f, 1f); return 1f - (1f - x) * (1f - x); }

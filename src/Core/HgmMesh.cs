@@ -66,7 +66,12 @@ public sealed class HgmMesh
 
         var mesh = new HgmMesh { BoneNames = new string[boneCount] };
         for (int b = 0; b < boneCount; b++)
-            mesh.BoneNames[b] = Encoding.UTF8.GetString(r.ReadBytes(r.ReadInt32()));
+        {
+            int length = r.ReadInt32();
+            if (length < 0)
+                throw new InvalidDataException($"Bone {b} has a name of {length} bytes.");
+            mesh.BoneNames[b] = Encoding.UTF8.GetString(r.ReadBytes(length));
+        }
 
         mesh.Positions = new V3[vertexCount];
         mesh.Normals = new V3[vertexCount];

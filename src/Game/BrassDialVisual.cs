@@ -471,7 +471,8 @@ namespace SpellBrigadeHourglassMage.Game
             _endFlashMat ??= ParticleMat("BrassEndFlash", GameVfx.Texture("ps_circle_soft") ?? SoftDisc(), false, 3010, false);
             while (FlashPool.Count < EndFlashes.Count)
             {
-                UnityEngine.GameObject go = Fx.Primitive(PrimitiveType.Quad, "HourglassMage_EndFlash", null, _endFlashMat);
+                // Each quad has its own copy, so each flash fades on its own.
+                UnityEngine.GameObject go = Fx.Primitive(PrimitiveType.Quad, "HourglassMage_EndFlash", null, _endFlashMat != null ? new Material(_endFlashMat) : null);
                 // Pooled quads have no parent and outlive scene loads. A quad destroyed anyway
                 // turns null and is skipped below.
                 UnityEngine.Object.DontDestroyOnLoad(go);
@@ -506,7 +507,7 @@ namespace SpellBrigadeHourglassMage.Game
                     t.rotation = cam.transform.rotation;
                 float size = 1.4f + 1.6f * progress;
                 t.localScale = new Vector3(size, size, 1f);
-                SetCol(_endFlashMat, new Color(FlashCol.r, FlashCol.g, FlashCol.b, (1f - progress) * intensity));
+                SetCol(_endFlashMat != null ? t.GetComponent<MeshRenderer>().sharedMaterial : null, new Color(FlashCol.r, FlashCol.g, FlashCol.b, (1f - progress) * intensity));
             }
         }
 

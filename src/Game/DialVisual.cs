@@ -37,6 +37,8 @@ internal sealed class DialVisual : IGrainVisual
     private readonly DialPalette _p = DialPalette.Get(ModConfig.DialPalette.Value);
     private readonly Part[] _numerals = new Part[12];
     private readonly List<(Transform pivot, Material mat, float angle, bool minute, int index)> _smears = new();
+    // The bundle effects' own material copies.
+    private readonly List<Material> _fxMats = new();
 
     // The prefab's declared effect rates, scaled each frame.
     private readonly float _sparkleRate, _orbitRate, _suckRate;
@@ -114,6 +116,7 @@ internal sealed class DialVisual : IGrainVisual
             // Only _BaseColor is set, so a material without it keeps its authored colour.
             if (own.HasProperty(Props.Id("_BaseColor"))) own.SetColor(Props.Id("_BaseColor"), c);
             r.sharedMaterial = own;
+            _fxMats.Add(own);
         }
         // Show multiplies the orbit rate by _p.Orbit; when that is above 1, the particle cap is
         // raised to 1200.
@@ -367,6 +370,12 @@ internal sealed class DialVisual : IGrainVisual
 
     public void Destroy()
     {
+        // Every material the dial holds is its own copy (HideAndDontSave), which destroying the
+        // root leaves behind.
+        var own = new List<Material>(_fxMats) { _ground.M, _rim.M, _ticks.M, _gear.M, _minuteMat, _hourMat };
+        foreach (var n in _numerals) own.Add(n.M);
+        foreach (var s in _smears) own.Add(s.mat);
+        foreach (var m in own) if (m != null) Object.Destroy(m);
         if (_root != null) Object.Destroy(_root);
     }
 

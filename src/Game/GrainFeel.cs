@@ -115,8 +115,8 @@ internal static class GrainFeel
     public static void Snapshot(bool on)
     {
         // Repeated calls with the same state do nothing, and once broken the snapshot is never
-        // touched again.
-        if (on == _snapshotOn || _broken) return;
+        // started again; a running one can still be stopped.
+        if (on == _snapshotOn || (on && _broken)) return;
         if (on && !ModConfig.FeelSnapshot.Value) return;
         try
         {

@@ -61,6 +61,9 @@ namespace SpellBrigadeHourglassMage.Game
         private static readonly Dictionary<nint, Transform> FeetOf = new Dictionary<nint, Transform>();
         private static readonly Dictionary<nint, ParticleSystem> MarkFx = new Dictionary<nint, ParticleSystem>();
         private static readonly Stack<ParticleSystem> FxPool = new Stack<ParticleSystem>();
+        // The material copies each bundle effect was given. An effect that dies with its enemy leaves
+        // them behind, so they are destroyed once the effect is found gone.
+        private static readonly List<(ParticleSystem Fx, List<Material> Mats)> FxMaterials = new List<(ParticleSystem, List<Material>)>();
         private static readonly Color SepiaSand = new Color(0.93f, 0.76f, 0.45f, 1f);
         private static GameObject _fxHolder;
         private static ParticleSystem _checkFx;     // one particle system we inspect a second after attaching it to an enemy, to verify it can draw
@@ -502,13 +505,18 @@ namespace SpellBrigadeHourglassMage.Game
             ModLog.StepOnce("markfx", "LastGrain: first slowed-enemy effect");
             if (VfxBundle.Ready && VfxBundle.Slowed != null)
             {
+                FxMaterials.RemoveAll(e => { if (e.Fx != null) return false; foreach (var m in e.Mats) UnityEngine.Object.Destroy(m); return true; });
                 try
                 {
                     var go = VfxBundle.Spawn(VfxBundle.Slowed, FxHolder(), null);
                     // The prefab's materials are tinted toward the chosen style or palette.
                     TintSlowed(go);
+                    // Every material under the effect is its own copy until the motes join with theirs.
+                    var mats = new List<Material>();
+                    foreach (var r in go.GetComponentsInChildren<Renderer>(true)) if (r.sharedMaterial != null) mats.Add(r.sharedMaterial);
                     AddFeetMotes(go.transform);
                     var o = go.GetComponent<ParticleSystem>();
+                    FxMaterials.Add((o, mats));
                     // A bundle prefab without a ParticleSystem on its root is destroyed and the
                     // built-in sand below is used.
                     if (o != null) { ModLog.InfoOnce("slowfx-bundle", "Slowed-enemy effect: VFX bundle path."); return o; }

@@ -143,7 +143,7 @@ internal static class ModelAssets
         {
             // Each property is set only where the copied shader declares it; otherwise the copy
             // keeps the original's value.
-            if (material.HasProperty(Props.Id("_Color"))) material.SetTexture(Props.Id("_Color"), texture);
+            if (material.HasProperty(Props.Id("_BaseMap"))) material.SetTexture(Props.Id("_BaseMap"), texture);
             if (material.HasProperty(Props.Id("_DarkColor"))) material.SetTexture(Props.Id("_DarkColor"), texture);
         }
         // A copy is cached even when the texture failed to load, so a missing texture is not

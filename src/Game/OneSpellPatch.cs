@@ -11,9 +11,13 @@ namespace SpellBrigadeHourglassMage.Game;
 internal static class OneSpellPatch
 {
     /// <summary>
-    /// Set only in Allow; nothing in this class clears it.
+    /// Set in Allow; cleared when a new run begins.
     /// </summary>
     private static SpellType? _first;
+    /// <summary>
+    /// The player manager of the run <see cref="_first"/> belongs to: a new manager means a new run.
+    /// </summary>
+    private static nint _run;
     /// <summary>
     /// Caps the refusal log at five lines.
     /// </summary>
@@ -27,6 +31,7 @@ internal static class OneSpellPatch
     [HarmonyPrefix]
     private static bool ByItem()
     {
+        NewRun();
         // Before a first spell is chosen, spell cards pass and do not choose it.
         if (!_first.HasValue) return true;
         if (_refused++ < 5) ModLog.Info("Visual self-test: one spell only: a spell card refused.");
@@ -36,6 +41,7 @@ internal static class OneSpellPatch
 
     private static bool Allow(SpellType spell)
     {
+        NewRun();
         if (!_first.HasValue)
         {
             _first = spell;
@@ -46,5 +52,13 @@ internal static class OneSpellPatch
         if (spell == _first.Value) return true;
         if (_refused++ < 5) ModLog.Info($"Visual self-test: one spell only: {spell} refused.");
         return false;
+    }
+
+    // A new run chooses its spell again.
+    private static void NewRun()
+    {
+        var mgr = GameplayPlayerManager.Instance;
+        nint run = mgr != null ? mgr.Pointer : 0;
+        if (run != _run) { _first = null; _run = run; }
     }
 }

@@ -357,6 +357,10 @@ namespace SpellBrigadeHourglassMage.Game
         public void Destroy()
         {
             Ending.Remove(this);
+            // The materials are this shrine's own copies (HideAndDontSave), which destroying the
+            // root leaves behind.
+            foreach (var m in new[] { _plateMat, _shadeMat, _rimMat, _gapMat, _edgeMat, _wallMat })
+                if (m != null) UnityEngine.Object.Destroy(m);
             if (_root != null) UnityEngine.Object.Destroy(_root);
         }
 

@@ -22,6 +22,6 @@ public static class BoltScale
 		if (oldFactor <= 0f) return oldFactor;
 		var share = Math.Max(0f, Math.Min(1f, woundShare));
 		// Harmonic blend: factor 0.5 with share 0.5 gives 1 / (1 + 0.5) = 0.667.
-		return 1f / (share / oldFactor + (1f - share));
+		return 1f / ((1f - share) / oldFactor + share);
 	}
 }

@@ -209,6 +209,8 @@ internal static class BoltTrail
             foreach (var t in go.GetComponentsInChildren<UnityEngine.ParticleSystem>(true))
             {
                 t.main.simulationSpace = UnityEngine.ParticleSystemSimulationSpace.Local;  // the sparks ride along with the cog
+                // A fresh copy holds the vanilla values; an entry left at its address by a destroyed one must not stand in for them.
+                SparkVanilla.Remove(t.Pointer);
             }
             // The template's world x scale is passed in as the measured vanilla scale; FitSparks
             // stores it against this copy.
@@ -366,6 +368,8 @@ internal static class BoltTrail
                 // Unlike FitSparks, no measured vanilla scale is applied. The default radius 0.5
                 // gives init ≈ 0.51 and sizes ≈ 0.26 times vanilla.
                 Scale(ps, init * SparkSize, init);
+                // A burst is scaled once, so its memo goes at once rather than outliving it.
+                SparkVanilla.Remove(ps.Pointer);
                 ps.shape.radius = 0.2f * init;  // shape scaled with the burst
                 // Play then Emit puts out exactly count particles at once. The object is destroyed
                 // 1.5 s later.

@@ -58,8 +58,8 @@ public sealed class CogSnapshotGate
         else if (state.Count == 0)
         {
             // After an empty send _sent is empty, so further empty states send nothing: one empty
-            // per transition.
-            send = _sent.Count > 0;
+            // per transition. A cog announced since then was shown too, so it counts as sent.
+            send = _sent.Count > 0 || _announced.Count > 0;
         }
         else if (_force)
         {

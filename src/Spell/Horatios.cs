@@ -99,8 +99,14 @@ internal static class Horatios
 	{
 		var attributes = Attributes(identity);
 		if (attributes == null || Tuned.Contains(attributes.Pointer)) return;
-		// Past 256 entries the set is emptied, and every set then counts as untuned again.
-		if (Tuned.Count > 256) Tuned.Clear();
+		// Past 256 entries the set keeps only the sets of the players in the match, which are
+		// tuned already; every other set counts as untuned again.
+		if (Tuned.Count > 256)
+		{
+			var live = new HashSet<nint>();
+			foreach (var i in GameplayPlayerManager.Instance.Identities) { var a = Attributes(i); if (a != null) live.Add(a.Pointer); }
+			Tuned.IntersectWith(live);
+		}
 		Tuned.Add(attributes.Pointer);
 
 		var settings = SpellConfig.Settings();

@@ -363,7 +363,7 @@ internal static class SpellConfig {
         // compared within 0.001 because the values are floats. Any other value a player chose is
         // kept, though a player who typed the old default on purpose is moved too. They must stay
         // after the Binds above so that Value already holds the file's value.
-        if (Math.Abs(Cooldown.Value - 2.5f) < 0.001f) Cooldown.Value = 4f;     // default raised; a user's own value stays
+        if (Math.Abs(Cooldown.Value - 2.5f) < 0.001f) Cooldown.Value = 3.4f;   // to the current default; a user's own value stays
         // Same move for the cogwheel diameter: an entry still at the old 0.6 m becomes 0.78 m, the
         // current default, which lies inside BoltSize's 0.2 to 2 m range.
         if (Math.Abs(BoltSize.Value - 0.6f) < 0.001f) BoltSize.Value = 0.78f;  // bigger cogwheel

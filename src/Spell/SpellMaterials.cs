@@ -87,9 +87,12 @@ internal static class SpellMaterials
         SetColor(own, tint);
         Log(name, HaloName);
         // Log has already named the game material. Supported's own line tells whether the copy is
-        // kept or the fallback replaces it.
+        // kept or the fallback replaces it; a copy not kept is destroyed.
         if (!Supported(own, name))
+        {
+            UnityEngine.Object.Destroy(own);
             return Fx.TexturedMaterial("HourglassMage_" + name, TextureFiles.Texture("Grain.png", true, TextureWrapMode.Clamp), tint, queue);
+        }
         return own;
     }
 
@@ -103,9 +106,13 @@ internal static class SpellMaterials
             return Fx.TexturedMaterial("HourglassMage_" + name, null, new Color(0.95f, 0.68f, 0.16f, 1f), queue);
         var own = new Material(m) { name = "HourglassMage_" + name };
         own.hideFlags = HideFlags.HideAndDontSave;
+        own.renderQueue = queue;
         Log(name, SawbladeName);
         if (!Supported(own, name))
+        {
+            UnityEngine.Object.Destroy(own);
             return Fx.TexturedMaterial("HourglassMage_" + name, null, new Color(0.95f, 0.68f, 0.16f, 1f), queue);
+        }
         return own;
     }
 
@@ -128,6 +135,7 @@ internal static class SpellMaterials
         Log(name, source);
         if (!Supported(own, name))
         {
+            UnityEngine.Object.Destroy(own);
             fromGame = false;
             return Fx.TexturedMaterial("HourglassMage_" + name, null, new Color(1f, 0.85f, 0.2f, 0.55f), queue);
         }

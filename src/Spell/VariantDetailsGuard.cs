@@ -70,10 +70,14 @@ namespace SpellBrigadeHourglassMage.Spell
             {
                 try
                 {
+                    // Emptied first, so only this Show can fill the row; a fill that failed in the
+                    // guard leaves it empty, since the guard logs its error instead of throwing.
+                    if (entry.variantStacks != null) entry.variantStacks.SetText("");
                     entry.Show(Horatios.Host, (SpellVariant)v, 2);
                     // This reports whether the game's lookup or this guard filled the row.
                     bool reads = StoreItemDataRepository.Get(Horatios.Host, (SpellVariant)v) != null;
-                    ModLog.Info($"Visual self-test: spell details row for {WoundVariants.Name(v)} ({v}): ok ({(reads ? "the game's own lookup" : "our guard")}).");
+                    bool filled = entry.variantStacks == null || entry.variantStacks.text == "2x";
+                    ModLog.Info($"Visual self-test: spell details row for {WoundVariants.Name(v)} ({v}): {(filled ? "ok" : "FAILED: the row was left empty")} ({(reads ? "the game's own lookup" : "our guard")}).");
                 }
                 catch (System.Exception ex) { ModLog.Info($"Visual self-test: spell details row for {WoundVariants.Name(v)} ({v}): FAILED: {ex.GetType().Name}: {ex.Message}"); }
             }

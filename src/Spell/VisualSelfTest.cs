@@ -36,6 +36,10 @@ static partial class VisualSelfTest
     static bool _done;
     static bool _started;
     static float _t0;
+    /// <summary>
+    /// The test's start on the game clock, which stamps like <see cref="LastRicochetAt"/> are read on.
+    /// </summary>
+    static float _t0Game;
     static float _waitUntil;
     static float _deadline;
     /// <summary>
@@ -833,6 +837,7 @@ static partial class VisualSelfTest
             if (real - _inRunSince < 6f) return;
             _started = true;
             _t0 = real;
+            _t0Game = Time.time;
             _dir = $"selftest_{DateTime.Now:yyyyMMdd_HHmmss}";
             ModLog.Step("Visual self-test: start (captures in HourglassCaptures\\" + _dir + ").");
             var skins = new List<string>();
@@ -1399,7 +1404,8 @@ static partial class VisualSelfTest
                         if (ModConfig.SelfTestVariants.Value.Contains('>') ? _controlsDone % 2 == 0 : _controlsDone == 1) KitGrantVariants();
                     }
                 }
-                else if (_el > 0)
+                // A skipped element had no window, so it has nothing done to log.
+                else if (_el > 0 && !MatrixSkips(_el - 1))
                     ModLog.Info($"Visual self-test: matrix element {Names[_el - 1]} ({Elements[_el - 1]}) done at run time {Time.timeSinceLevelLoad:0} s: {WoundSystem.DebugPopStats()}.");
                 // This is checked at every window, so an attack gained mid-matrix stops it and the
                 // run falls through to the Soak summary.
@@ -1615,7 +1621,7 @@ static partial class VisualSelfTest
             case 12:
                 // A ricochet shot needs one newer than the test start and less than 0.25 s old.
                 // One shot per session.
-                if (Names[_el] == "Lightning" && !_shotRicochet && LastRicochetAt > _t0 && Time.time - LastRicochetAt < 0.25f) { Shot("lightning_ricochet"); _shotRicochet = true; }
+                if (Names[_el] == "Lightning" && !_shotRicochet && LastRicochetAt > _t0Game && Time.time - LastRicochetAt < 0.25f) { Shot("lightning_ricochet"); _shotRicochet = true; }
                 // With the 6 s deadline, the burning shot comes about 1 s after this step begins.
                 if (Names[_el] == "Fire" && !_shotFire && real > _deadline - 5f) { Shot("fire_burning"); _shotFire = true; }
                 // A pop newer than the mark counts for 0.3 s. The shot waits until 0.04 s have

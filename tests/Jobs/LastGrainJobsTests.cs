@@ -302,6 +302,7 @@ public class LastGrainJobsTests : IDisposable
         byte[] Asset(string file) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, file));
         Assert.Equal(HgaFile.Read(Asset(skin.AnimFile)).Bones.Select(b => b.Name), body.bones.Select(b => b.name));
         Assert.Equal(HgmMesh.Read(Asset(skin.MeshFile)).VertexCount, body.sharedMesh.vertexCount);
+        Assert.Equal("HourglassMage_" + Path.GetFileNameWithoutExtension(skin.TextureFile), body.sharedMaterial.GetTexture(Shader.PropertyToID("_BaseMap"))?.name);
         Assert.False(animated.Find("Body").GetComponent<SkinnedMeshRenderer>().enabled);
         Assert.NotNull(animated.GetComponent<HourglassAnimator>());
         return model;

@@ -3,6 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using HarmonyLib;
+using SpellBrigadeHourglassMage.Core;
+using SpellBrigadeHourglassMage.Game;
+using SpellBrigadeHourglassMage.Spell;
+using StandInHost;
 using Xunit;
 
 namespace SpellBrigadeHourglassMage.Jobs;
@@ -32,6 +37,30 @@ public class SelfTestJobsTests
         Assert.Single(Regex.Matches(log, "one spell only: .* is this run's spell"));
         Assert.Contains("one spell only: Orb is this run's spell", log);
         Assert.Contains("Visual self-test: one spell only: a spell card refused.", log);
+
+        // Patched as Load patches it with the self-test on, the next run chooses again: as the
+        // prestige skin it starts with that skin's own spell.
+        Game.Start();
+        var harmony = new Harmony(nameof(OneSpellPerRun));
+        harmony.CreateClassProcessor(typeof(OneSpellPatch)).Patch();
+        var unlocked = ModConfig.UnlockAllSkins.Value;
+        ModConfig.UnlockAllSkins.Value = true;
+        try
+        {
+            foreach (var (skin, spell) in new[] { (1000, Horatios.Host), (1003, (SpellType)SkinUnlocks.PrestigeSpell) })
+            {
+                if (Game.Scene == "Run") { Host.EndRun(); Host.LeaveEndScreen(); }
+                Assert.True(Game.Until(() => Game.Scene is "Lobby" or "MainMenu"));
+                Game.ToRun(skin);
+                var equipped = Horatios.LocalAny.stats.GetEquippedSpells();
+                Assert.Equal(new[] { spell }, Enumerable.Range(0, equipped.Count).Select(i => equipped[i]));
+            }
+        }
+        finally
+        {
+            harmony.UnpatchAll(harmony.Id);
+            ModConfig.UnlockAllSkins.Value = unlocked;
+        }
     }
 
     /// <summary>J24, Full scope: menus walked into a solo run, the wardrobe shots, the main pass and its
@@ -91,6 +120,9 @@ public class SelfTestJobsTests
         Assert.Contains("Visual self-test: matrix element Control (0) from", log);
         Assert.Contains("Visual self-test: matrix: experience ignored from now on", log);
         Assert.True(File.Exists(marker));
+        // Run to its end, the matrix logs a window's numbers for the elements it ran alone.
+        var whole = Log(Game.Launch(AutoRun + "SelfTestScope = Soak\nSelfTestMatrix = true\nSelfTestMatrixPasses = 1\nSelfTestMatrixElements = 1\n", 9000));
+        Assert.Equal(new[] { "Control (0)", "Fire (1)" }, Regex.Matches(whole, @"matrix element (\w+ \(\d+\)) done").Select(m => m.Groups[1].Value));
 
         Game.Launch(File.ReadAllText(Cfg(game)).Replace("VisualSelfTest = true", "VisualSelfTest = false"), 30, game);
         Assert.Contains("a cut-short balance run had set Abstinence; covenants put back", Log(game));

@@ -76,6 +76,21 @@ public class CodecTests
         Assert.False(CogSyncCodec.IsCompatibleHello(Array.Empty<byte>()));
     }
 
+    /// <summary>Delta: a cog announced after an empty set went out, and gone before the keep-alive, is
+    /// cleared on the client by one more empty set.</summary>
+    [Fact]
+    public void DeltaGateSendsAnEmptySetForACogAnnouncedSinceTheLast()
+    {
+        var gate = new CogSnapshotGate { Mode = CogSyncMode.Delta };
+        var none = Array.Empty<CogEvent>();
+        Assert.True(gate.ShouldSend(0f, new[] { new CogEvent { Kind = CogEventKind.State, Enemy = 1 } }));
+        Assert.True(gate.ShouldSend(0.3f, none));
+        gate.Announce(2, 0);
+        Assert.False(gate.ShouldSend(0.6f, new[] { new CogEvent { Kind = CogEventKind.State, Enemy = 2 } }));
+        Assert.True(gate.ShouldSend(0.9f, none));
+        Assert.False(gate.ShouldSend(1.2f, none));
+    }
+
     [Fact]
     public void AllyHitAndStrikeRoundTrip()
     {

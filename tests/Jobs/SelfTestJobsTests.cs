@@ -28,7 +28,8 @@ public class SelfTestJobsTests
     private static string[] Shots(string game, string dir) =>
         Directory.GetDirectories(Path.Combine(game, "BepInEx", "HourglassCaptures"), dir).SelectMany(Directory.GetFiles).ToArray();
 
-    /// <summary>J23: with VisualSelfTest on, the first spell equipped is the run's only one; later spell cards are refused.</summary>
+    /// <summary>J23: with VisualSelfTest on, the first spell equipped is the run's only one; later spell cards are refused,
+    /// and the next run chooses again.</summary>
     [Fact]
     public void OneSpellPerRun()
     {
@@ -108,7 +109,8 @@ public class SelfTestJobsTests
     }
 
     /// <summary>J24, the matrix: Abstinence set in the lobby with its marker, levels frozen in the Soak;
-    /// a run cut short (closed at the frame limit) leaves the marker, and the next launch without the self-test puts the covenants back.</summary>
+    /// a run cut short (closed at the frame limit) leaves the marker, and the next launch without the self-test puts the covenants back;
+    /// a run to its end logs the windows of the listed elements alone.</summary>
     [Fact]
     public void MatrixFreezesLevelsAndTheNextLaunchUndoesItsCovenant()
     {

@@ -125,7 +125,7 @@ public class CoopJobsTests
     [Fact]
     public void SpellShownUnderItsOwnNameAndIcon()
     {
-        ToLobby();
+        Game.ToLobby();
         var icon = TextureFiles.Sprite(SpellUi.IconFile);
         Assert.True(Host.ClickCharacter(1000) && Host.ClickOutfit(1000));
         var select = Object.FindObjectOfType<InitialSpellVisualizer>();
@@ -165,20 +165,12 @@ public class CoopJobsTests
     private static List<(List<CogEvent> Events, bool Full)> Batches(ulong client) =>
         Host.SentTo(client, State).Select(m => CogSyncCodec.Decode(Payload(m)) ?? throw new Xunit.Sdk.XunitException("unreadable batch")).ToList();
 
-    private static void ToLobby()
-    {
-        Game.Start();
-        if (Game.Scene == "Run") { Host.EndRun(); Host.LeaveEndScreen(); }
-        if (Game.Scene == "MainMenu") Host.ClickPlaySolo();
-        Assert.True(Game.Until(() => Game.Scene == "Lobby"));
-    }
-
     /// <summary>A run as the Hourglass Mage with a remote game in the session: the local game hosts and the
     /// remote one joins it, or the remote one hosts and the local game joins (its lobby, then its run); the
     /// remote game's player on <paramref name="peerCharacter"/>. Returns the remote game's client id.</summary>
     private static ulong CoopRun(bool asHost, int peerCharacter = 0)
     {
-        ToLobby();
+        Game.ToLobby();
         var nm = NetworkManager.Singleton;
         Assert.True(asHost ? nm.StartHost() : nm.StartClient());
         var peer = Host.ConnectPeer(peerCharacter);

@@ -44,6 +44,15 @@ public static class Game
 
     public static string Scene => SceneManager.GetActiveScene().name;
 
+    /// <summary>From wherever the game is to the lobby.</summary>
+    public static void ToLobby()
+    {
+        Start();
+        if (Scene == "Run") { Host.EndRun(); Host.LeaveEndScreen(); }
+        if (Scene == "MainMenu") Host.ClickPlaySolo();
+        Assert.True(Until(() => Scene == "Lobby"));
+    }
+
     /// <summary>A solo run as the Hourglass Mage in <paramref name="skin"/>, from wherever the game is.</summary>
     public static void ToRun(int skin = 1000)
     {

@@ -58,18 +58,11 @@ public class LastGrainJobsTests : IDisposable
     /// test puts down stay alive.</summary>
     private static GameplayPlayer FreshRun(int skin = 1000)
     {
-        ToLobby();
+        Game.ToLobby();
         Game.ToRun(skin);
         Game.Frames(2);
         Me.GetComponent<SpellEquipper>().enabled = false;
         return Me;
-    }
-
-    private static void ToLobby()
-    {
-        if (Game.Scene == "Run") { Host.EndRun(); Host.LeaveEndScreen(); }
-        if (Game.Scene == "MainMenu") Host.ClickPlaySolo();
-        Assert.True(Game.Until(() => Game.Scene == "Lobby"));
     }
 
     /// <summary>An enemy's hit, the way the game lands it, leaving <paramref name="fraction"/> of the player's health.</summary>
@@ -315,7 +308,7 @@ public class LastGrainJobsTests : IDisposable
     public void OwnRigBodiesCarryTheSkeletonAndPlayTheirAnimations()
     {
         Set(ModConfig.UnlockAllSkins, true);
-        ToLobby();
+        Game.ToLobby();
         Assert.True(Host.ClickCharacter(1000));
         var previews = UnityEngine.Object.FindObjectOfType<CharacterModelVisualizer>().characterModels;
         var models = Skins.All.Select(s => Rigged(previews[(SkinId)s.SkinId].transform, s)).ToArray();

@@ -7,7 +7,6 @@ using HarmonyLib;
 using SpellBrigadeHourglassMage.Core;
 using SpellBrigadeHourglassMage.Game;
 using SpellBrigadeHourglassMage.Spell;
-using StandInHost;
 using Xunit;
 
 namespace SpellBrigadeHourglassMage.Jobs;
@@ -50,8 +49,7 @@ public class SelfTestJobsTests
         {
             foreach (var (skin, spell) in new[] { (1000, Horatios.Host), (1003, (SpellType)SkinUnlocks.PrestigeSpell) })
             {
-                if (Game.Scene == "Run") { Host.EndRun(); Host.LeaveEndScreen(); }
-                Assert.True(Game.Until(() => Game.Scene is "Lobby" or "MainMenu"));
+                Game.ToLobby();
                 Game.ToRun(skin);
                 var equipped = Horatios.LocalAny.stats.GetEquippedSpells();
                 Assert.Equal(new[] { spell }, Enumerable.Range(0, equipped.Count).Select(i => equipped[i]));
@@ -114,7 +112,8 @@ public class SelfTestJobsTests
     [Fact]
     public void MatrixFreezesLevelsAndTheNextLaunchUndoesItsCovenant()
     {
-        var game = Game.Launch(AutoRun + "SelfTestScope = Soak\nSelfTestMatrix = true\nSelfTestMatrixPasses = 1\nSelfTestMatrixElements = 1\n", 3000);
+        const string matrix = AutoRun + "SelfTestScope = Soak\nSelfTestMatrix = true\nSelfTestMatrixPasses = 1\nSelfTestMatrixElements = 1\n";
+        var game = Game.Launch(matrix, 3000);
         var marker = Path.Combine(game, "BepInEx", "config", "SpellBrigadeHourglassMage", "selftest-covenants.txt");
         var log = Log(game);
         Assert.Contains("Load: patching LevelFreezePatch", log);
@@ -123,7 +122,7 @@ public class SelfTestJobsTests
         Assert.Contains("Visual self-test: matrix: experience ignored from now on", log);
         Assert.True(File.Exists(marker));
         // Run to its end, the matrix logs a window's numbers for the elements it ran alone.
-        var whole = Log(Game.Launch(AutoRun + "SelfTestScope = Soak\nSelfTestMatrix = true\nSelfTestMatrixPasses = 1\nSelfTestMatrixElements = 1\n", 9000));
+        var whole = Log(Game.Launch(matrix, 9000));
         Assert.Equal(new[] { "Control (0)", "Fire (1)" }, Regex.Matches(whole, @"matrix element (\w+ \(\d+\)) done").Select(m => m.Groups[1].Value));
 
         Game.Launch(File.ReadAllText(Cfg(game)).Replace("VisualSelfTest = true", "VisualSelfTest = false"), 30, game);

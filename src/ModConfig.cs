@@ -138,9 +138,9 @@ namespace SpellBrigadeHourglassMage
         {
             switch (skinId)
             {
-                case 1001: return PocketWatchSkin.Value;
-                case 1002: return CandleSkin.Value;
-                case 1003: return CuckooSkin.Value;
+                case Ids.PocketWatchSkinId: return PocketWatchSkin.Value;
+                case Ids.CandleSkinId: return CandleSkin.Value;
+                case Ids.CuckooSkinId: return CuckooSkin.Value;
                 default: return Skins.IsOurs(skinId);  // our own skins always resolve
             }
         }
@@ -168,7 +168,7 @@ namespace SpellBrigadeHourglassMage
             // hand is moved too, since the file cannot tell the two apart. Assigning Value also
             // writes the file under BepInEx's default SaveOnConfigSet, so the next start no longer
             // matches, as long as the current default is not 4.
-            if (System.Math.Abs(Duration.Value - 4f) < 0.001f)
+            if (System.Math.Abs(Duration.Value - LastGrainSettings.OldDefaultDuration) < 0.001f)
             {
                 Duration.Value = new LastGrainSettings().Duration;
                 DurationMigrated = true;
@@ -184,7 +184,7 @@ namespace SpellBrigadeHourglassMage
                     new AcceptableValueRange<float>(1f, 20f)));
             // The same migration for the radius: a stored 6 (within 0.001) is the old default. It
             // is replaced by the LastGrainSettings default, and RadiusMigrated is set.
-            if (System.Math.Abs(Radius.Value - 6f) < 0.001f)
+            if (System.Math.Abs(Radius.Value - LastGrainSettings.OldDefaultRadius) < 0.001f)
             {
                 Radius.Value = new LastGrainSettings().Radius;
                 RadiusMigrated = true;

@@ -37,7 +37,7 @@ public static class SkinUnlocks
         {
             Ids.PocketWatchSkinId => prestige >= 1 || rank >= PocketWatchRank,
             Ids.CandleSkinId => prestige >= 1 || rank >= CandleRank,
-            Ids.CuckooSkinId => prestige >= 1,
+            Ids.CuckooSkinId => prestige >= CuckooPrestige,
             _ => true,
         };
     }

@@ -36,7 +36,7 @@ public static class Texts
         $"Recharges in {s.Cooldown:0} s.";
 
     // Localization keys for the character
-    public static string CharacterKey(string suffix = "") => $"Character_1000{suffix}";
+    public static string CharacterKey(string suffix = "") => $"Character_{Ids.CharacterId}{suffix}";
 
     /// <summary>Every key → text the mod adds to the game, with the tuning folded into the descriptions.</summary>
     public static IReadOnlyList<(string Key, string Text)> Entries(LastGrainSettings s) => new[]
@@ -57,9 +57,9 @@ public static class Texts
 
         (TraitKey, Trait(s)),
 
-        (SkinUnlocks.LockKey(1001), SkinUnlocks.LockText(1001)),
-        (SkinUnlocks.LockKey(1002), SkinUnlocks.LockText(1002)),
-        (SkinUnlocks.LockKey(1003), SkinUnlocks.LockText(1003)),
+        (SkinUnlocks.LockKey(Ids.PocketWatchSkinId), SkinUnlocks.LockText(Ids.PocketWatchSkinId)),
+        (SkinUnlocks.LockKey(Ids.CandleSkinId), SkinUnlocks.LockText(Ids.CandleSkinId)),
+        (SkinUnlocks.LockKey(Ids.CuckooSkinId), SkinUnlocks.LockText(Ids.CuckooSkinId)),
     };
 
     /// <summary>

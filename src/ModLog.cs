@@ -87,7 +87,7 @@ namespace SpellBrigadeHourglassMage
                 // depends on; FileShare.ReadWrite lets the log be read while it is open.
                 _file = new StreamWriter(new FileStream(FilePath, FileMode.Create, FileAccess.Write,
                                                         FileShare.ReadWrite)) { AutoFlush = true };
-                _file.WriteLine($"SpellBrigadeHourglassMage {"0.9.37"} log, started {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
+                _file.WriteLine($"SpellBrigadeHourglassMage {Plugin.Version} log, started {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
                 if (PreviousCrashStep != null)
                     _file.WriteLine($"Previous session did not exit cleanly; its last step was: "
                                     + $"{PreviousCrashStep} (log kept as SpellBrigadeHourglassMage.prev.log)");

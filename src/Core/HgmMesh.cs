@@ -171,13 +171,13 @@ public sealed class HgmMesh
         var remapped = new int[BoneIndices.Length];
         for (int i = 0; i < BoneIndices.Length; i++)
         {
-            int deliverable = BoneIndices[i];
+            int bone = BoneIndices[i];
             // An empty slot, or one that carries no weight, is never looked up.
-            if (deliverable < 0 || Weights[i] <= 0.0f) { remapped[i] = 0; continue; }
-            if (map[deliverable] < 0)
+            if (bone < 0 || Weights[i] <= 0.0f) { remapped[i] = 0; continue; }
+            if (map[bone] < 0)
                 throw new InvalidDataException(
-                    $"Bone '{BoneNames[deliverable]}' is not in the target skeleton.");
-            remapped[i] = map[deliverable];
+                    $"Bone '{BoneNames[bone]}' is not in the target skeleton.");
+            remapped[i] = map[bone];
         }
 
         return remapped;

@@ -103,8 +103,8 @@ namespace SpellBrigadeHourglassMage
                 string scene;
                 try { scene = SceneManager.GetActiveScene().name; } catch { scene = "?"; }
                 var ready = Find<MainMenuReadyButton>();
-                var local0 = SingletonPersistent<LocalPlayer>.Instance;
-                string ch = local0 == null ? "?" : ((int)local0.selectedCharacter).ToString();
+                var lp = SingletonPersistent<LocalPlayer>.Instance;
+                string ch = lp == null ? "?" : ((int)lp.selectedCharacter).ToString();
                 string wiz = "none";
                 try
                 {
@@ -184,7 +184,7 @@ namespace SpellBrigadeHourglassMage
             if (real < _outfitNext) return false;
             var panel = Find<OutfitPanel>();
             var sel = Find<OutfitSelector>();
-            var skins = new[] { 1000, 1001, 1002, 1003 };
+            var skins = new[] { Ids.SkinId, Ids.PocketWatchSkinId, Ids.CandleSkinId, Ids.CuckooSkinId };
             try
             {
                 if (_outfitStep < 0)
@@ -228,8 +228,7 @@ namespace SpellBrigadeHourglassMage
                     else
                     {
                         // A screenshot of the menu in this skin.
-                        string dir = _outfitDir;
-                        DebugCapture.ShootUi(dir, $"outfit_{skins[i]}");
+                        DebugCapture.ShootUi(_outfitDir, $"outfit_{skins[i]}");
                         _outfitNext = real + 0.5f;
                     }
                     _outfitStep++;
@@ -334,7 +333,7 @@ namespace SpellBrigadeHourglassMage
                 // Abstinence. A failed write doesn't stop the change. The folder is made first: on a
                 // first launch the mod's save has not made it yet.
                 Directory.CreateDirectory(Path.GetDirectoryName(AbstinenceMarker));
-                System.IO.File.WriteAllText(AbstinenceMarker, string.Join(";", _origModifiers.ConvertAll(m => $"{(int)m.Item1}={m.Item2}")));
+                File.WriteAllText(AbstinenceMarker, string.Join(";", _origModifiers.ConvertAll(m => $"{(int)m.Item1}={m.Item2}")));
             }
             catch (Exception) { }
             list.Add(new ModifierSelection { ModifierIdentifier = ModifierIdentifier.Abstinence, StackNumber = 3 });
@@ -346,7 +345,7 @@ namespace SpellBrigadeHourglassMage
         /// <summary>
         /// Any exception from the action is logged and swallowed.
         /// </summary>
-        private static void Safe(System.Action a)
+        private static void Safe(Action a)
         {
             try { a(); }
             catch (Exception e) { ModLog.Info("Self-test auto-run: covenant setup failed (" + e.Message + ")."); }
@@ -463,7 +462,7 @@ namespace SpellBrigadeHourglassMage
                         // Cleared so the next Abstinence call takes a fresh snapshot; the marker
                         // goes because nothing is left to undo.
                         _origModifiers = null;
-                        try { System.IO.File.Delete(AbstinenceMarker); } catch (Exception) { }
+                        try { File.Delete(AbstinenceMarker); } catch (Exception) { }
                     }
                     lp.SetSelectedCharacter(orig);
                 }

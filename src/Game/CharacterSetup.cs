@@ -56,7 +56,7 @@ internal static class CharacterSetup
     }
 
     public static CharacterId Id => (CharacterId)Ids.CharacterId;
-    public static SkinId SkinIdValue => (SkinId)1000;
+    public static SkinId SkinIdValue => (SkinId)Ids.SkinId;
 
     /// <summary>
     /// Build the character once the game's data is loaded. Returns true when Horatio exists.
@@ -79,10 +79,10 @@ internal static class CharacterSetup
             CharacterResource donor = null;
             // There is no break, so if the id appears more than once the last entry wins.
             foreach (var c in all)
-                if (c != null && c.Id == (CharacterId)15) donor = c;
+                if (c != null && c.Id == (CharacterId)Ids.DonorCharacterId) donor = c;
             CharacterSkinResource donorSkin = null;
             foreach (var s in allSkins)                        // Eugenie's first skin — every enabled
-                if (s != null && s.SkinId == (SkinId)117) donorSkin = s;  // skin is a copy of it
+                if (s != null && s.SkinId == (SkinId)Ids.DonorSkinId) donorSkin = s;  // skin is a copy of it
 
             // BuildPrefab copies the donor skin's GameplayPrefab, so a skin without one cannot be
             // used.

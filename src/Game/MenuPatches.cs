@@ -14,7 +14,7 @@ namespace SpellBrigadeHourglassMage.Game
         /// <summary>
         /// Skin whose preview model is the template for every one of our skins.
         /// </summary>
-        private const SkinId EugenieSkin = (SkinId)117;
+        private const SkinId EugenieSkin = (SkinId)Core.Ids.DonorSkinId;
 
         /// <summary>
         /// Per visualizer, keyed by native pointer: the skin and ready flag of its last Show call.

@@ -14,12 +14,12 @@ namespace SpellBrigadeHourglassMage.Game
     [HarmonyPatch]
     internal static class LobbyPatches
     {
-        private const int HourglassId = 1000;
+        private const int HourglassId = Core.Ids.CharacterId;
         private const CharacterId Hourglass = (CharacterId)HourglassId;
         /// <summary>
         /// Skin used when no stored skin for our character can be read.
         /// </summary>
-        private const int FallbackSkin = 1000;
+        private const int FallbackSkin = Core.Ids.SkinId;
 
         private static LocalPlayer Local => SingletonPersistent<LocalPlayer>.Instance;
 

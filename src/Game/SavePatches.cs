@@ -33,7 +33,7 @@ namespace SpellBrigadeHourglassMage.Game
                 var save = ModSave.Load(SavePath);
                 int sel = (int)__result.SelectedCharacter;
                 // True only for raw id 1000; any other selection clears the flag on this save.
-                save.Selected = sel == 1000;
+                save.Selected = sel == Ids.CharacterId;
                 // The selection never shows the modded id to vanilla machinery: a run
                 // of Horatio would cost Harold and Reyna their daily/weekly credit.
                 __result.SelectedCharacter = (CharacterId)ModSave.VanillaSelection(sel, save.VanillaFallbackCharacter);

@@ -264,7 +264,7 @@ internal static class SkinCaptureTour
         }
 
         // Zero means no skin was given, so the run uses 1000.
-        if (_runSkin == 0) _runSkin = 1000;
+        if (_runSkin == 0) _runSkin = Core.Ids.SkinId;
 
         ModLog.Info($"Skin tour on: {(_menus ? "lobby and select screen for every skin, then " : "")}a run as skin {_runSkin}.");
         return true;
@@ -306,7 +306,7 @@ internal static class SkinCaptureTour
         if (_menus) foreach (var s in Core.Skins.All)
         {
             // Skin 1000 is always included, whether or not IsOurSkin says it is ours.
-            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != 1000) continue;
+            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != Core.Ids.SkinId) continue;
             if (_menusOnly != 0 && s.SkinId != _menusOnly) continue;
             // The skin in the lobby, then on the select screen.
             var skin = s;
@@ -363,7 +363,7 @@ internal static class SkinCaptureTour
         {
             SingletonPersistent<LocalPlayer>.Instance.SetSelectedCharacter(CharacterSetup.Id);
             OutfitProbe("after_SetSelectedCharacter");
-            NetworkSingleton<MainMenuManager>.Instance?.SyncCharacter(CharacterSetup.Id, (SkinId)1000);
+            NetworkSingleton<MainMenuManager>.Instance?.SyncCharacter(CharacterSetup.Id, (SkinId)Core.Ids.SkinId);
             OutfitProbe("after_SyncCharacter");
         }));
         Steps.Add((t + 2f, () => OutfitProbe("horatio_before_open")));
@@ -378,7 +378,7 @@ internal static class SkinCaptureTour
 
         foreach (var s in Core.Skins.All)
         {
-            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != 1000) continue;
+            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != Core.Ids.SkinId) continue;
             var skin = s.SkinId;
             var key = s.Key;
 
@@ -417,7 +417,7 @@ internal static class SkinCaptureTour
     {
         Steps.Add((t, () =>
         {
-            Pick(1001);
+            Pick(Core.Ids.PocketWatchSkinId);
             OutfitProbe("wizards_picked");
         }));
 
@@ -749,7 +749,7 @@ internal static class SkinCaptureTour
             _origRank = r;
             _origPrestige = p;
             ModLog.Info($"Skin tour: unlocks: Horatio is rank {r}, prestige {p}; put back at the end.");
-            Pick(1000);
+            Pick(Core.Ids.SkinId);
         }));
         t += 1.5f;
 
@@ -780,9 +780,9 @@ internal static class SkinCaptureTour
             }
 
             // The 1003 click is done only at rank 1, and only when that skin is ours.
-            if (tag == "rank1" && CharacterSetup.IsOurSkin(1003))
+            if (tag == "rank1" && CharacterSetup.IsOurSkin(Core.Ids.CuckooSkinId))
             {
-                Steps.Add((t, () => ClickOutfit(1003)));
+                Steps.Add((t, () => ClickOutfit(Core.Ids.CuckooSkinId)));
                 Steps.Add((t + 1f, () =>
                 {
                     UnlockProbe("rank1_after_cuckoo_click");

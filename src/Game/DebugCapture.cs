@@ -149,7 +149,7 @@ public static class DebugCapture
         const int W = 1600;
         // Keeps the screen aspect at a fixed 1600 width; 1920x1080 gives 900. The Max guards stop
         // a zero size from dividing or creating an empty texture.
-        int h = Mathf.Max(1, 1600 * Screen.height / Mathf.Max(1, Screen.width));
+        int h = Mathf.Max(1, W * Screen.height / Mathf.Max(1, Screen.width));
         var rt = RenderTexture.GetTemporary(W, h, 24);
         RenderTexture? prev = RenderTexture.active;
         try
@@ -211,7 +211,7 @@ public static class DebugCapture
         Vector3 pos = tr.position;
         float fov = cam.fieldOfView, ortho = cam.orthographicSize;
         const int W = 1200;
-        int h = Mathf.Max(1, 1200 * Screen.height / Mathf.Max(1, Screen.width));
+        int h = Mathf.Max(1, W * Screen.height / Mathf.Max(1, Screen.width));
         var rt = RenderTexture.GetTemporary(W, h, 24);
         RenderTexture? prev = RenderTexture.active;
         try

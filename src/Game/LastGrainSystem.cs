@@ -376,7 +376,7 @@ namespace SpellBrigadeHourglassMage.Game
                 lit.AddRange(MarkByPtr.Values);
                 // Sorting costs something only above 16 enemies. Distance is measured to the first
                 // bubble only, even when several are live.
-                if (lit.Count > 16 && ActiveCenters.Count > 0)   // closest wins under the cap, so those keep their look
+                if (lit.Count > TimeGhosts.MaxEnemies && ActiveCenters.Count > 0)   // closest wins under the cap, so those keep their look
                 {
                     var c0 = ActiveCenters[0];
                     lit.Sort((a, b) => Flat(a, c0).CompareTo(Flat(b, c0)));
@@ -392,7 +392,7 @@ namespace SpellBrigadeHourglassMage.Game
             {
                 var lit = LitBuf; lit.Clear();
                 lit.AddRange(MarkByPtr.Values);
-                if (lit.Count > 24 && ActiveCenters.Count > 0)   // nearest the bubble win under the perf cap
+                if (lit.Count > GoldRim.MaxEnemies && ActiveCenters.Count > 0)   // nearest the bubble win under the perf cap
                 {
                     var c0 = ActiveCenters[0];
                     lit.Sort((a, b) => Flat(a, c0).CompareTo(Flat(b, c0)));

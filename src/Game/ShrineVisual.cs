@@ -124,9 +124,9 @@ namespace SpellBrigadeHourglassMage.Game
 
             if (_rimMesh == null) _rimMesh = PlateGrid("HourglassMage_ShrineRim", false, out _, Rim);
             _rimMat = Fx.TexturedMaterial("HourglassMage_ShrineRim", null, RimGold, 2504);
-            // The rim sits at WinV's value, 0.045, just above the shade at 0.040.
+            // The rim sits at 0.045, just above the shade at 0.040.
             if (_rimMat != null && ModConfig.ShrinePlateRim.Value)
-                _rim = MeshBuild.Part(_root.transform, "Rim", _rimMesh, _rimMat, new Vector3(0f, WinV, 0f));
+                _rim = MeshBuild.Part(_root.transform, "Rim", _rimMesh, _rimMat, new Vector3(0f, 0.045f, 0f));
 
             _edgeMat = GameVfx.Glow("ShrineEdge", GameVfx.Texture("MagicCircleEdge"), EdgeTint, EdgeGlow, 2499, true);
             float radius = Mathf.Max(1f, ModConfig.Radius.Value);
@@ -219,7 +219,7 @@ namespace SpellBrigadeHourglassMage.Game
                 if (!_border)
                 {
                     GrainFeel.Activation(pos, Local);
-                    GrainFeel.Shake(Intro, 25f, 0.25f, pos, Local);
+                    GrainFeel.Shake(0.3f, 25f, 0.25f, pos, Local);
                     if (Local) GrainFeel.Snapshot(true);
                 }
             }
@@ -244,18 +244,16 @@ namespace SpellBrigadeHourglassMage.Game
             // it near 0 before the first tick.
             float tick = Mathf.Exp(-(now - _tickAt) * 6f);
             float pulse = 0.5f + 0.5f * Mathf.Sin(t * Mathf.PI * 2f);
-            // WallHeight (0.35) and HandWidth (0.2) act here only as weights. Intro (0.3) and
-            // Notch (0.40) do the same in other glow sums.
-            GameVfx.SetGlow(_gapMat, GapTint, GapGlow, (0.45f + WallHeight * pulse + HandWidth * tick) * grow * a);
+            GameVfx.SetGlow(_gapMat, GapTint, GapGlow, (0.45f + 0.35f * pulse + 0.2f * tick) * grow * a);
             float windowed = t - (_border ? Intro : 0f);
             // Starts at 1 when growth begins and falls linearly to 0 over Intro, flaring the rim
             // and edge as they appear.
             float swell = windowed >= 0 && windowed < Intro ? 1f - windowed / Intro : 0f;
             Fx.SetColor(_rimMat, RimGold * ((0.55f + 0.45f * pulse + 0.6f * tick + 4f * swell) * grow * a));
             Fx.SetColor(_shadeMat, new Color(1f, 1f, 1f, grow));
-            GameVfx.SetGlow(_edgeMat, EdgeTint, EdgeGlow, (WallHeight + 0.06f * pulse + 0.12f * tick + 1.2f * swell) * grow * a);
+            GameVfx.SetGlow(_edgeMat, EdgeTint, EdgeGlow, (0.35f + 0.06f * pulse + 0.12f * tick + 1.2f * swell) * grow * a);
             SetFloat(_wallMat, "_alpha", grow * a);
-            GameVfx.SetGlow(_tickHalo, HaloTint, HaloGlow, (0.45f + 0.25f * pulse + Intro * tick) * grow * a);
+            GameVfx.SetGlow(_tickHalo, HaloTint, HaloGlow, (0.45f + 0.25f * pulse + 0.3f * tick) * grow * a);
             GameVfx.SetGlow(_tickMat, CoreTint, CoreGlow, grow * a);
             GameVfx.SetGlow(_handHalo, HaloTint, HaloGlow, (0.55f + 0.25f * pulse) * grow * a);
             GameVfx.SetGlow(_handMat, CoreTint, CoreGlow, grow * a);
@@ -279,7 +277,7 @@ namespace SpellBrigadeHourglassMage.Game
         private void Layout(float radius, float grow, float wall)
         {
             // Plates grow from 92% to 100% of the radius; at radius 4 that is 3.68 to 4.
-            float plateScale = radius * (0.92f + NotchHalf * grow);
+            float plateScale = radius * (0.92f + 0.08f * grow);
             foreach (var t in new[] { _plates, _shade, _rim, _gap, _edge })
                 if (t != null) t.localScale = new Vector3(plateScale, 1f, plateScale);
             if (_wall != null)
@@ -331,7 +329,7 @@ namespace SpellBrigadeHourglassMage.Game
             if (!_border)
             {
                 GrainFeel.End(pos, Local);
-                GrainFeel.Shake(Intro, 25f, 0.25f, pos, Local);
+                GrainFeel.Shake(0.3f, 25f, 0.25f, pos, Local);
                 if (Local) GrainFeel.Snapshot(false);
             }
             // TickEnding measures from this value, so the now it receives must also come from
@@ -394,15 +392,15 @@ namespace SpellBrigadeHourglassMage.Game
                 float flash = u < 0.15f ? u / 0.15f : 1f - (u - 0.15f) / 0.85f;
                 Fx.SetColor(s._rimMat, RimGold * ((1f + 2.5f * flash) * (1f - u) * a));
                 Fx.SetColor(s._shadeMat, new Color(1f, 1f, 1f, 1f - u));
-                GameVfx.SetGlow(s._gapMat, Color.white, GapGlow * 2f, Mathf.Clamp01(0.6f + Notch * flash) * (1f - u) * a);
-                GameVfx.SetGlow(s._edgeMat, Color.Lerp(EdgeTint, Color.white, 0.5f), EdgeGlow * 2f, Mathf.Clamp01(0.5f + Notch * flash) * (1f - u * u) * a);
-                GameVfx.SetGlow(s._tickHalo, HaloTint, HaloGlow, (0.6f + Notch * flash) * (1f - u) * a);
+                GameVfx.SetGlow(s._gapMat, Color.white, GapGlow * 2f, Mathf.Clamp01(0.6f + 0.4f * flash) * (1f - u) * a);
+                GameVfx.SetGlow(s._edgeMat, Color.Lerp(EdgeTint, Color.white, 0.5f), EdgeGlow * 2f, Mathf.Clamp01(0.5f + 0.4f * flash) * (1f - u * u) * a);
+                GameVfx.SetGlow(s._tickHalo, HaloTint, HaloGlow, (0.6f + 0.4f * flash) * (1f - u) * a);
                 GameVfx.SetGlow(s._tickMat, CoreTint, CoreGlow, (1f - u) * a);
                 GameVfx.SetGlow(s._handHalo, HaloTint, HaloGlow, (1f - u) * a);
                 GameVfx.SetGlow(s._handMat, CoreTint, CoreGlow, (1f - u) * a);
                 SetFloat(s._wallMat, "_alpha", close * a);
                 // Plates flatten over the last 30%, from 1 at u 0.7 to 0 at u 1.
-                float drop = u < 0.7f ? 1f : 1f - (u - 0.7f) / Intro;
+                float drop = u < 0.7f ? 1f : 1f - (u - 0.7f) / 0.3f;
                 if (s._plates != null)
                     s._plates.localScale = new Vector3(s._plates.localScale.x, Mathf.Max(0.001f, drop), s._plates.localScale.z);
             }
@@ -421,7 +419,7 @@ namespace SpellBrigadeHourglassMage.Game
             if (Math.Abs(v - 0.85f) < 0.03f) return new Color32(255, 246, 214, 120);
             if (v > 0.99f) return new Color32(60, 36, 10, 80);
             if (v > 0.88f) return new Color32(60, 36, 10, 35);
-            if (u < 0.05f || u > WallRadius) return new Color32(60, 36, 10, 25);
+            if (u < 0.05f || u > 0.95f) return new Color32(60, 36, 10, 25);
             return b < 0f ? new Color32(0, 0, 0, (byte)(-b * 255f)) : new Color32(255, 240, 200, (byte)(b * 255f));
         }
 

@@ -490,7 +490,7 @@ public class HourglassAnimator : MonoBehaviour
             // run clip sets RunTime to 0.3 s.
             if (_run != null && running && MathF.Abs(len - _run.Length) < 0.08f)
                 _mixer.SyncRun(phase * _run.Length);
-            else if (!_menu && !running && MathF.Abs(len - _idle.Length) < CuckooSelectPopAt)
+            else if (!_menu && !running && MathF.Abs(len - _idle.Length) < 0.1f)
                 _mixer.SyncIdle(phase * _idle.Length);
 
             // Sample the idle pose into _a, then mix the run and the flip over it.

@@ -28,7 +28,7 @@ public class HourglassAnimator : MonoBehaviour
     private HgaFile _anim;
     private HgaClip _idle, _run;
     private HgaClip _select, _shot;
-    private BonePose[] _a, _b;
+    private BonePose[] _pose, _scratch;
     private float _collarFraction;
     private const float MaxSeatedTilt = 4f;
     private Transform _model;
@@ -240,9 +240,9 @@ public class HourglassAnimator : MonoBehaviour
             if (menu)
                 _anim.Clips.TryGetValue("Select", out _select);
 
-            // _a gathers the mixed pose; _b is scratch for each clip blended over it.
-            _a = new BonePose[bones.Length];
-            _b = new BonePose[bones.Length];
+            // _pose gathers the mixed pose; _scratch holds each clip blended over it.
+            _pose = new BonePose[bones.Length];
+            _scratch = new BonePose[bones.Length];
             // Read once, so GetBool and GetFloat are only called for parameters the controller
             // has.
             foreach (var p in _animator.parameters)
@@ -493,19 +493,19 @@ public class HourglassAnimator : MonoBehaviour
             else if (!_menu && !running && MathF.Abs(len - _idle.Length) < 0.1f)
                 _mixer.SyncIdle(phase * _idle.Length);
 
-            // Sample the idle pose into _a, then mix the run and the flip over it.
-            anim.Sample(_idle, _mixer.IdleTime, _a);
+            // Sample the idle pose into _pose, then mix the run and the flip over it.
+            anim.Sample(_idle, _mixer.IdleTime, _pose);
             if (_run != null && _mixer.RunWeight > 0f)
             {
-                anim.Sample(_run, _mixer.RunTime, _b);
-                HgaFile.Blend(_a, _b, _mixer.RunWeight);
+                anim.Sample(_run, _mixer.RunTime, _scratch);
+                HgaFile.Blend(_pose, _scratch, _mixer.RunWeight);
             }
 
             // A negative FlipTime means no shot is playing.
             if (_shot != null && _mixer.FlipTime >= 0f)
             {
-                anim.Sample(_shot, _mixer.FlipTime, _b);
-                HgaFile.Blend(_a, _b, _mixer.FlipWeight(_shot.Length));
+                anim.Sample(_shot, _mixer.FlipTime, _scratch);
+                HgaFile.Blend(_pose, _scratch, _mixer.FlipWeight(_shot.Length));
             }
 
             var bones = _bones;
@@ -513,7 +513,7 @@ public class HourglassAnimator : MonoBehaviour
             // keep the Animator's values.
             for (var i = 0; i < bones.Length; i++)
             {
-                var p = _a[i];
+                var p = _pose[i];
                 bones[i].localPosition = new Vector3(p.Pos.X, p.Pos.Y, p.Pos.Z);
                 bones[i].localRotation = new Quaternion(p.Rot.X, p.Rot.Y, p.Rot.Z, p.Rot.W);
             }

@@ -223,10 +223,10 @@ namespace SpellBrigadeHourglassMage.Game
                     if (Local) GrainFeel.Snapshot(true);
                 }
             }
-            int now_ticks = BrassTiming.Ticks(t, end);
+            int ticks = BrassTiming.Ticks(t, end);
             // One beat plays per tick crossed, so a frame that skips several ticks still plays
             // each one.
-            while (_ticksDone < now_ticks)
+            while (_ticksDone < ticks)
             {
                 _ticksDone++;
                 _tickAt = now;
@@ -295,13 +295,13 @@ namespace SpellBrigadeHourglassMage.Game
                 {
                     var mark = _ticks.GetChild(i);
                     // Every third mark (0, 3, 6, 9) is twice as long and reaches further inward.
-                    bool half = i % 3 == 0;
-                    float len = (half ? 0.24f : 0.12f) * radius;
+                    bool major = i % 3 == 0;
+                    float len = (major ? 0.24f : 0.12f) * radius;
                     float width = 0.135f * radius;
                     // Marks appear in turn: tick 0 is full at grow 0.625, while tick 11 starts
                     // near 0.34 and fills near 0.97.
                     float show = Mathf.Clamp01(grow * 1.6f - i * 0.05f);
-                    float inner = (0.86f - (half ? 0.12f : 0.06f)) * radius;
+                    float inner = (0.86f - (major ? 0.12f : 0.06f)) * radius;
                     for (var k = 0; k < mark.childCount; k++)
                     {
                         var layer = mark.GetChild(k);
@@ -458,7 +458,7 @@ namespace SpellBrigadeHourglassMage.Game
                 // The window offset is drawn even when gameUv is false so that every mesh uses an
                 // identical random sequence. Dropping it in one mode would shift every later
                 // plate.
-                var obv = StoneWindows[p % StoneWindows.Length]
+                var window = StoneWindows[p % StoneWindows.Length]
                     + new Vector2((float)(rng.NextDouble() * 0.04 - 0.02), (float)(rng.NextDouble() * 0.03 - 0.015));
                 float a0 = center - pitch * seg / 2f, a1 = center + pitch * seg / 2f;
                 bool notched = p % 3 == 0;
@@ -481,7 +481,7 @@ namespace SpellBrigadeHourglassMage.Game
                         // of four StoneWindows points, repeating every four plates. Own UVs
                         // stretch the whole texture over each plate.
                         uvs[vi] = gameUv
-                            ? new Vector2(obv.x + (Cols[c] - 0.5f) * WinU, obv.y + (height - 0.5f) * WinV)
+                            ? new Vector2(window.x + (Cols[c] - 0.5f) * WinU, window.y + (height - 0.5f) * WinV)
                             : new Vector2(Cols[c], height);
                         norms[vi] = Vector3.up;
                         tans[vi] = tan;

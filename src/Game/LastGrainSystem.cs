@@ -528,11 +528,11 @@ namespace SpellBrigadeHourglassMage.Game
             // Fallback: sepia sand with two children, gold dust and a slower "Frozen" sand above it.
             var slowed = Fx.Sand(FxHolder(), "HourglassMage_SlowedSand", 0.6f, 22f, 0.05f, 0.28f, SepiaSand,
                 ParticleSystemShapeType.Sphere, 1.1f, 0.25f);
-            var ddust = Fx.Sand(slowed.transform, "Gold", 0.5f, 10f, 0.15f, 0.2f, Fx.Gold, ParticleSystemShapeType.Sphere, 0.9f, 0.25f);
-            ddust.transform.localRotation = Quaternion.identity;
-            var ddot = Fx.Sand(slowed.transform, "Frozen", 0.55f, 16f, 0f, 0.18f, Fx.Gold, ParticleSystemShapeType.Sphere, 1.6f, 0.01f);
-            ddot.transform.localPosition = new Vector3(0f, 0.9f, 0f);
-            ddot.transform.localRotation = Quaternion.identity;
+            var dust = Fx.Sand(slowed.transform, "Gold", 0.5f, 10f, 0.15f, 0.2f, Fx.Gold, ParticleSystemShapeType.Sphere, 0.9f, 0.25f);
+            dust.transform.localRotation = Quaternion.identity;
+            var frozen = Fx.Sand(slowed.transform, "Frozen", 0.55f, 16f, 0f, 0.18f, Fx.Gold, ParticleSystemShapeType.Sphere, 1.6f, 0.01f);
+            frozen.transform.localPosition = new Vector3(0f, 0.9f, 0f);
+            frozen.transform.localRotation = Quaternion.identity;
             AddFeetMotes(slowed.transform);
             return slowed;
         }
@@ -578,10 +578,10 @@ namespace SpellBrigadeHourglassMage.Game
                 return;
             }
             var pal = DialPalette.Get(ModConfig.DialPalette.Value);
-            var d2 = b.transform.Find("MiniDial");
-            if (d2 != null)
+            var miniDial = b.transform.Find("MiniDial");
+            if (miniDial != null)
             {
-                var mr = d2.GetComponent<MeshRenderer>();
+                var mr = miniDial.GetComponent<MeshRenderer>();
                 // The rim strength is floored at 0.35.
                 if (mr != null) GameVfx.SetGlow(mr.sharedMaterial, Brighten(pal.RimTint, 1f), new Color(pal.RimGlow.R, pal.RimGlow.G, pal.RimGlow.B, 1f), Mathf.Max(0.35f, pal.Rim));
             }

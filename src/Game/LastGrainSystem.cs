@@ -602,13 +602,13 @@ namespace SpellBrigadeHourglassMage.Game
             // Shrine style; on failure falls through to the brass dial.
             if (ModConfig.DialStyle.Value == DialStyleMode.Shrine)
             {
-                try { var d = new ShrineVisual(false); return d; }
+                try { return new ShrineVisual(false); }
                 catch (Exception e) { ModLog.Error("Shrine dial failed (" + e.Message + "); using the brass dial."); }
             }
             // Brass sepia style; on failure falls through to the classic dial.
             if (ModConfig.DialStyle.Value == DialStyleMode.BrassSepia)
             {
-                try { var d = new BrassDialVisual(); return d; }
+                try { return new BrassDialVisual(); }
                 catch (Exception e) { ModLog.Error("Brass dial failed (" + e.Message + "); using the classic dial."); }
             }
             // Every style but Painted tries the classic dial, from the bundle first, then with the game's

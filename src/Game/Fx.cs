@@ -78,8 +78,7 @@ internal static class Fx
             if (m.HasProperty(Props.Id("_BaseMap"))) m.SetTexture(Props.Id("_BaseMap"), tex);
             if (m.HasProperty(Props.Id("_MainTex"))) m.SetTexture(Props.Id("_MainTex"), tex);
         }
-        foreach (var pos in new[] { "_Surface" })
-            if (m.HasProperty(Props.Id(pos))) m.SetFloat(Props.Id(pos), 1f);    // transparent
+        if (m.HasProperty(Props.Id("_Surface"))) m.SetFloat(Props.Id("_Surface"), 1f);    // transparent
         if (m.HasProperty(Props.Id("_Blend")))
             m.SetFloat(Props.Id("_Blend"), 0f);                  // alpha blend
         if (m.HasProperty(Props.Id("_SrcBlend")))

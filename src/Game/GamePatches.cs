@@ -200,7 +200,7 @@ namespace SpellBrigadeHourglassMage.Game
                 // Set only after every entry went in, so a throw part way leaves the table to be
                 // retried on a later tick.
                 _doneFor = table.Pointer;
-                ModLog.Info($"Localization: {added} texts added to '{"Localization_Strings"}' ({table.LocaleIdentifier.Code}).");
+                ModLog.Info($"Localization: {added} texts added to 'Localization_Strings' ({table.LocaleIdentifier.Code}).");
             }
             catch (Exception ex) { ModLog.ErrorThrottled("loc", ex, now, 30f); }
         }

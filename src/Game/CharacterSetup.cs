@@ -270,8 +270,8 @@ internal static class CharacterSetup
 
     private static bool Contains<T>(Il2CppSystem.Collections.Generic.List<T> list, T item) where T : UnityEngine.Object
     {
-        foreach (var item2 in list)
-            if (item2 is not null && item2.Pointer == item.Pointer) return true;
+        foreach (var entry in list)
+            if (entry is not null && entry.Pointer == item.Pointer) return true;
         return false;
     }
 

@@ -293,14 +293,14 @@ internal static class OwnRig
         go.transform.localPosition = new Vector3(flame.Pivot[0], flame.Pivot[1], flame.Pivot[2]);
         // Outer cards are 0.6 × Height wide and 1.0 × Height tall; inner cards are 0.34 and 0.62.
         // With Height 0.5, the outer card is 0.3 by 0.5.
-        foreach (var (name, size, device) in new[] { (FlameOuterName, 0.6f, 1.0f), (FlameInnerName, 0.34f, 0.62f) })
+        foreach (var (name, wide, tall) in new[] { (FlameOuterName, 0.6f, 1.0f), (FlameInnerName, 0.34f, 0.62f) })
             for (var k = 0; k < 3; k++)
             {
                 var card = new GameObject(name) { layer = layer };
                 card.transform.SetParent(go.transform, false);
                 // Three double-sided cards 60° apart show a flame from any horizontal angle.
                 card.transform.localRotation = Quaternion.Euler(0f, 60f * k, 0f);
-                card.transform.localScale = new Vector3(flame.Height * size, flame.Height * device, 1f);
+                card.transform.localScale = new Vector3(flame.Height * wide, flame.Height * tall, 1f);
                 card.AddComponent<MeshFilter>().sharedMesh = FlameFrameMesh(0);
                 var rend = card.AddComponent<MeshRenderer>();
                 rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;

@@ -170,8 +170,8 @@ internal sealed class ClockVisual : IGrainVisual
             if (isMinute) SizeHand(sm, r * 0.86f, 0.15f, 0.075f, 0.09f);
             else SizeHand(sm, r * 0.58f, 0.25f, 0.125f, 0.09f);
             // Smear offsets grow up to three times as the bubble drains.
-            float tWrong = 1f + 2f * drained;
-            sm.localRotation = Quaternion.Euler(0, (isMinute ? minuteAngle : hourAngle) + trail * tWrong, 0);
+            float spread = 1f + 2f * drained;
+            sm.localRotation = Quaternion.Euler(0, (isMinute ? minuteAngle : hourAngle) + trail * spread, 0);
             // This recovers s, so smear 1 has alpha 0.25 and smear 4 has 0.04 before fading.
             int tick = Mathf.RoundToInt(trail / (isMinute ? 7f : 5f));
             Fx.SetColor(mat, new Color(0.75f, 0.5f, 1f, (0.32f - 0.07f * tick) * Mathf.Clamp01(achieved * 2f) * alpha));

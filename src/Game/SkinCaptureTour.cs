@@ -481,22 +481,22 @@ internal static class SkinCaptureTour
                 foreach (var b in selector.GetComponentsInChildren<OutfitButton>(true))
                     if (b != null && b.gameObject.activeInHierarchy && b.characterSkin != null)
                         shown.Add(((int)b.characterSkin.SkinId).ToString());
-            var seat = local != null ? (int)local.selectedCharacter : -1;
-            var seatEntry = "none";
+            var storedCharacter = local != null ? (int)local.selectedCharacter : -1;
+            var skinEntry = "none";
             // A separate try, so a failed lookup leaves "none" without losing the rest of the
             // line.
             try
             {
                 if (local != null && local.selectedSkinPerCharacter != null
                     && local.selectedSkinPerCharacter.ContainsKey(CharacterSetup.Id))
-                    seatEntry = ((int)local.selectedSkinPerCharacter[CharacterSetup.Id]).ToString();
+                    skinEntry = ((int)local.selectedSkinPerCharacter[CharacterSetup.Id]).ToString();
             }
             catch
             {
             }
 
             ModLog.Info(
-                $"Skin tour: outfit {tag}: field selectedCharacter {seat}, Horatio's skin entry {seatEntry}, "
+                $"Skin tour: outfit {tag}: field selectedCharacter {storedCharacter}, Horatio's skin entry {skinEntry}, "
                 + $"same LocalPlayer as LocalPlayer.Instance {local != null && LocalPlayerInstanceSame(local)}; "
                 + $"selected character {(int)active}, skin {(int)picked}; Get(selected) -> "
                 + $"{(resource != null ? ((int)resource.Id).ToString() : "null")}; "
@@ -757,9 +757,9 @@ internal static class SkinCaptureTour
         foreach (var m in new[] { (1, 0, "rank1"), (3, 0, "rank3"), (6, 0, "rank6"), (1, 1, "prestige1") })
         {
             var rank = m.Item1;
-            var pres = m.Item2;
+            var prestige = m.Item2;
             var tag = m.Item3;
-            Steps.Add((t, () => SetProgress(rank, pres, tag)));
+            Steps.Add((t, () => SetProgress(rank, prestige, tag)));
             Steps.Add((t + 0.3f, () => OpenOutfit(true)));
             Steps.Add((t + 1.8f, () =>
             {

@@ -7,7 +7,6 @@ using Il2CppInterop.Runtime;
 using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using DebugCapture = SpellBrigadeHourglassMage.Game.DebugCapture;
 
 namespace SpellBrigadeHourglassMage.Game;
 
@@ -187,7 +186,7 @@ internal static class SkinCaptureTour
             }
             case Phase.Run:
             {
-                var me = global::SpellBrigadeHourglassMage.Spell.Horatios.LocalAny;
+                var me = Horatios.LocalAny;
                 if (me == null)
                 {
                     _seen = -1f;
@@ -848,7 +847,7 @@ internal static class SkinCaptureTour
 
         ModLog.Info(
             $"Skin tour: run spells [{string.Join(", ", spells)}]; skin {(me.SkinResource != null ? (int)me.SkinResource.SkinId : -1)}; "
-            + $"Borrowed Time holder {(global::SpellBrigadeHourglassMage.Spell.Horatios.LocalHoratio != null)}; "
+            + $"Borrowed Time holder {(Horatios.LocalHoratio != null)}; "
             + $"Last Grain state {LastGrainSystem.LocalState?.State.ToString() ?? "none"}.");
     }
 

@@ -3,7 +3,7 @@ using HarmonyLib;
 namespace SpellBrigadeHourglassMage.Game;
 
 /// <summary>
-/// Self-test scaffolding for the visual workstream: one spell per run. The first spell equipped in
+/// Scaffolding for the visual self-test: one spell per run. The first spell equipped in
 /// a run becomes that run's only spell: every other spell and every spell card are refused from
 /// then on.
 /// </summary>

@@ -171,15 +171,15 @@ namespace SpellBrigadeHourglassMage.Game
                 // On the first Show for a visualizer prev is (0, false).
                 bool skinSwitch = prev.Item1 != target;
                 // True only when the ready flag goes from false to true.
-                bool readyStock = __1 && !prev.Item2; // first ready state
-                if (!skinSwitch && !readyStock) return;
+                bool firstReady = __1 && !prev.Item2; // first ready state
+                if (!skinSwitch && !firstReady) return;
                 var dict = __instance.characterModels;
                 if (dict == null || !dict.ContainsKey(__0)) return;
                 var root = dict[__0].transform;
                 var animator = OwnRig.FindAnimatorBelow(root);
                 if (animator == null) return; // prefab rigs only
                 animator.PlaySelect();
-                ModLog.InfoOnce("menu-select", "Hourglass Mage select hop played (" + (readyStock ? "ready" : "selected") + ").");
+                ModLog.InfoOnce("menu-select", "Hourglass Mage select hop played (" + (firstReady ? "ready" : "selected") + ").");
             }
             catch (Exception ex)
             {

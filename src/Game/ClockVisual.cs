@@ -31,7 +31,7 @@ internal sealed class ClockVisual : IGrainVisual
     private readonly GameObject _root;
     private readonly Part _face, _rim;
     private readonly Part[] _numerals = new Part[12];
-    private readonly List<(Transform T, Material M, float Tick, bool Minute)> _smears = new();
+    private readonly List<(Transform T, Material M, float Trail, bool Minute)> _smears = new();
     private readonly Transform _minutePivot, _hourPivot;
     private readonly Material _minuteMat, _hourMat;
     private readonly Part _gear;
@@ -173,8 +173,8 @@ internal sealed class ClockVisual : IGrainVisual
             float spread = 1f + 2f * drained;
             sm.localRotation = Quaternion.Euler(0, (isMinute ? minuteAngle : hourAngle) + trail * spread, 0);
             // This recovers s, so smear 1 has alpha 0.25 and smear 4 has 0.04 before fading.
-            int tick = Mathf.RoundToInt(trail / (isMinute ? 7f : 5f));
-            Fx.SetColor(mat, new Color(0.75f, 0.5f, 1f, (0.32f - 0.07f * tick) * Mathf.Clamp01(achieved * 2f) * alpha));
+            int smear = Mathf.RoundToInt(trail / (isMinute ? 7f : 5f));
+            Fx.SetColor(mat, new Color(0.75f, 0.5f, 1f, (0.32f - 0.07f * smear) * Mathf.Clamp01(achieved * 2f) * alpha));
         }
 
         // The gear at the spindle, spinning steadily.

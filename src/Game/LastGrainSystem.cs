@@ -376,7 +376,7 @@ namespace SpellBrigadeHourglassMage.Game
                 lit.AddRange(MarkByPtr.Values);
                 // Sorting costs something only above 16 enemies. Distance is measured to the first
                 // bubble only, even when several are live.
-                if (lit.Count > 16 && ActiveCenters.Count > 0)   // closest wins under the cap, so those keep their look
+                if (lit.Count > TimeGhosts.MaxEnemies && ActiveCenters.Count > 0)   // closest wins under the cap, so those keep their look
                 {
                     var c0 = ActiveCenters[0];
                     lit.Sort((a, b) => Flat(a, c0).CompareTo(Flat(b, c0)));
@@ -392,7 +392,7 @@ namespace SpellBrigadeHourglassMage.Game
             {
                 var lit = LitBuf; lit.Clear();
                 lit.AddRange(MarkByPtr.Values);
-                if (lit.Count > 24 && ActiveCenters.Count > 0)   // nearest the bubble win under the perf cap
+                if (lit.Count > GoldRim.MaxEnemies && ActiveCenters.Count > 0)   // nearest the bubble win under the perf cap
                 {
                     var c0 = ActiveCenters[0];
                     lit.Sort((a, b) => Flat(a, c0).CompareTo(Flat(b, c0)));
@@ -528,11 +528,11 @@ namespace SpellBrigadeHourglassMage.Game
             // Fallback: sepia sand with two children, gold dust and a slower "Frozen" sand above it.
             var slowed = Fx.Sand(FxHolder(), "HourglassMage_SlowedSand", 0.6f, 22f, 0.05f, 0.28f, SepiaSand,
                 ParticleSystemShapeType.Sphere, 1.1f, 0.25f);
-            var ddust = Fx.Sand(slowed.transform, "Gold", 0.5f, 10f, 0.15f, 0.2f, Fx.Gold, ParticleSystemShapeType.Sphere, 0.9f, 0.25f);
-            ddust.transform.localRotation = Quaternion.identity;
-            var ddot = Fx.Sand(slowed.transform, "Frozen", 0.55f, 16f, 0f, 0.18f, Fx.Gold, ParticleSystemShapeType.Sphere, 1.6f, 0.01f);
-            ddot.transform.localPosition = new Vector3(0f, 0.9f, 0f);
-            ddot.transform.localRotation = Quaternion.identity;
+            var dust = Fx.Sand(slowed.transform, "Gold", 0.5f, 10f, 0.15f, 0.2f, Fx.Gold, ParticleSystemShapeType.Sphere, 0.9f, 0.25f);
+            dust.transform.localRotation = Quaternion.identity;
+            var frozen = Fx.Sand(slowed.transform, "Frozen", 0.55f, 16f, 0f, 0.18f, Fx.Gold, ParticleSystemShapeType.Sphere, 1.6f, 0.01f);
+            frozen.transform.localPosition = new Vector3(0f, 0.9f, 0f);
+            frozen.transform.localRotation = Quaternion.identity;
             AddFeetMotes(slowed.transform);
             return slowed;
         }
@@ -578,10 +578,10 @@ namespace SpellBrigadeHourglassMage.Game
                 return;
             }
             var pal = DialPalette.Get(ModConfig.DialPalette.Value);
-            var d2 = b.transform.Find("MiniDial");
-            if (d2 != null)
+            var miniDial = b.transform.Find("MiniDial");
+            if (miniDial != null)
             {
-                var mr = d2.GetComponent<MeshRenderer>();
+                var mr = miniDial.GetComponent<MeshRenderer>();
                 // The rim strength is floored at 0.35.
                 if (mr != null) GameVfx.SetGlow(mr.sharedMaterial, Brighten(pal.RimTint, 1f), new Color(pal.RimGlow.R, pal.RimGlow.G, pal.RimGlow.B, 1f), Mathf.Max(0.35f, pal.Rim));
             }
@@ -602,13 +602,13 @@ namespace SpellBrigadeHourglassMage.Game
             // Shrine style; on failure falls through to the brass dial.
             if (ModConfig.DialStyle.Value == DialStyleMode.Shrine)
             {
-                try { var d = new ShrineVisual(false); return d; }
+                try { return new ShrineVisual(false); }
                 catch (Exception e) { ModLog.Error("Shrine dial failed (" + e.Message + "); using the brass dial."); }
             }
             // Brass sepia style; on failure falls through to the classic dial.
             if (ModConfig.DialStyle.Value == DialStyleMode.BrassSepia)
             {
-                try { var d = new BrassDialVisual(); return d; }
+                try { return new BrassDialVisual(); }
                 catch (Exception e) { ModLog.Error("Brass dial failed (" + e.Message + "); using the classic dial."); }
             }
             // Every style but Painted tries the classic dial, from the bundle first, then with the game's

@@ -7,7 +7,6 @@ using Il2CppInterop.Runtime;
 using Unity.Netcode;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using DebugCapture = SpellBrigadeHourglassMage.Game.DebugCapture;
 
 namespace SpellBrigadeHourglassMage.Game;
 
@@ -187,7 +186,7 @@ internal static class SkinCaptureTour
             }
             case Phase.Run:
             {
-                var me = global::SpellBrigadeHourglassMage.Spell.Horatios.LocalAny;
+                var me = Horatios.LocalAny;
                 if (me == null)
                 {
                     _seen = -1f;
@@ -264,7 +263,7 @@ internal static class SkinCaptureTour
         }
 
         // Zero means no skin was given, so the run uses 1000.
-        if (_runSkin == 0) _runSkin = 1000;
+        if (_runSkin == 0) _runSkin = Core.Ids.SkinId;
 
         ModLog.Info($"Skin tour on: {(_menus ? "lobby and select screen for every skin, then " : "")}a run as skin {_runSkin}.");
         return true;
@@ -306,7 +305,7 @@ internal static class SkinCaptureTour
         if (_menus) foreach (var s in Core.Skins.All)
         {
             // Skin 1000 is always included, whether or not IsOurSkin says it is ours.
-            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != 1000) continue;
+            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != Core.Ids.SkinId) continue;
             if (_menusOnly != 0 && s.SkinId != _menusOnly) continue;
             // The skin in the lobby, then on the select screen.
             var skin = s;
@@ -363,7 +362,7 @@ internal static class SkinCaptureTour
         {
             SingletonPersistent<LocalPlayer>.Instance.SetSelectedCharacter(CharacterSetup.Id);
             OutfitProbe("after_SetSelectedCharacter");
-            NetworkSingleton<MainMenuManager>.Instance?.SyncCharacter(CharacterSetup.Id, (SkinId)1000);
+            NetworkSingleton<MainMenuManager>.Instance?.SyncCharacter(CharacterSetup.Id, (SkinId)Core.Ids.SkinId);
             OutfitProbe("after_SyncCharacter");
         }));
         Steps.Add((t + 2f, () => OutfitProbe("horatio_before_open")));
@@ -378,7 +377,7 @@ internal static class SkinCaptureTour
 
         foreach (var s in Core.Skins.All)
         {
-            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != 1000) continue;
+            if (!CharacterSetup.IsOurSkin(s.SkinId) && s.SkinId != Core.Ids.SkinId) continue;
             var skin = s.SkinId;
             var key = s.Key;
 
@@ -417,7 +416,7 @@ internal static class SkinCaptureTour
     {
         Steps.Add((t, () =>
         {
-            Pick(1001);
+            Pick(Core.Ids.PocketWatchSkinId);
             OutfitProbe("wizards_picked");
         }));
 
@@ -481,22 +480,22 @@ internal static class SkinCaptureTour
                 foreach (var b in selector.GetComponentsInChildren<OutfitButton>(true))
                     if (b != null && b.gameObject.activeInHierarchy && b.characterSkin != null)
                         shown.Add(((int)b.characterSkin.SkinId).ToString());
-            var seat = local != null ? (int)local.selectedCharacter : -1;
-            var seatEntry = "none";
+            var storedCharacter = local != null ? (int)local.selectedCharacter : -1;
+            var skinEntry = "none";
             // A separate try, so a failed lookup leaves "none" without losing the rest of the
             // line.
             try
             {
                 if (local != null && local.selectedSkinPerCharacter != null
                     && local.selectedSkinPerCharacter.ContainsKey(CharacterSetup.Id))
-                    seatEntry = ((int)local.selectedSkinPerCharacter[CharacterSetup.Id]).ToString();
+                    skinEntry = ((int)local.selectedSkinPerCharacter[CharacterSetup.Id]).ToString();
             }
             catch
             {
             }
 
             ModLog.Info(
-                $"Skin tour: outfit {tag}: field selectedCharacter {seat}, Horatio's skin entry {seatEntry}, "
+                $"Skin tour: outfit {tag}: field selectedCharacter {storedCharacter}, Horatio's skin entry {skinEntry}, "
                 + $"same LocalPlayer as LocalPlayer.Instance {local != null && LocalPlayerInstanceSame(local)}; "
                 + $"selected character {(int)active}, skin {(int)picked}; Get(selected) -> "
                 + $"{(resource != null ? ((int)resource.Id).ToString() : "null")}; "
@@ -749,7 +748,7 @@ internal static class SkinCaptureTour
             _origRank = r;
             _origPrestige = p;
             ModLog.Info($"Skin tour: unlocks: Horatio is rank {r}, prestige {p}; put back at the end.");
-            Pick(1000);
+            Pick(Core.Ids.SkinId);
         }));
         t += 1.5f;
 
@@ -757,9 +756,9 @@ internal static class SkinCaptureTour
         foreach (var m in new[] { (1, 0, "rank1"), (3, 0, "rank3"), (6, 0, "rank6"), (1, 1, "prestige1") })
         {
             var rank = m.Item1;
-            var pres = m.Item2;
+            var prestige = m.Item2;
             var tag = m.Item3;
-            Steps.Add((t, () => SetProgress(rank, pres, tag)));
+            Steps.Add((t, () => SetProgress(rank, prestige, tag)));
             Steps.Add((t + 0.3f, () => OpenOutfit(true)));
             Steps.Add((t + 1.8f, () =>
             {
@@ -780,9 +779,9 @@ internal static class SkinCaptureTour
             }
 
             // The 1003 click is done only at rank 1, and only when that skin is ours.
-            if (tag == "rank1" && CharacterSetup.IsOurSkin(1003))
+            if (tag == "rank1" && CharacterSetup.IsOurSkin(Core.Ids.CuckooSkinId))
             {
-                Steps.Add((t, () => ClickOutfit(1003)));
+                Steps.Add((t, () => ClickOutfit(Core.Ids.CuckooSkinId)));
                 Steps.Add((t + 1f, () =>
                 {
                     UnlockProbe("rank1_after_cuckoo_click");
@@ -848,7 +847,7 @@ internal static class SkinCaptureTour
 
         ModLog.Info(
             $"Skin tour: run spells [{string.Join(", ", spells)}]; skin {(me.SkinResource != null ? (int)me.SkinResource.SkinId : -1)}; "
-            + $"Borrowed Time holder {(global::SpellBrigadeHourglassMage.Spell.Horatios.LocalHoratio != null)}; "
+            + $"Borrowed Time holder {(Horatios.LocalHoratio != null)}; "
             + $"Last Grain state {LastGrainSystem.LocalState?.State.ToString() ?? "none"}.");
     }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SpellBrigadeHourglassMage.Spell;
 
-/// <summary>GDD §2.6 / CR-0011: the cog trails the blades — vanilla's own spinning
+/// <summary>The cog trails the blades — vanilla's own spinning
 /// sawblade trail (its 'Trail' TrailRenderer), tinted to the element, plus a copy of the
 /// blades' own spark particles as the gears turn.</summary>
 internal static class BoltTrail

@@ -301,10 +301,10 @@ namespace SpellBrigadeHourglassMage.Spell
                 if (target == null) return;
 
                 var go = new GameObject("HourglassMage_ExtraCog");
-                var bm = FrameMeshes.Get("BorrowedTimeCog");
+                var bm = FrameMeshes.Get(FrameMeshes.CogName);
                 if (bm != null)
                 {
-                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material("BorrowedTimeCog"), Vector3.zero);
+                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material(FrameMeshes.CogName), Vector3.zero);
                     part.localRotation = Quaternion.Euler(90f, 0f, 0f);
                     part.localScale = Vector3.one * (SpellConfig.BoltSize.Value / 2f);
                 }
@@ -327,10 +327,10 @@ namespace SpellBrigadeHourglassMage.Spell
             public static void ThrowSplit(ulong owner, Vector3 from, HealthContainer target, ElementType element, long cast, int index, int gen)
             {
                 var go = new GameObject("HourglassMage_SplitCog");
-                var bm = FrameMeshes.Get("BorrowedTimeCog");
+                var bm = FrameMeshes.Get(FrameMeshes.CogName);
                 if (bm != null)
                 {
-                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material("BorrowedTimeCog"), Vector3.zero);
+                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material(FrameMeshes.CogName), Vector3.zero);
                     part.localRotation = Quaternion.Euler(90f, 0f, 0f);
                     // Branches shrink with depth: 0.35 of the bolt size for generation 1 or less,
                     // 0.28 deeper.
@@ -348,10 +348,10 @@ namespace SpellBrigadeHourglassMage.Spell
             public static void ThrowBounce(ulong owner, Vector3 from, HealthContainer target, ElementType element, long cast, int left)
             {
                 var go = new GameObject("HourglassMage_BounceHit");
-                var bm = FrameMeshes.Get("BorrowedTimeCog");
+                var bm = FrameMeshes.Get(FrameMeshes.CogName);
                 if (bm != null)
                 {
-                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material("BorrowedTimeCog"), Vector3.zero);
+                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material(FrameMeshes.CogName), Vector3.zero);
                     part.localRotation = Quaternion.Euler(90f, 0f, 0f);
                     part.localScale = Vector3.one * (SpellConfig.BoltSize.Value / 2f);
                 }
@@ -366,10 +366,10 @@ namespace SpellBrigadeHourglassMage.Spell
             public static void FlyVisual(Vector3 from, HealthContainer target)
             {
                 var go = new GameObject("HourglassMage_BounceCog");
-                var bm = FrameMeshes.Get("BorrowedTimeCog");
+                var bm = FrameMeshes.Get(FrameMeshes.CogName);
                 if (bm != null)
                 {
-                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material("BorrowedTimeCog"), Vector3.zero);
+                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material(FrameMeshes.CogName), Vector3.zero);
                     part.localRotation = Quaternion.Euler(90f, 0f, 0f);
                     part.localScale = Vector3.one * (SpellConfig.StuckSizeMin.Value / 2f);
                 }
@@ -382,10 +382,10 @@ namespace SpellBrigadeHourglassMage.Spell
             public static void FlyVisualTo(Vector3 from, Transform target)
             {
                 var go = new GameObject("HourglassMage_BounceCog");
-                var bm = FrameMeshes.Get("BorrowedTimeCog");
+                var bm = FrameMeshes.Get(FrameMeshes.CogName);
                 if (bm != null)
                 {
-                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material("BorrowedTimeCog"), Vector3.zero);
+                    var part = MeshBuild.Part(go.transform, "Cog", bm, FrameMeshes.Material(FrameMeshes.CogName), Vector3.zero);
                     part.localRotation = Quaternion.Euler(90f, 0f, 0f);
                     part.localScale = Vector3.one * (SpellConfig.StuckSizeMin.Value / 2f);
                 }
@@ -490,10 +490,10 @@ namespace SpellBrigadeHourglassMage.Spell
                     ent.Spin = new GameObject("Spin").transform;
                     ent.Spin.SetParent(ent.Orbit.transform, false);
 
-                    var bm = FrameMeshes.Get("BorrowedTimeCog");
+                    var bm = FrameMeshes.Get(FrameMeshes.CogName);
                     if (bm != null)
                     {
-                        var part = MeshBuild.Part(ent.Spin, "Cog", bm, FrameMeshes.Material("BorrowedTimeCog"), new Vector3(0.6f, 0.9f, 0f));
+                        var part = MeshBuild.Part(ent.Spin, "Cog", bm, FrameMeshes.Material(FrameMeshes.CogName), new Vector3(0.6f, 0.9f, 0f));
                         part.localRotation = Quaternion.Euler(70f, 0f, 0f);
                         part.localScale = Vector3.one * 0.25f;
                     }

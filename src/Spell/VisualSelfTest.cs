@@ -1076,7 +1076,7 @@ static partial class VisualSelfTest
                 break;
             case 230:
                 WoundSystem.DebugClearWounds();
-                WoundUpgrades.Grant(205);
+                WoundUpgrades.Grant(WoundVariants.Chain);
                 DebugElement = 3;
                 _flick = 0;
                 _deadline = real + 6f;
@@ -1664,7 +1664,7 @@ static partial class VisualSelfTest
             case 20:
                 DebugElement = null;
                 WoundUpgrades.Grant(-1);
-                WoundUpgrades.Grant(204);
+                WoundUpgrades.Grant(WoundVariants.Overkill);
                 StartBannerCheck();
                 WoundSystem.DebugWoundNearest(now, 2, false);
                 Next(real, 0.6f);
@@ -1691,7 +1691,7 @@ static partial class VisualSelfTest
                     return;
                 }
                 WoundUpgrades.Grant(-1);
-                WoundUpgrades.Grant(205);
+                WoundUpgrades.Grant(WoundVariants.Chain);
                 WoundSystem.DebugWoundNearest(now, 1, false);
                 _mark = Time.time;
                 _deadline = real + 14f;
@@ -1712,7 +1712,7 @@ static partial class VisualSelfTest
                 break;
             case 25:
                 WoundUpgrades.Grant(-1);
-                WoundUpgrades.Grant(206);
+                WoundUpgrades.Grant(WoundVariants.Haste);
                 WoundSystem.DebugWoundNearest(now, 1, false);
                 _deadline = real + 6f;
                 Next(real, 0f);

@@ -389,7 +389,7 @@ namespace SpellBrigadeHourglassMage.Spell
             {
                 Safe("bounce", () => BounceOn(wb, SpellConfig.BounceCount.Value, now));
             }
-            int stacks = WoundUpgrades.Stacks(owner, 207);
+            int stacks = WoundUpgrades.Stacks(owner, WoundVariants.ExtraCog);
             // An extension passes generation -1 to Splits.
             int splits = WoundVariants.Splits(fresh ? wb.Payload.SplitGen : -1, fresh, SpellConfig.SplitOnHit.Value, stacks, SpellConfig.SplitGenerationsMax.Value);
             if (splits > 0) { Safe("split", () => SplitFrom(wb, splits, now)); }
@@ -539,7 +539,7 @@ namespace SpellBrigadeHourglassMage.Spell
             r.Cog?.Pop();
             Effects(wb, at);
             WoundUpgrades.OnPop(wb.Owner);
-            int left = WoundVariants.ChainTargets(WoundUpgrades.Has(wb.Owner, 205), wb.Depth, SpellConfig.ChainMaxBounces.Value, SpellConfig.ChainFanOut.Value);
+            int left = WoundVariants.ChainTargets(WoundUpgrades.Has(wb.Owner, WoundVariants.Chain), wb.Depth, SpellConfig.ChainMaxBounces.Value, SpellConfig.ChainFanOut.Value);
             if (left > 0) { ChainOn(wb, at, now, left); }
         }
 
@@ -549,7 +549,7 @@ namespace SpellBrigadeHourglassMage.Spell
             Refs r = wb.Payload;
             Vector3 at = r.LastPos;
 
-            if (WoundVariants.CarriesOnDeath(WoundUpgrades.Has(wb.Owner, 204), WoundUpgrades.Has(wb.Owner, 205), SpellConfig.ChainCarriesOnDeath.Value))
+            if (WoundVariants.CarriesOnDeath(WoundUpgrades.Has(wb.Owner, WoundVariants.Overkill), WoundUpgrades.Has(wb.Owner, WoundVariants.Chain), SpellConfig.ChainCarriesOnDeath.Value))
             {
                 // Overkill only looks 4 m out and skips the enemies this cast has already reached.
                 ValueTuple<HealthContainer, Enemy> n = Nearest(at, 4f, wb.Enemy, true, wb.CastId);
@@ -642,7 +642,7 @@ namespace SpellBrigadeHourglassMage.Spell
             finally { Paying = false; }
             // The burst uses the amount before the crit adjustment. It needs the 207 upgrade and a
             // factor above zero.
-            if (SpellConfig.PopBurstFactor.Value > 0f && WoundUpgrades.Has(wb.Owner, 207))
+            if (SpellConfig.PopBurstFactor.Value > 0f && WoundUpgrades.Has(wb.Owner, WoundVariants.ExtraCog))
             { Safe("pop burst", () => PopBurst(wb, target, at, amount * SpellConfig.PopBurstFactor.Value, stats)); }
             LastPopAt = Time.time;
             // Wounds with Earth in them are remembered here for FromWoundEarth.

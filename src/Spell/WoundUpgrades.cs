@@ -109,7 +109,7 @@ namespace SpellBrigadeHourglassMage.Spell
             WoundSystem.NewCast(owner);
 
             // Variant 206 gates Haste, here and in OnPop.
-            if (!Has(owner, 206)) return;
+            if (!Has(owner, WoundVariants.Haste)) return;
             var players = Singleton<GameplayPlayerManager>.Instance;
             if (players == null || players.AlivePlayers == null) return;
             GameplayPlayer best = null;
@@ -131,7 +131,7 @@ namespace SpellBrigadeHourglassMage.Spell
 
         public static void OnPop(ulong owner)
         {
-            if (!Has(owner, 206)) return;
+            if (!Has(owner, WoundVariants.Haste)) return;
             var players = Singleton<GameplayPlayerManager>.Instance;
             // Solo players only.
             if (players == null || players.AlivePlayers == null || players.AlivePlayers.Count > 1) return;
@@ -147,10 +147,10 @@ namespace SpellBrigadeHourglassMage.Spell
             if (kb == null) return;
             if (!kb.leftCtrlKey.isPressed && !kb.rightCtrlKey.isPressed) return;
             // Ctrl+1..4 grant 204..207. Ctrl+0 sends -1, which resets. -2 means no key this frame.
-            int which = kb.digit1Key.wasPressedThisFrame ? 204
-                      : kb.digit2Key.wasPressedThisFrame ? 205
-                      : kb.digit3Key.wasPressedThisFrame ? 206
-                      : kb.digit4Key.wasPressedThisFrame ? 207
+            int which = kb.digit1Key.wasPressedThisFrame ? WoundVariants.Overkill
+                      : kb.digit2Key.wasPressedThisFrame ? WoundVariants.Chain
+                      : kb.digit3Key.wasPressedThisFrame ? WoundVariants.Haste
+                      : kb.digit4Key.wasPressedThisFrame ? WoundVariants.ExtraCog
                       : kb.digit0Key.wasPressedThisFrame ? -1 : -2;
             if (which != -2) Grant(which);
         }

@@ -552,7 +552,7 @@ namespace SpellBrigadeHourglassMage.Spell
             if (WoundVariants.CarriesOnDeath(WoundUpgrades.Has(wb.Owner, WoundVariants.Overkill), WoundUpgrades.Has(wb.Owner, WoundVariants.Chain), SpellConfig.ChainCarriesOnDeath.Value))
             {
                 // Overkill only looks 4 m out and skips the enemies this cast has already reached.
-                ValueTuple<HealthContainer, Enemy> n = Nearest(at, 4f, wb.Enemy, true, wb.CastId);
+                ValueTuple<HealthContainer, Enemy> n = Nearest(at, WoundVariants.OverkillRange, wb.Enemy, true, wb.CastId);
                 HealthContainer healthAt = n.Item1;
                 Enemy enemyAt = n.Item2;
                 if (healthAt != null)
@@ -795,11 +795,11 @@ namespace SpellBrigadeHourglassMage.Spell
         {
             // With ChainSeekHealthy off, the chain takes the nearest free enemy within 6 m, just
             // as Overkill does.
-            if (!SpellConfig.ChainSeekHealthy.Value) { return Nearest(at, 6f, except, true, cast); }
+            if (!SpellConfig.ChainSeekHealthy.Value) { return Nearest(at, WoundVariants.ChainRange, except, true, cast); }
             HealthContainer best = null;
             Enemy bestEnemy = null;
             float bestScore = float.MaxValue;
-            foreach (ValueTuple<HealthContainer, Enemy, float> c in Around(at, 6f))
+            foreach (ValueTuple<HealthContainer, Enemy, float> c in Around(at, WoundVariants.ChainRange))
             {
                 HealthContainer hc = c.Item1;
                 Enemy enemy = c.Item2;

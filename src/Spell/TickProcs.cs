@@ -78,17 +78,17 @@ namespace SpellBrigadeHourglassMage.Spell
             // this tick's fill, even for earth and air wounds.
             st.Fill = fill;
             // the earth elements first: 102 cracks at 1.25x.
-            if (el == 101 || el == 102)
+            if (el == ModPairs.Earth || el == ModPairs.EarthDouble)
             {
-                Earth(w, hc, tick * scale * (el == 102 ? 1.25f : 1f), owner, stats, now, (ElementType)el);
+                Earth(w, hc, tick * scale * (el == ModPairs.EarthDouble ? 1.25f : 1f), owner, stats, now, (ElementType)el);
                 return;
             }
             // the air elements: 104 is the doubled hop.
-            if (el == 103 || el == 104)
+            if (el == ModPairs.Air || el == ModPairs.AirDouble)
             {
                 // Air takes the tick and the scale separately because it multiplies them itself
                 // and also sets ElementScale from the scale alone.
-                Air(w, hc, tick, scale, owner, stats, now, el == 104);
+                Air(w, hc, tick, scale, owner, stats, now, el == ModPairs.AirDouble);
                 return;
             }
             // the mod pair pass: each half procs at the pair factor.
@@ -104,8 +104,8 @@ namespace SpellBrigadeHourglassMage.Spell
                 float f = SpellConfig.TickPairFactor.Value;
                 foreach (int p in new[] { both.Value.Item1, both.Value.Item2 })
                 {
-                    if (p == 101) Earth(w, hc, tick * scale * f, owner, stats, now, (ElementType)101);
-                    else if (p == 103) Air(w, hc, tick * f, scale, owner, stats, now, false, (ElementType)103);
+                    if (p == ModPairs.Earth) Earth(w, hc, tick * scale * f, owner, stats, now, (ElementType)ModPairs.Earth);
+                    else if (p == ModPairs.Air) Air(w, hc, tick * f, scale, owner, stats, now, false, (ElementType)ModPairs.Air);
                     else if (h != null) One(w, h, hc, p, tick * scale * f, owner, stats, now, st, false, 0);
                 }
                 return;

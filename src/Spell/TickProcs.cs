@@ -170,7 +170,7 @@ namespace SpellBrigadeHourglassMage.Spell
                         float fdur = (ice != null ? ice.FreezeDuration : 1.5f) * 0.5f;
                         float imm = ice != null ? ice.FreezeImmunityDuration : 3f;
                         float chance = (ice != null ? ice.FreezeChanceBase : 0.1f);
-                        chance = chance > 1.5f ? 8f : 0.08f; // the data file's percent or the knob's fraction
+                        chance = chance > 1.5f ? 8f : TickFinish.FreezeChance; // the data file's percent or the knob's fraction
                         WoundSystem.WithPaying(() => ih.TryFreeze(fdur, imm, chance, hc));
                         Count(w, "Ice freeze try");
                     }

@@ -416,7 +416,7 @@ internal static class CogSync
             if (!CogSyncCodec.IsCompatibleHello(bytes))
             {
                 // A client on a different cog sync protocol goes uncounted and is sent nothing.
-                ModLog.WarnOnce("bt-cogsync-proto", $"Borrowed Time: client {sender} has another cog sync protocol ({(bytes.Length > 0 ? bytes[0] : -1)}, ours {(byte)3}); it won't see stuck cogs.");
+                ModLog.WarnOnce("bt-cogsync-proto", $"Borrowed Time: client {sender} has another cog sync protocol ({(bytes.Length > 0 ? bytes[0] : -1)}, ours {CogSyncCodec.Protocol}); it won't see stuck cogs.");
                 return;
             }
             ModClients.Add(sender);

@@ -67,7 +67,7 @@ static class SpellUi
     static void DisplayPostfix(CharacterInfoDisplay __instance, CharacterId characterId, SkinId selectedSkin)
     {
         // Any other character id returns untouched before anything is read from the display.
-        if (characterId != (CharacterId)1000)
+        if (characterId != CharacterSetup.Id)
             return;
         // Only while Horatios is in use and the selected skin holds Borrowed Time; otherwise the
         // host spell stays on screen.
@@ -93,7 +93,7 @@ static class SpellUi
     {
         // The managed wrapper can outlive its native object, so the cached copy is rebuilt once
         // the native side has been collected.
-        if (_data != null && !((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)_data).WasCollected)
+        if (_data != null && !_data.WasCollected)
             return _data;
 
         var host = CharacterInfoDisplay.GetSpellData(Horatios.Host);
@@ -104,8 +104,8 @@ static class SpellUi
         spell.name = "HourglassMage_BorrowedTime";
         // Only a static field holds the copy, so it must survive unused-asset unloads.
         spell.hideFlags = HideFlags.DontUnloadUnusedAsset;
-        spell.TitleEntry = "HourglassMage_Spell_BorrowedTime";
-        spell.DescriptionEntry = "HourglassMage_Spell_BorrowedTime_Description";
+        spell.TitleEntry = SpellTexts.TitleKey;
+        spell.DescriptionEntry = SpellTexts.DescriptionKey;
 
         // A COPY of the host's configuration, if it has one, so the host keeps his own icon container.
         if (host.Configuration != null && SpellIcons.Container(host.Configuration.IconContainer) != null)
@@ -136,7 +136,7 @@ static class SpellUi
         try
         {
             if (!LocalizationSettings.InitializationOperation.IsDone) return;
-            var table = LocalizationSettings.StringDatabase?.GetTable("Localization_Strings");
+            var table = LocalizationSettings.StringDatabase?.GetTable(Texts.Table);
             if (table == null) return;
             if (_hostTitleKey == null)
             {
@@ -164,7 +164,7 @@ static class SpellUi
                 return null;
             // Any failure in the lookup, including no database yet, returns null rather than
             // throwing.
-            var table = LocalizationSettings.StringDatabase?.GetTable("Localization_Strings");
+            var table = LocalizationSettings.StringDatabase?.GetTable(Texts.Table);
             return table?.GetEntry(_hostTitleKey)?.Value;
         }
         catch (Exception) { return null; }

@@ -9,7 +9,7 @@ public static class EndScreen
     /// A row earns the Horatio treatment when it plays as Horatio and the skin holds
     /// BorrowedTime, or when it is the local player's own row and his last run was Horatio.
     public static bool IsHoratioRow(int character, int horatio, ulong client,
-                                    ulong localClient, bool lastRunHoratio, int skin = 1000)
+                                    ulong localClient, bool lastRunHoratio, int skin = Ids.SkinId)
         => character == horatio && SkinUnlocks.HoldsBorrowedTime(skin)
         || client == localClient && lastRunHoratio;
 

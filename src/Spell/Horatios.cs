@@ -92,7 +92,7 @@ internal static class Horatios
 	{
 		var resource = identity.SkinResource;
 		// A missing skin resource reads as id 1000 and is checked like any other id.
-		return resource != null ? (int)resource.SkinId : 1000;
+		return resource != null ? (int)resource.SkinId : Ids.SkinId;
 	}
 
 	private static void Tune(GameplayPlayerIdentity identity)

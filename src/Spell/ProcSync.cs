@@ -10,7 +10,7 @@ internal static class ProcSync
     /// <summary>
     /// Only used so the first send of each kind is logged once.
     /// </summary>
-    private static readonly HashSet<ProcKind> Installed = new();
+    private static readonly HashSet<ProcKind> SentKinds = new();
     /// <summary>
     /// Keyed by visualizer pointer: the last factor and state sent, so unchanged corruption updates
     /// aren't sent again.
@@ -153,7 +153,7 @@ internal static class ProcSync
             // The enemy goes by its network id and the kind travels as one byte, read back from
             // Flags in Show.
             CogSync.HostProc(CogSync.NetId(enemy), (byte)kind, element, x, amount);
-            if (Installed.Add(kind)) ModLog.Info($"Borrowed Time: first cog {kind} sent to clients.");
+            if (SentKinds.Add(kind)) ModLog.Info($"Borrowed Time: first cog {kind} sent to clients.");
             _sent++;
         }
         catch (System.Exception e) { ModLog.ErrorThrottled("bt-proc-send", e, Time.realtimeSinceStartup); }

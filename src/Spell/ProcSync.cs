@@ -129,9 +129,9 @@ internal static class ProcSync
             var id = CogSync.NetId(enemy);
             var now = Time.time;
             // Separate cooldown keys let Earth and Air each fire at most once per 0.5 s per enemy.
-            if (earth && ElementCooldown.Allow(id, 0x08, now, 0.5f))
+            if (earth && ElementCooldown.Allow(id, (byte)ProcKind.EarthBurst, now, 0.5f))
                 Forward(__instance, ProcKind.EarthBurst, (ushort)el, 1f, 0f);
-            if (air && ElementCooldown.Allow(id, 0x09, now, 0.5f))
+            if (air && ElementCooldown.Allow(id, (byte)ProcKind.AirLift, now, 0.5f))
                 Forward(__instance, ProcKind.AirLift, (ushort)el, AirStrength, 0f);
         }
         catch (System.Exception e) { ModLog.ErrorThrottled("bt-proc-earth", e, Time.realtimeSinceStartup); }

@@ -128,7 +128,7 @@ internal static class Horatios
 					after = before * settings.BoltDamageFactor;
 					break;
 				case StatType.NumProjectiles:
-					after = (float)settings.Bolts;
+					after = settings.Bolts;
 					break;
 				default:
 					continue;

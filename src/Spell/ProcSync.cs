@@ -103,14 +103,14 @@ internal static class ProcSync
         else { if (DarkSent.Count > 2000) DarkSent.Clear(); DarkSent[key] = (factor, (int)corruptionState); }
         // always is true because an enemy already mirrored keeps getting updates, including the
         // drop to zero, after the cog's hit is over.
-        Forward(__instance, ProcKind.DarkFactor, (ushort)(int)corruptionState, factor, 0f, always: true);
+        Forward(__instance, ProcKind.DarkFactor, (ushort)corruptionState, factor, 0f, always: true);
     }
 
     private static void DarkHitPrefix(CorruptionVisualizer __instance, ElementType elementType)
-    { Forward(__instance, ProcKind.DarkHit, (ushort)(int)elementType, 1f, 0f); }
+    { Forward(__instance, ProcKind.DarkHit, (ushort)elementType, 1f, 0f); }
 
     private static void LightningHitPrefix(LightningEffectHandler __instance, ElementType element)
-    { Forward(__instance, ProcKind.LightningHit, (ushort)(int)element, 1f, 0f); }
+    { Forward(__instance, ProcKind.LightningHit, (ushort)element, 1f, 0f); }
 
     /// Earth (a burst) and Air (a launch) from the Elements mod, as host-to-client kinds, each
     /// held back by a per-enemy cooldown.

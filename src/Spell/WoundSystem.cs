@@ -322,7 +322,7 @@ namespace SpellBrigadeHourglassMage.Spell
                 StuckCog cog = wb.Payload.Cog;
                 if (cog == null) { continue; }
                 float fill = FillOf(wb);
-                Vector3? at = VisualSelfTest.ParkCogs ? (Vector3?)null : Above(wb.Payload, cog.HalfThickness);
+                Vector3? at = VisualSelfTest.ParkCogs ? null : Above(wb.Payload, cog.HalfThickness);
                 cog.Update(fill, now, dt, at);
             }
         }

@@ -211,10 +211,9 @@ namespace SpellBrigadeHourglassMage.Spell
                         Count(w, "Dark capped");
                         return;
                     }
-                    float amt = amount;
-                    var info = WoundSystem.NewWoundInfo(owner, stats, amt, (ElementType)Dark);
+                    var info = WoundSystem.NewWoundInfo(owner, stats, amount, (ElementType)Dark);
                     WoundSystem.WithPaying(() =>
-                        dh.Corrupt(amt, info, CorruptionElementBehaviour.OverTimeTick));
+                        dh.Corrupt(amount, info, CorruptionElementBehaviour.OverTimeTick));
                     // The step is read as the value after minus the value before. Any drop clamps
                     // to 0, so it never subtracts from the wound's total.
                     float step = Mathf.Max(0f, calc.CorruptionValue - v);

@@ -66,14 +66,13 @@ namespace SpellBrigadeHourglassMage.Spell
             PlayerSpellDamageInfo info = new PlayerSpellDamageInfo(owner, Horatios.Host, stats);
             info.Damage = damage;
             info.Element = element;
-            PlayerSpellDamageInfo w = info;
-            w.SpellId = WoundTag;
+            info.SpellId = WoundTag;
             if (!rollCrit)
             {
                 // A wound's one-off hits do not roll the cast's critical chance.
                 info.CriticalChance = 0f;
             }
-            return w;
+            return info;
         }
 
         public static PlayerSpellDamageInfo NewWoundInfo(ulong owner, IPlayerStats stats, float damage, ElementType element)
@@ -1469,8 +1468,7 @@ namespace SpellBrigadeHourglassMage.Spell
                             if (!owner.isActiveAndEnabled) { continue; }
                             if (entry.Health == null)
                             {
-                                StructureRegistry.Entry filled = entry;
-                                filled.Health = entry.Petrified
+                                entry.Health = entry.Petrified
                                     ? owner.GetComponent<HealthContainer>() ?? owner.GetComponentInChildren<HealthContainer>()
                                     : owner.GetComponent<HealthContainer>() ?? owner.GetComponentInParent<HealthContainer>() ?? owner.GetComponentInChildren<HealthContainer>();
                             }

@@ -241,17 +241,16 @@ namespace SpellBrigadeHourglassMage.Spell
                     // Only wounds not marked ArcCog plant cogs from their bounces.
                     if (SpellConfig.LightningArcCogs.Value && !w.Payload.ArcCog)
                     {
-                        int p0 = partner;
                         // The partner's amount is fixed when the delegate is made: 0.2x for Dark,
                         // 0.25x otherwise. An amount of 8 gives 1.6 or 2.
-                        float pAmt0 = amount * (partner == Dark ? 0.2f : 0.25f);
+                        float partnerAmount = amount * (partner == Dark ? 0.2f : 0.25f);
                         try
                         {
                             // If the conversion throws, onBounce stays null and the chain runs
                             // with no bounce callback.
                             onBounce = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<SpellTarget>>(new System.Action<SpellTarget>(t =>
                             {
-                                if (p0 != 0) OnBounce(w, t, p0, pAmt0, owner, stats);
+                                if (partner != 0) OnBounce(w, t, partner, partnerAmount, owner, stats);
                                 var bounced = t != null ? t._HealthContainer_k__BackingField?.TryCast<HealthContainer>() : null;
                                 if (bounced != null) WoundSystem.OnArcBounce(w, bounced, Time.time);
                             }));
@@ -260,9 +259,8 @@ namespace SpellBrigadeHourglassMage.Spell
                     }
                     else if (partner != 0)
                     {
-                        int p0 = partner;
                         float factor = partner == Dark ? 0.2f : 0.25f;
-                        try { onBounce = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<SpellTarget>>(new System.Action<SpellTarget>(t => { OnBounce(w, t, p0, amount * factor, owner, stats); })); }
+                        try { onBounce = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<SpellTarget>>(new System.Action<SpellTarget>(t => { OnBounce(w, t, partner, amount * factor, owner, stats); })); }
                         catch (System.Exception ex) { ModLog.InfoOnce("bt-arc-bounce", "Borrowed Time: the arc can't carry its partner element (" + ex.Message + "); the arc alone."); }
                     }
                     // This checks again just before the chain, and the lightning handler itself

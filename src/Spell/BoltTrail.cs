@@ -340,15 +340,15 @@ internal static class BoltTrail
             // element.
             if (!SparkTemplates.TryGetValue(k, out var template))
             {
-                var ok = CharacterInfoDisplay.GetSpellData(SpellType.AutoBallista)?.Configuration?.PrefabContainer;
+                var container = CharacterInfoDisplay.GetSpellData(SpellType.AutoBallista)?.Configuration?.PrefabContainer;
                 bool split = k != 0 && ElementLook.Split(k).HasValue;
                 GameObject prefab = null;
                 try
                 {
-                    prefab = ok != null ? ok.GetPrefab(split ? element : ElementType.None) : null;
+                    prefab = container != null ? container.GetPrefab(split ? element : ElementType.None) : null;
                 }
                 catch (Exception) { }
-                prefab ??= ok != null ? ok.DefaultPrefab : null;
+                prefab ??= container != null ? container.DefaultPrefab : null;
                 template = prefab != null ? Find(prefab.transform, "Ps_DespawnEffect") : null;
                 SparkTemplates[k] = template;
             }

@@ -27,8 +27,8 @@ internal static class SpellSound
 
     public static void Stick(Vector3 pos)
     {
-        // Stick sounds go through a 0.08 s gate. _lastTick starts at -10, well before time zero.
-        if (!SoundGate.Allow(ref _lastTick, Time.time, 0.08f)) return;
+        // Stick sounds go through a 0.08 s gate. _lastStick starts at -10, well before time zero.
+        if (!SoundGate.Allow(ref _lastStick, Time.time, 0.08f)) return;
         // Event paths containing "final" are never chosen for the stick sound.
         Play(SpellConfig.SoundStick.Value, pos, "stick", "final");
     }
@@ -218,7 +218,7 @@ internal static class SpellSound
 
     // keyed by exclusion too; see Resolve
     private static readonly Dictionary<string, string> Resolved = new Dictionary<string, string>(StringComparer.Ordinal);
-    private static float _lastTick = -10f;
+    private static float _lastStick = -10f;
     private static float _lastPop = -10f;
     private static readonly HitSoundLimiter HitLimiter = new();
     /// <summary>

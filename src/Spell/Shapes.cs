@@ -234,10 +234,10 @@ public static class Shapes
             // Layout matches Gear: (y, z) on the face and x as the thickness coordinate.
             float y = pos[i * 3], z = pos[i * 3 + 1], x = pos[i * 3 + 2];
             float r = (float)Math.Sqrt(y * y + z * z);
-            double idx = Math.Atan2(y, z) / (Math.PI * 2);
-            if (idx < 0) idx += 1;
+            double turn = Math.Atan2(y, z) / (Math.PI * 2);
+            if (turn < 0) turn += 1;
             // A triangle wave, 0 at 12 o'clock and 1 opposite, so U meets itself across the seam.
-            float tooth = (float)(1 - Math.Abs(2 * idx - 1));
+            float tooth = (float)(1 - Math.Abs(2 * turn - 1));
             // Only points beyond 90% of halfThickness count as caps. Rim points take a flat 0.5.
             float radial = Math.Abs(x) > halfThickness * 0.9f
                 ? Math.Clamp((r - hole) / (tip - hole), 0, 1) : 0.5f;

@@ -55,7 +55,7 @@ public static class SpinMath
         double bestCorr = double.NegativeInfinity;
         for (int s = -maxShift; s <= maxShift; s++)
         {
-            double num = 0, na = 0, nb = 0;
+            double dot = 0, na = 0, nb = 0;
             for (int r = 0; r < nR; r++)
                 for (int i = 0; i < nAng; i++)
                 {
@@ -63,10 +63,10 @@ public static class SpinMath
                     // range, so with 360 steps, i 2 and s 5 read index 357.
                     double x = ca[r * nAng + ((i - s) % nAng + nAng) % nAng];
                     double y = cb[r * nAng + i];
-                    num += x * y; na += x * x; nb += y * y;
+                    dot += x * y; na += x * x; nb += y * y;
                 }
             // Rings with no variation score 0 instead of dividing by zero.
-            double c = na > 0 && nb > 0 ? num / System.Math.Sqrt(na * nb) : 0;
+            double c = na > 0 && nb > 0 ? dot / System.Math.Sqrt(na * nb) : 0;
             // The test is strictly greater, so on a tie the most negative shift wins.
             if (c > bestCorr) { bestCorr = c; best = s; }
         }

@@ -73,12 +73,12 @@ internal static class AllyWounds
             else
             {
                 // Another bolt grows the cog already sitting on them.
-                int s0 = w.Size;
+                int before = w.Size;
                 // Growth is capped by the wound owner's max size, not the bolt source's.
                 w.Size = CogSize.Grow(w.Size, WoundSystem.MaxSize(w.Owner));
                 // The sync is sent only when the size really changed, so a bolt into a full-size
                 // cog sends nothing.
-                if (w.Size > s0) { w.Payload.Cog?.Hit(); CogSync.HostTickAt(CogSync.NetId(player), w.Payload.Element, WoundSystem.FillOf(w), false); }
+                if (w.Size > before) { w.Payload.Cog?.Hit(); CogSync.HostTickAt(CogSync.NetId(player), w.Payload.Element, WoundSystem.FillOf(w), false); }
             }
             SpellSound.Stick(at);
         }
@@ -87,14 +87,14 @@ internal static class AllyWounds
         // Two hits can share one tick, so the record skips a repeat from the same source.
         Wound<Refs> cur = Book.Get(key);
         if (cur == null) return;
-        if (LastTick.TryGetValue((target, source), out float at0) && now - at0 < 0.1f) return;
+        if (LastTick.TryGetValue((target, source), out float lastAt) && now - lastAt < 0.1f) return;
         LastTick[(target, source)] = now;
         if (LastTick.Count > 256) LastTick.Clear();
         // The weight depends on whether this source is the cog's owner. Other players' hits use
         // OtherPlayerTickWeight.
-        float w0 = CoopRules.TickWeight(source, cur.Owner, SpellConfig.OtherPlayerTickWeight.Value);
+        float weight = CoopRules.TickWeight(source, cur.Owner, SpellConfig.OtherPlayerTickWeight.Value);
         // When Record declines, no flash and no sync follow.
-        if (!Book.Record(key, lost, s.Mode, s.WoundRecord, s.MaxTicks, w0)) return;
+        if (!Book.Record(key, lost, s.Mode, s.WoundRecord, s.MaxTicks, weight)) return;
         cur.Payload.Cog?.Hit();
         CogSync.HostTickAt(CogSync.NetId(player), cur.Payload.Element, WoundSystem.FillOf(cur), false);
     }

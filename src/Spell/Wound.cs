@@ -411,7 +411,7 @@ public static class WoundMath
     }
 
     /// <summary>Ring, out and away with it. Decelerated: see <see cref="Pop"/> for why.</summary>
-    public static (float asize, float aalpha) Ring(float age)
+    public static (float size, float alpha) Ring(float age)
     {
         if (age >= RingTime) age = RingTime;
         if (age < 0f) age = 0f;

@@ -555,10 +555,10 @@ internal static class CogSync
             // The fill eases at 2.5 per second, so a gap of 1 closes in 0.4 s.
             shown = Mathf.MoveTowards(shown, e.Fill, dt * 2.5f);
             Shown[e.Enemy] = shown;
-            var wobble = tr != null
+            var at = tr != null
                 ? tr.position + new Vector3(e.OffX, e.OffY, e.OffZ)
                 : new Vector3(e.X, e.Y, e.Z);
-            e.Visual.Update(shown, now, dt, wobble);
+            e.Visual.Update(shown, now, dt, at);
         }
         if (gone == null) return;
         // Removal waits until after the loop, since Cogs.All is being enumerated above.

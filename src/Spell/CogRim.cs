@@ -6,10 +6,6 @@ namespace SpellBrigadeHourglassMage.Spell;
 // meant to be recalibrated in game.
 public static class CogRim
 {
-	/// <summary>
-	/// Tint reuses RimFlicker, RimDim, CoreFlicker and MaxAlpha as colour thresholds and lerp
-	/// amounts, so changing one also shifts the tint.
-	/// </summary>
 	public const float TipCut = 0.6f;
 	public const float RimDim = 0.8f;
 	public const float RimFlicker = 0.4f;
@@ -161,18 +157,18 @@ public static class CogRim
 	public static (Rgb Color, bool Warm) Tint(Rgb c)
 	{
 		// Checked before the yellow-green rule, so a colour matching both is treated as warm.
-		if (c.R >= 0.9f && c.B < RimFlicker && c.G < 0.95f && c.G >= 0.2f)
+		if (c.R >= 0.9f && c.B < 0.4f && c.G < 0.95f && c.G >= 0.2f)
 		{
 			var warmed = c.Lerp(new Rgb(1f, 0.92f, 0.6f), WarmLerp);
 			return (new Rgb(Math.Min(1f, warmed.R), Math.Min(1f, warmed.G), Math.Min(1f, warmed.B)), true);
 		}
 
-		if (c.G >= RimDim && c.R >= 0.45f && c.B < 0.35f)
-			return (c.Lerp(new Rgb(0.15f, 1f, CoreFlicker), MaxAlpha), false);
+		if (c.G >= 0.8f && c.R >= 0.45f && c.B < 0.35f)
+			return (c.Lerp(new Rgb(0.15f, 1f, 0.3f), 0.85f), false);
 
 		// Rec. 709 luma weights.
 		var luma = 0.2126f * c.R + 0.7152f * c.G + 0.0722f * c.B;
-		return (luma < CoreFlicker && c.B >= c.R && c.B >= c.G
+		return (luma < 0.3f && c.B >= c.R && c.B >= c.G
 			? c.Lerp(new Rgb(0.55f, 0.85f, 1f), 0.5f)
 			: c, false);
 	}

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SpellBrigadeHourglassMage.Spell;
 
-/// <summary>GDD §2.6 / CR-0011: the cog trails the blades — vanilla's own spinning
+/// <summary>The cog trails the blades — vanilla's own spinning
 /// sawblade trail (its 'Trail' TrailRenderer), tinted to the element, plus a copy of the
 /// blades' own spark particles as the gears turn.</summary>
 internal static class BoltTrail
@@ -340,15 +340,15 @@ internal static class BoltTrail
             // element.
             if (!SparkTemplates.TryGetValue(k, out var template))
             {
-                var ok = CharacterInfoDisplay.GetSpellData(SpellType.AutoBallista)?.Configuration?.PrefabContainer;
+                var container = CharacterInfoDisplay.GetSpellData(SpellType.AutoBallista)?.Configuration?.PrefabContainer;
                 bool split = k != 0 && ElementLook.Split(k).HasValue;
                 GameObject prefab = null;
                 try
                 {
-                    prefab = ok != null ? ok.GetPrefab(split ? element : ElementType.None) : null;
+                    prefab = container != null ? container.GetPrefab(split ? element : ElementType.None) : null;
                 }
                 catch (Exception) { }
-                prefab ??= ok != null ? ok.DefaultPrefab : null;
+                prefab ??= container != null ? container.DefaultPrefab : null;
                 template = prefab != null ? Find(prefab.transform, "Ps_DespawnEffect") : null;
                 SparkTemplates[k] = template;
             }

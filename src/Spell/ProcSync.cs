@@ -10,7 +10,7 @@ internal static class ProcSync
     /// <summary>
     /// Only used so the first send of each kind is logged once.
     /// </summary>
-    private static readonly HashSet<ProcKind> Installed = new();
+    private static readonly HashSet<ProcKind> SentKinds = new();
     /// <summary>
     /// Keyed by visualizer pointer: the last factor and state sent, so unchanged corruption updates
     /// aren't sent again.
@@ -103,14 +103,14 @@ internal static class ProcSync
         else { if (DarkSent.Count > 2000) DarkSent.Clear(); DarkSent[key] = (factor, (int)corruptionState); }
         // always is true because an enemy already mirrored keeps getting updates, including the
         // drop to zero, after the cog's hit is over.
-        Forward(__instance, ProcKind.DarkFactor, (ushort)(int)corruptionState, factor, 0f, always: true);
+        Forward(__instance, ProcKind.DarkFactor, (ushort)corruptionState, factor, 0f, always: true);
     }
 
     private static void DarkHitPrefix(CorruptionVisualizer __instance, ElementType elementType)
-    { Forward(__instance, ProcKind.DarkHit, (ushort)(int)elementType, 1f, 0f); }
+    { Forward(__instance, ProcKind.DarkHit, (ushort)elementType, 1f, 0f); }
 
     private static void LightningHitPrefix(LightningEffectHandler __instance, ElementType element)
-    { Forward(__instance, ProcKind.LightningHit, (ushort)(int)element, 1f, 0f); }
+    { Forward(__instance, ProcKind.LightningHit, (ushort)element, 1f, 0f); }
 
     /// Earth (a burst) and Air (a launch) from the Elements mod, as host-to-client kinds, each
     /// held back by a per-enemy cooldown.
@@ -129,9 +129,9 @@ internal static class ProcSync
             var id = CogSync.NetId(enemy);
             var now = Time.time;
             // Separate cooldown keys let Earth and Air each fire at most once per 0.5 s per enemy.
-            if (earth && ElementCooldown.Allow(id, 0x08, now, 0.5f))
+            if (earth && ElementCooldown.Allow(id, (byte)ProcKind.EarthBurst, now, 0.5f))
                 Forward(__instance, ProcKind.EarthBurst, (ushort)el, 1f, 0f);
-            if (air && ElementCooldown.Allow(id, 0x09, now, 0.5f))
+            if (air && ElementCooldown.Allow(id, (byte)ProcKind.AirLift, now, 0.5f))
                 Forward(__instance, ProcKind.AirLift, (ushort)el, AirStrength, 0f);
         }
         catch (System.Exception e) { ModLog.ErrorThrottled("bt-proc-earth", e, Time.realtimeSinceStartup); }
@@ -153,7 +153,7 @@ internal static class ProcSync
             // The enemy goes by its network id and the kind travels as one byte, read back from
             // Flags in Show.
             CogSync.HostProc(CogSync.NetId(enemy), (byte)kind, element, x, amount);
-            if (Installed.Add(kind)) ModLog.Info($"Borrowed Time: first cog {kind} sent to clients.");
+            if (SentKinds.Add(kind)) ModLog.Info($"Borrowed Time: first cog {kind} sent to clients.");
             _sent++;
         }
         catch (System.Exception e) { ModLog.ErrorThrottled("bt-proc-send", e, Time.realtimeSinceStartup); }

@@ -78,17 +78,17 @@ namespace SpellBrigadeHourglassMage.Spell
             // this tick's fill, even for earth and air wounds.
             st.Fill = fill;
             // the earth elements first: 102 cracks at 1.25x.
-            if (el == 101 || el == 102)
+            if (el == ModPairs.Earth || el == ModPairs.EarthDouble)
             {
-                Earth(w, hc, tick * scale * (el == 102 ? 1.25f : 1f), owner, stats, now, (ElementType)el);
+                Earth(w, hc, tick * scale * (el == ModPairs.EarthDouble ? 1.25f : 1f), owner, stats, now, (ElementType)el);
                 return;
             }
             // the air elements: 104 is the doubled hop.
-            if (el == 103 || el == 104)
+            if (el == ModPairs.Air || el == ModPairs.AirDouble)
             {
                 // Air takes the tick and the scale separately because it multiplies them itself
                 // and also sets ElementScale from the scale alone.
-                Air(w, hc, tick, scale, owner, stats, now, el == 104);
+                Air(w, hc, tick, scale, owner, stats, now, el == ModPairs.AirDouble);
                 return;
             }
             // the mod pair pass: each half procs at the pair factor.
@@ -104,8 +104,8 @@ namespace SpellBrigadeHourglassMage.Spell
                 float f = SpellConfig.TickPairFactor.Value;
                 foreach (int p in new[] { both.Value.Item1, both.Value.Item2 })
                 {
-                    if (p == 101) Earth(w, hc, tick * scale * f, owner, stats, now, (ElementType)101);
-                    else if (p == 103) Air(w, hc, tick * f, scale, owner, stats, now, false, (ElementType)103);
+                    if (p == ModPairs.Earth) Earth(w, hc, tick * scale * f, owner, stats, now, (ElementType)ModPairs.Earth);
+                    else if (p == ModPairs.Air) Air(w, hc, tick * f, scale, owner, stats, now, false, (ElementType)ModPairs.Air);
                     else if (h != null) One(w, h, hc, p, tick * scale * f, owner, stats, now, st, false, 0);
                 }
                 return;
@@ -170,7 +170,7 @@ namespace SpellBrigadeHourglassMage.Spell
                         float fdur = (ice != null ? ice.FreezeDuration : 1.5f) * 0.5f;
                         float imm = ice != null ? ice.FreezeImmunityDuration : 3f;
                         float chance = (ice != null ? ice.FreezeChanceBase : 0.1f);
-                        chance = chance > 1.5f ? 8f : 0.08f; // the data file's percent or the knob's fraction
+                        chance = chance > 1.5f ? 8f : TickFinish.FreezeChance; // the data file's percent or the knob's fraction
                         WoundSystem.WithPaying(() => ih.TryFreeze(fdur, imm, chance, hc));
                         Count(w, "Ice freeze try");
                     }
@@ -211,10 +211,9 @@ namespace SpellBrigadeHourglassMage.Spell
                         Count(w, "Dark capped");
                         return;
                     }
-                    float amt = amount;
-                    var info = WoundSystem.NewWoundInfo(owner, stats, amt, (ElementType)Dark);
+                    var info = WoundSystem.NewWoundInfo(owner, stats, amount, (ElementType)Dark);
                     WoundSystem.WithPaying(() =>
-                        dh.Corrupt(amt, info, CorruptionElementBehaviour.OverTimeTick));
+                        dh.Corrupt(amount, info, CorruptionElementBehaviour.OverTimeTick));
                     // The step is read as the value after minus the value before. Any drop clamps
                     // to 0, so it never subtracts from the wound's total.
                     float step = Mathf.Max(0f, calc.CorruptionValue - v);
@@ -242,17 +241,16 @@ namespace SpellBrigadeHourglassMage.Spell
                     // Only wounds not marked ArcCog plant cogs from their bounces.
                     if (SpellConfig.LightningArcCogs.Value && !w.Payload.ArcCog)
                     {
-                        int p0 = partner;
                         // The partner's amount is fixed when the delegate is made: 0.2x for Dark,
                         // 0.25x otherwise. An amount of 8 gives 1.6 or 2.
-                        float pAmt0 = amount * (partner == Dark ? 0.2f : 0.25f);
+                        float partnerAmount = amount * (partner == Dark ? 0.2f : 0.25f);
                         try
                         {
                             // If the conversion throws, onBounce stays null and the chain runs
                             // with no bounce callback.
                             onBounce = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<SpellTarget>>(new System.Action<SpellTarget>(t =>
                             {
-                                if (p0 != 0) OnBounce(w, t, p0, pAmt0, owner, stats);
+                                if (partner != 0) OnBounce(w, t, partner, partnerAmount, owner, stats);
                                 var bounced = t != null ? t._HealthContainer_k__BackingField?.TryCast<HealthContainer>() : null;
                                 if (bounced != null) WoundSystem.OnArcBounce(w, bounced, Time.time);
                             }));
@@ -261,9 +259,8 @@ namespace SpellBrigadeHourglassMage.Spell
                     }
                     else if (partner != 0)
                     {
-                        int p0 = partner;
                         float factor = partner == Dark ? 0.2f : 0.25f;
-                        try { onBounce = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<SpellTarget>>(new System.Action<SpellTarget>(t => { OnBounce(w, t, p0, amount * factor, owner, stats); })); }
+                        try { onBounce = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<SpellTarget>>(new System.Action<SpellTarget>(t => { OnBounce(w, t, partner, amount * factor, owner, stats); })); }
                         catch (System.Exception ex) { ModLog.InfoOnce("bt-arc-bounce", "Borrowed Time: the arc can't carry its partner element (" + ex.Message + "); the arc alone."); }
                     }
                     // This checks again just before the chain, and the lightning handler itself

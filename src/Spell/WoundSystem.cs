@@ -66,14 +66,13 @@ namespace SpellBrigadeHourglassMage.Spell
             PlayerSpellDamageInfo info = new PlayerSpellDamageInfo(owner, Horatios.Host, stats);
             info.Damage = damage;
             info.Element = element;
-            PlayerSpellDamageInfo w = info;
-            w.SpellId = WoundTag;
+            info.SpellId = WoundTag;
             if (!rollCrit)
             {
                 // A wound's one-off hits do not roll the cast's critical chance.
                 info.CriticalChance = 0f;
             }
-            return w;
+            return info;
         }
 
         public static PlayerSpellDamageInfo NewWoundInfo(ulong owner, IPlayerStats stats, float damage, ElementType element)
@@ -322,7 +321,7 @@ namespace SpellBrigadeHourglassMage.Spell
                 StuckCog cog = wb.Payload.Cog;
                 if (cog == null) { continue; }
                 float fill = FillOf(wb);
-                Vector3? at = VisualSelfTest.ParkCogs ? (Vector3?)null : Above(wb.Payload, cog.HalfThickness);
+                Vector3? at = VisualSelfTest.ParkCogs ? null : Above(wb.Payload, cog.HalfThickness);
                 cog.Update(fill, now, dt, at);
             }
         }
@@ -389,7 +388,7 @@ namespace SpellBrigadeHourglassMage.Spell
             {
                 Safe("bounce", () => BounceOn(wb, SpellConfig.BounceCount.Value, now));
             }
-            int stacks = WoundUpgrades.Stacks(owner, 207);
+            int stacks = WoundUpgrades.Stacks(owner, WoundVariants.ExtraCog);
             // An extension passes generation -1 to Splits.
             int splits = WoundVariants.Splits(fresh ? wb.Payload.SplitGen : -1, fresh, SpellConfig.SplitOnHit.Value, stacks, SpellConfig.SplitGenerationsMax.Value);
             if (splits > 0) { Safe("split", () => SplitFrom(wb, splits, now)); }
@@ -539,7 +538,7 @@ namespace SpellBrigadeHourglassMage.Spell
             r.Cog?.Pop();
             Effects(wb, at);
             WoundUpgrades.OnPop(wb.Owner);
-            int left = WoundVariants.ChainTargets(WoundUpgrades.Has(wb.Owner, 205), wb.Depth, SpellConfig.ChainMaxBounces.Value, SpellConfig.ChainFanOut.Value);
+            int left = WoundVariants.ChainTargets(WoundUpgrades.Has(wb.Owner, WoundVariants.Chain), wb.Depth, SpellConfig.ChainMaxBounces.Value, SpellConfig.ChainFanOut.Value);
             if (left > 0) { ChainOn(wb, at, now, left); }
         }
 
@@ -549,10 +548,10 @@ namespace SpellBrigadeHourglassMage.Spell
             Refs r = wb.Payload;
             Vector3 at = r.LastPos;
 
-            if (WoundVariants.CarriesOnDeath(WoundUpgrades.Has(wb.Owner, 204), WoundUpgrades.Has(wb.Owner, 205), SpellConfig.ChainCarriesOnDeath.Value))
+            if (WoundVariants.CarriesOnDeath(WoundUpgrades.Has(wb.Owner, WoundVariants.Overkill), WoundUpgrades.Has(wb.Owner, WoundVariants.Chain), SpellConfig.ChainCarriesOnDeath.Value))
             {
                 // Overkill only looks 4 m out and skips the enemies this cast has already reached.
-                ValueTuple<HealthContainer, Enemy> n = Nearest(at, 4f, wb.Enemy, true, wb.CastId);
+                ValueTuple<HealthContainer, Enemy> n = Nearest(at, WoundVariants.OverkillRange, wb.Enemy, true, wb.CastId);
                 HealthContainer healthAt = n.Item1;
                 Enemy enemyAt = n.Item2;
                 if (healthAt != null)
@@ -642,7 +641,7 @@ namespace SpellBrigadeHourglassMage.Spell
             finally { Paying = false; }
             // The burst uses the amount before the crit adjustment. It needs the 207 upgrade and a
             // factor above zero.
-            if (SpellConfig.PopBurstFactor.Value > 0f && WoundUpgrades.Has(wb.Owner, 207))
+            if (SpellConfig.PopBurstFactor.Value > 0f && WoundUpgrades.Has(wb.Owner, WoundVariants.ExtraCog))
             { Safe("pop burst", () => PopBurst(wb, target, at, amount * SpellConfig.PopBurstFactor.Value, stats)); }
             LastPopAt = Time.time;
             // Wounds with Earth in them are remembered here for FromWoundEarth.
@@ -795,11 +794,11 @@ namespace SpellBrigadeHourglassMage.Spell
         {
             // With ChainSeekHealthy off, the chain takes the nearest free enemy within 6 m, just
             // as Overkill does.
-            if (!SpellConfig.ChainSeekHealthy.Value) { return Nearest(at, 6f, except, true, cast); }
+            if (!SpellConfig.ChainSeekHealthy.Value) { return Nearest(at, WoundVariants.ChainRange, except, true, cast); }
             HealthContainer best = null;
             Enemy bestEnemy = null;
             float bestScore = float.MaxValue;
-            foreach (ValueTuple<HealthContainer, Enemy, float> c in Around(at, 6f))
+            foreach (ValueTuple<HealthContainer, Enemy, float> c in Around(at, WoundVariants.ChainRange))
             {
                 HealthContainer hc = c.Item1;
                 Enemy enemy = c.Item2;
@@ -1469,8 +1468,7 @@ namespace SpellBrigadeHourglassMage.Spell
                             if (!owner.isActiveAndEnabled) { continue; }
                             if (entry.Health == null)
                             {
-                                StructureRegistry.Entry filled = entry;
-                                filled.Health = entry.Petrified
+                                entry.Health = entry.Petrified
                                     ? owner.GetComponent<HealthContainer>() ?? owner.GetComponentInChildren<HealthContainer>()
                                     : owner.GetComponent<HealthContainer>() ?? owner.GetComponentInParent<HealthContainer>() ?? owner.GetComponentInChildren<HealthContainer>();
                             }

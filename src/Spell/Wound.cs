@@ -224,8 +224,7 @@ public static class WoundMath
     public const float SquashTime = 0.08f;
 
     /// <summary>
-    /// PopTime and PopHeight shape Pop. RingTime is also Pop's final grow value and the size of
-    /// Halo's swing, so changing it changes those too.
+    /// PopTime and PopHeight shape Pop.
     /// </summary>
     public const float PopTime = 0.45f;
     public const float PopHeight = 1.2f;
@@ -363,8 +362,8 @@ public static class WoundMath
     public static float Halo(float fill, float now)
     {
         if (fill < AboutToPop) return 0f;
-        // Four swings a second around 0.55, by RingTime either way, so from 0.2 to 0.9.
-        return 0.55f + RingTime * System.MathF.Sin(now * 4f * 2f * System.MathF.PI);
+        // Four swings a second around 0.55, by 0.35 either way, so from 0.2 to 0.9.
+        return 0.55f + 0.35f * System.MathF.Sin(now * 4f * 2f * System.MathF.PI);
     }
 
     /// <summary>
@@ -403,11 +402,11 @@ public static class WoundMath
     public static (float up, float grow, float fade) Pop(float age)
     {
         // Age is held between 0 and PopTime, so after the pop the values stay at the top: up is
-        // PopHeight, grow is RingTime and fade is 0.
+        // PopHeight, grow is 0.35 and fade is 0.
         if (age >= PopTime) age = PopTime;
         if (age < 0f) age = 0f;
         float t = age / PopTime;
-        return (PopHeight * (2f * t - t * t), RingTime * t, 1f - t * t);
+        return (PopHeight * (2f * t - t * t), 0.35f * t, 1f - t * t);
     }
 
     /// <summary>Ring, out and away with it. Decelerated: see <see cref="Pop"/> for why.</summary>

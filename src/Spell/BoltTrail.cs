@@ -303,14 +303,14 @@ internal static class BoltTrail
         float worldScale = container != null ? Mathf.Max(0.0001f, container.lossyScale.x) : 1f;
         float sign = s.transform.localScale.x < 0f ? -1f : 1f;
         s.transform.localScale = new Vector3(sign, 1f, 1f) / worldScale;
-        // init is the radius relative to the vanilla blade. A radius of 0.49 gives init 0.5, so
+        // ratio is the radius relative to the vanilla blade. A radius of 0.49 gives ratio 0.5, so
         // sizes become 1.084 × 0.5 × 0.5 ≈ 0.27 times vanilla.
-        float init = radius / BladeRadius;
+        float ratio = radius / BladeRadius;
         foreach (var ps in s.GetComponentsInChildren<ParticleSystem>(true))
         {
             // main is a handle to the live module, so the log below shows the values after Scale.
             var main = ps.main;
-            Scale(ps, vanillaScale * init * SparkSize, init);
+            Scale(ps, vanillaScale * ratio * SparkSize, ratio);
             if (_fitLogged++ < 6)
             {
                 ModLog.Info(FormattableString.Invariant($"Borrowed Time: sparks '{ps.gameObject.name}' fitted to a {radius:0.##} m cog: size {main.startSize.constantMin:0.###}-{main.startSize.constantMax:0.###} m, speed {main.startSpeed.constantMin:0.###}-{main.startSpeed.constantMax:0.###} m/s, world scale {ps.transform.lossyScale.x:0.###}."));
@@ -321,7 +321,7 @@ internal static class BoltTrail
             // A steady flow rather than distinct swarms.
             ps.emission.rateOverTimeMultiplier = 10f;
             // Noise follows the cog's scale, where the module allows it.
-            try { ps.noise.strengthMultiplier = init; } catch (Exception) { }
+            try { ps.noise.strengthMultiplier = ratio; } catch (Exception) { }
         }
     }
 
@@ -362,15 +362,15 @@ internal static class BoltTrail
             go.transform.position = at;
             go.transform.localScale = Vector3.one;
             Strip(go);
-            float init = radius / BladeRadius;
+            float ratio = radius / BladeRadius;
             foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
                 // Unlike FitSparks, no measured vanilla scale is applied. The default radius 0.5
-                // gives init ≈ 0.51 and sizes ≈ 0.26 times vanilla.
-                Scale(ps, init * SparkSize, init);
+                // gives ratio ≈ 0.51 and sizes ≈ 0.26 times vanilla.
+                Scale(ps, ratio * SparkSize, ratio);
                 // A burst is scaled once, so its memo goes at once rather than outliving it.
                 SparkVanilla.Remove(ps.Pointer);
-                ps.shape.radius = 0.2f * init;  // shape scaled with the burst
+                ps.shape.radius = 0.2f * ratio;  // shape scaled with the burst
                 // Play then Emit puts out exactly count particles at once. The object is destroyed
                 // 1.5 s later.
                 ps.Play();

@@ -39,8 +39,6 @@ namespace SpellBrigadeHourglassMage.Game
         private const int Plates = 24;
         private const float PlateIn = 0.958f;
         private const float PlateOut = 1.024f;
-        private const float Notch = 0.40f;
-        private const float NotchHalf = 0.08f;
         private const float WinU = 0.13f;
         private const float WinV = 0.045f;
         // The game's magic wall — MagicCircleVfxWall.fbx, scale-1 vertex radius 1.025,

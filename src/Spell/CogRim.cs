@@ -9,7 +9,6 @@ public static class CogRim
 	public const float TipCut = 0.6f;
 	public const float RimDim = 0.8f;
 	public const float RimFlicker = 0.4f;
-	public const float CoreFlicker = 0.3f;
 	public const float FlickerHz = 6f;
 	public const float WarmLerp = 0.65f;
 	public const float WarmAlpha = 1.1f;
